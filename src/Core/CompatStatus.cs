@@ -1,0 +1,12 @@
+namespace NetworkSync.Core
+{
+    internal enum CompatStatus
+    {
+        /// <summary>
+        /// Supported is the zero default.
+        /// </summary>
+        Supported,
+        Warning,
+        Conflict
+    }
+}

@@ -1,0 +1,12 @@
+// Lets the plugin call internal members of the game's own assemblies (Assembly-CSharp here).
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// Matched by name alone, so the constructor stores nothing.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    internal sealed class IgnoresAccessChecksToAttribute : Attribute
+    {
+        public IgnoresAccessChecksToAttribute(string assemblyName) { }
+    }
+}
