@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using ExitGames.Client.Photon;
-using GorillaLocomotion;
 using NetworkSync.Core;
 using Photon.Pun;
 using Photon.Realtime;

@@ -8,7 +8,8 @@ namespace NetworkSync.Patches
 {
     // Applies the gun's recoil on the client that owns the gun's grab object while the
     // authority system is active. DryFireRPC uses the same gating with a fixed force.
-    [HarmonyPatch]
+    // Not applied: GunPatches' GunShotRpc gives this kick through GunPatches.Kick and skips the
+    // echoes, so applying this class too would kick every shot twice.
     internal static class GunRecoilOnOwner
     {
         /// <summary>

@@ -1896,7 +1896,7 @@ namespace NetworkSync.Prediction
                 try
                 {
                     BepInEx.PluginInfo info;
-                    if (Chainloader.PluginInfos.TryGetValue("com.example.najroles", out info) && info.Instance != null)
+                    if (Chainloader.PluginInfos.TryGetValue("com.najvlad.najroles", out info) && info.Instance != null)
                     {
                         Type patches = info.Instance.GetType().Assembly.GetType("NuageRoles.Roles.Patches.RegularUpgradePatches");
                         MethodInfo launch = patches != null ? AccessTools.Method(patches, "TumbleLaunch", new Type[] { typeof(PlayerTumble) }, null) : null;

@@ -1,4 +1,5 @@
 // Lets the plugin call internal members of the game's own assemblies (Assembly-CSharp here).
+[assembly: System.Runtime.CompilerServices.IgnoresAccessChecksTo("Assembly-CSharp")]
 namespace System.Runtime.CompilerServices
 {
     /// <summary>
