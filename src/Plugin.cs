@@ -26,6 +26,7 @@ namespace NetworkSync
         {
             // Set first so the config and patch steps below can log their failures.
             Log = Logger;
+            NetworkSync.Diag.RecentErrors.Init();
             Cfg.Bind(Config);
             BindModuleConfigs();
             // Must follow every Bind call: a carried value only lands on a key that is already
