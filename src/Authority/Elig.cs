@@ -14,7 +14,10 @@ namespace NetworkSync.Authority
         Melee,          // crowbar / sledgehammer
         Head,
         TrapValuable,
-        ActiveTrap
+        ActiveTrap,
+        // Aliases placed last so no wire value moves.
+        Item = Special,     // first kind that can be an inventory item
+        HandHeld = Special  // first kind with hand-held host-only states
     }
 
     // This machine's sync role for one target.

@@ -45,10 +45,10 @@ internal static class ValuablePatches
     /// The Needs table keys by type name with ordinal comparison. One key can list several types,
     /// as ValuableStarWand also covers SlowProjectile.SetSpawnerRPC.
     /// </summary>
-    internal static readonly MethodInfo VSim = AccessTools.Method(typeof(ValGates), nameof(ValGates.Sim));
+    internal static readonly MethodInfo VSim = AccessTools.Method(typeof(ToolGates), nameof(ToolGates.Sim));
     /// <summary>
-    /// Both gates are resolved once, when the class is first used. nameof ties them to ValGates, so
+    /// Both gates are resolved once, when the class is first used. nameof ties them to ToolGates, so
     /// renaming a gate breaks the build rather than the lookup.
     /// </summary>
-    internal static readonly MethodInfo VHostOrSim = AccessTools.Method(typeof(ValGates), nameof(ValGates.HostOrSim));
+    internal static readonly MethodInfo VHostOrSim = AccessTools.Method(typeof(ToolGates), nameof(ToolGates.HostOrSim));
 }
