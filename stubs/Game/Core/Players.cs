@@ -468,6 +468,8 @@ public class PlayerDeathHead : MonoBehaviour
         physGrabObject = GetComponent<PhysGrabObject>();
     }
 
+    private void Start() => Awake();
+
     private void Update()
     {
         triggeredTimer -= Time.deltaTime;
@@ -479,15 +481,16 @@ public class PlayerDeathHead : MonoBehaviour
     public void FixedUpdate()
     {
         if (!triggered || !physGrabObject || !physGrabObject.rb) return;
-        if (SemiFunc.IsMasterClient())
+        // The pause between jumps runs where the head is hosted; the jump itself is the master's.
+        if (spectatedJumpedTimer > 0f)
         {
-            if (spectatedJumpedTimer > 0f) spectatedJumpedTimer -= Time.fixedDeltaTime;
-            else if (spectatedJumpForce > 0f)
-            {
-                physGrabObject.rb.AddForce(Vector3.up * spectatedJumpForce, ForceMode.Impulse);
-                spectatedJumpForce = 0f;
-                spectatedJumpedTimer = 1f;
-            }
+            if (PhotonNetwork.IsMasterClient || !SemiFunc.IsMultiplayer()) spectatedJumpedTimer -= Time.fixedDeltaTime;
+        }
+        else if (spectatedJumpForce > 0f && SemiFunc.IsMasterClient())
+        {
+            physGrabObject.rb.AddForce(Vector3.up * spectatedJumpForce, ForceMode.Impulse);
+            spectatedJumpForce = 0f;
+            spectatedJumpedTimer = 1f;
         }
     }
 
