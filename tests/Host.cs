@@ -3,7 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -146,15 +149,30 @@ namespace NetworkSync.Tests
         private static readonly string[] Own =
             { "UnityEngine", "BepInEx", "PhotonUnityNetworking", "Assembly-CSharp", "NajRoles", "NetworkSync", "NetworkSync.Tests" };
 
+        /// <summary>The text given to Run, for the scenario to read.</summary>
+        public static string Arg => (string)AppContext.GetData("fresh-copy.arg");
+
+        // Each copy gets a module id of its own: Harmony finds patch methods by module id and token,
+        // so copies sharing the file's id would get each other's patch methods.
         protected override Assembly Load(AssemblyName name)
         {
-            return Array.IndexOf(Own, name.Name) >= 0
-                ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"))
-                : null;
+            if (Array.IndexOf(Own, name.Name) < 0) return null;
+            byte[] b = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
+            byte[] id;
+            using (var pe = new PEReader(new MemoryStream(b)))
+            {
+                MetadataReader md = pe.GetMetadataReader();
+                id = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
+            }
+            byte[] fresh = Guid.NewGuid().ToByteArray();
+            for (int i = 0; i + 16 <= b.Length; i++)
+                if (b.AsSpan(i, 16).SequenceEqual(id)) fresh.CopyTo(b, i);
+            return LoadFromStream(new MemoryStream(b));
         }
 
-        public static string Run(Type scenario, string method)
+        public static string Run(Type scenario, string method, string arg = null)
         {
+            AppContext.SetData("fresh-copy.arg", arg);
             Assembly tests = new FreshCopy().LoadFromAssemblyName(new AssemblyName("NetworkSync.Tests"));
             try
             {

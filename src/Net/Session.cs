@@ -92,9 +92,9 @@ namespace NetworkSync.Net
         }
 
         //The advertised marker: the current format, or -1 when authority is blocked by a
-        //conflict or vanilla is forced.
+        //conflict, vanilla is forced or the hook failed (which promises the vanilla game).
         private static int Advertised =>
-            !Core.Conflicts.BlockAuthority && !LabApi.ForceVanilla ? 8 : -1;
+            !Core.Conflicts.BlockAuthority && !LabApi.ForceVanilla && Bootstrap.State != Bootstrap.BootState.Failed ? 8 : -1;
 
         internal static void RefreshAdvertised()
         {
