@@ -300,6 +300,7 @@ namespace NetworkSync.Tests
             PhotonView v = go.AddComponent<PhotonView>();
             v.ViewID = viewId != 0 ? viewId : 200 + actor;
             v.TransferOwnership(actor);
+            go.AddComponent<PlayerVisionTarget>();
             go.AddComponent<PlayerAvatar>();
             PhysGrabber g = go.AddComponent<PhysGrabber>();
             Host.Keep(go);
@@ -337,10 +338,7 @@ namespace NetworkSync.Tests
 
         public static void With<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, Action a)
         {
-            T old = entry.Value;
-            entry.Value = value;
-            try { a(); }
-            finally { entry.Value = old; }
+            using (CKit.Set(entry, value)) a();
         }
     }
 }

@@ -21,18 +21,7 @@ namespace NetworkSync.Tests
         }
 
         /// <summary>A player avatar with its grabber, owned by that actor (view 900+actor).</summary>
-        public static PhysGrabber Avatar(int actor)
-        {
-            var go = Host.Keep(new GameObject("Av" + actor));
-            var pv = go.AddComponent<PhotonView>();
-            pv.ViewID = 900 + actor;
-            pv.TransferOwnership(actor);
-            go.AddComponent<PlayerVisionTarget>();
-            go.AddComponent<PlayerAvatar>();
-            var g = go.AddComponent<PhysGrabber>();
-            Host.Frames(1);
-            return g;
-        }
+        public static PhysGrabber Avatar(int actor) => BKit.Grabber(actor, 900 + actor);
 
         /// <summary>Client: grab the object and let the master grant it (epoch 1).</summary>
         public static void Own(PhysGrabObject pgo, PhysGrabber me)
