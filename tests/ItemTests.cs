@@ -233,6 +233,32 @@ namespace NetworkSync.Tests
             Assert.Empty(UnityEngine.Object.FindObjectsByType<SlowProjectile>(FindObjectsSortMode.None));
         }
 
+        // Each valuable script's own sim patch must land, or its objects stay vanilla (None).
+        [Theory]
+        [InlineData(typeof(ValuableStarWand), "Tool")]
+        [InlineData(typeof(LighterValuable), "Tool")]
+        [InlineData(typeof(PhoneValuable), "Tool")]
+        [InlineData(typeof(ScreamDollValuable), "Tool")]
+        [InlineData(typeof(ValuableCubeBall), "Tool")]
+        [InlineData(typeof(ValuableCocktail), "TrapValuable")]
+        [InlineData(typeof(ValuableTray), "TrapValuable")]
+        [InlineData(typeof(MilkValuable), "TrapValuable")]
+        [InlineData(typeof(MusicBoxTrap), "TrapValuable")]
+        [InlineData(typeof(ValuableCar), "ActiveTrap")]
+        [InlineData(typeof(ValuablePlane), "ActiveTrap")]
+        [InlineData(typeof(ValuableEgg), "ActiveTrap")]
+        [InlineData(typeof(BabyHeadValuable), "ActiveTrap")]
+        [InlineData(typeof(IceSawValuable), "ActiveTrap")]
+        [InlineData(typeof(TrafficLightValuable), "ActiveTrap")]
+        [InlineData(typeof(ToyMonkeyTrap), "ActiveTrap")]
+        [InlineData(typeof(FrogTrap), "ActiveTrap")]
+        public void J23_ValuableScriptsClassifyOnceTheirSimPatchLands(Type script, string kind)
+        {
+            Host.Fresh();
+            var pgo = Host.Spawn(46, Vector3.zero, typeof(ValuableObject), script);
+            Assert.Equal(kind, Eligibility.KindOf(pgo).ToString());
+        }
+
         private static object[] State(int view, int epoch, Vector3 pos, Vector3 angVel) => new object[]
         {
             PhotonNetwork.Time, new[] { view, epoch },
