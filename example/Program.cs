@@ -40,7 +40,12 @@ internal static class Program
         Cloud.Start();
         if (client)
         {
-            Cloud.Describe(1, "Host", new Hashtable { { "ss.v", 8 }, { "ss.mv", Plugin.Version } });
+            // What a master running NetworkSync with default settings publishes: the format and
+            // version, authority and carts on, and every feature bit it can serve.
+            Cloud.Describe(1, "Host", new Hashtable
+            {
+                { "ss.v", 8 }, { "ss.mv", Plugin.Version }, { "ss.auth", 1 }, { "ss.cart", 1 }, { "ss.feat", 1023 },
+            });
             Cloud.JoinRoom(2, 1);
         }
         else
@@ -62,7 +67,7 @@ internal static class Program
         {
             bool done = Volatile.Read(ref ended);
             string name;
-            while (keys.TryDequeue(out name))
+            if (keys.TryDequeue(out name))
             {
                 KeyCode key;
                 if (Enum.TryParse(name, true, out key)) Engine.PressKey(key);
