@@ -97,6 +97,7 @@ namespace NetworkSync.Tests
             Assert.True(Sent152(11, 1, 2));
         }
 
+        // The loot lying in the cart's inCart box rides with the cart at once, before the host answers.
         [Fact]
         public void ClientClaimsAndSteersCart()
         {
@@ -106,11 +107,20 @@ namespace NetworkSync.Tests
             {
                 PhysGrabCart cart = Cart(10);
                 cart.rb.isKinematic = true;
+                PhysGrabObject loot = Host.Spawn(11, new Vector3(0f, 0.2f, 0f), typeof(ValuableObject));
+                loot.gameObject.layer = LayerMask.NameToLayer("PhysGrabObject");
+                loot.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+                int started = NetStats.CarryStarted;
                 cart.physGrabObject.GrabStarted(BKit.Grabber(2));
-                Host.Frames(3);
+                Host.Frames(5);
+                cart.rb.position += Vector3.right;
+                Host.Frames(2);
                 Assert.Equal(new[] { 10, 1 }, BKit.Ints(151));
                 Assert.False(cart.rb.isKinematic);
                 Assert.True(cart.cartActive);
+                Assert.Equal(started + 1, NetStats.CarryStarted);
+                Assert.True(loot.rb.isKinematic);
+                Assert.Equal(1f, loot.transform.position.x, 2);
             });
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop and small engine services (Time, Input, Debug, Screen, Resources): a virtual clock, no real time.
+// Stand-in for Unity's player loop and small engine services (Time, Input, Debug, Screen, Resources): a virtual clock, no real time; resources that the host's part placed.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -209,13 +209,19 @@ namespace UnityEngine
 
     public class ResourceRequest : AsyncOperation
     {
-        public Object asset => null;
+        public Object asset { get; internal set; }
     }
 
-    // No assets ship with the stand-in: loads find nothing.
+    // Loads find what the host's part placed under a path (as the game ships its prefabs), else nothing.
     public static class Resources
     {
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest();
+        private static readonly Dictionary<string, Object> Shipped = new Dictionary<string, Object>();
+
+        /// <summary>STAND-IN ONLY, not part of Unity: ships the asset under the resource path.</summary>
+        public static void Place(string path, Object asset) => Shipped[path] = asset;
+
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object =>
+            new ResourceRequest { asset = path != null && Shipped.TryGetValue(path, out Object found) ? found as T : null };
 
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics (Rigidbody, colliders, Collision, Physics queries, LayerMask): plain state and velocity integration, no collision solver.
+// Stand-in for Unity's physics (Rigidbody, colliders, Collision, Physics queries, LayerMask): plain state and velocity integration, no collision solver; casts and overlaps look at the colliders that exist.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -193,30 +193,137 @@ namespace UnityEngine
         public float distance { get; set; }
     }
 
-    // No colliders take part in queries here: every cast and overlap hits nothing.
+    // Queries look at the colliders that exist: enabled, in an active GameObject, on a layer in the
+    // mask. A BoxCollider is its box; a plain Collider is the point where its transform is.
     public static class Physics
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
+            Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask);
+
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask);
+
+        // The colliders whose shape meets the oriented box, as many as the buffer holds.
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = default;
-            return false;
+            var box = new Vector3[8];
+            for (int i = 0; i < 8; i++) box[i] = center + orientation * Vector3.Scale(halfExtents, Sign(i));
+            Vector3[] boxAxes = { orientation * Vector3.right, orientation * Vector3.up, orientation * Vector3.forward };
+            int n = 0;
+            foreach (Collider c in Candidates(mask))
+            {
+                if (n >= results.Length) break;
+                Vector3[] shape = Corners(c);
+                // Separating axes: the box's faces, the collider box's faces and each pair of edges.
+                var axes = new List<Vector3>(boxAxes);
+                if (shape.Length == 8)
+                {
+                    Vector3[] edges = { shape[1] - shape[0], shape[2] - shape[0], shape[4] - shape[0] };
+                    for (int j = 0; j < 3; j++)
+                    {
+                        axes.Add(Vector3.Cross(edges[j], edges[(j + 1) % 3]));
+                        foreach (Vector3 a in boxAxes) axes.Add(Vector3.Cross(a, edges[j]));
+                    }
+                }
+                if (axes.TrueForAll(a => a.sqrMagnitude < 1e-12f || Overlaps(box, shape, a))) results[n++] = c;
+            }
+            return n;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        private static List<Collider> Candidates(int layerMask)
         {
-            hitInfo = default;
-            return false;
+            var found = new List<Collider>();
+            foreach (Object o in Object.Live)
+                if (o is Collider c && c.enabled && (object)c.gameObject != null && c.gameObject.activeInHierarchy &&
+                    (layerMask & (1 << c.gameObject.layer)) != 0) found.Add(c);
+            return found;
         }
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        // The nearest collider the ray (or the sphere moved along it) enters within maxDistance; one the
+        // query starts inside is not hit, as in the engine.
+        private static bool Cast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default;
-            return false;
+            Vector3 dir = direction.normalized;
+            if (dir == Vector3.zero) return false;
+            foreach (Collider c in Candidates(layerMask))
+            {
+                float at = Enter(c, origin, dir, radius);
+                if (at < 0f || at > maxDistance || ((object)hitInfo.collider != null && at >= hitInfo.distance)) continue;
+                Vector3 point = c is BoxCollider ? c.ClosestPoint(origin + dir * at) : c.transform.position;
+                hitInfo = new RaycastHit { collider = c, point = point, distance = at };
+            }
+            return (object)hitInfo.collider != null;
         }
 
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        // Distance along dir to where the ray enters the collider grown by the radius, or -1.
+        private static float Enter(Collider c, Vector3 origin, Vector3 dir, float radius)
+        {
+            Transform t = c.transform;
+            if (!(c is BoxCollider box))
+            {
+                // A ray has to pass within a hair of a point.
+                Vector3 to = t.position - origin;
+                float along = Vector3.Dot(to, dir), r = Mathf.Max(radius, 1e-3f), miss = to.sqrMagnitude - along * along;
+                return miss > r * r ? -1f : along - Mathf.Sqrt(r * r - miss);
+            }
+            // The box's own space keeps distances along the ray, so the slabs are cut there.
+            Vector3 o = t.InverseTransformPoint(origin) - box.center, d = t.InverseTransformPoint(origin + dir) - box.center - o;
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                float unit = (t.TransformPoint(Axis(i)) - t.TransformPoint(Vector3.zero)).magnitude;
+                float half = At(box.size, i) * 0.5f + (unit > 0f ? radius / unit : 0f), oi = At(o, i), di = At(d, i);
+                if (Mathf.Abs(di) < 1e-9f)
+                {
+                    if (Mathf.Abs(oi) > half) return -1f;
+                    continue;
+                }
+                float a = (-half - oi) / di, b = (half - oi) / di;
+                near = Mathf.Max(near, Mathf.Min(a, b));
+                far = Mathf.Min(far, Mathf.Max(a, b));
+            }
+            return near <= far && near >= 0f ? near : -1f;
+        }
+
+        // A box's eight corners (bit 0 x, bit 1 y, bit 2 z), or a plain collider's one point.
+        private static Vector3[] Corners(Collider c)
+        {
+            if (!(c is BoxCollider box)) return new[] { c.transform.position };
+            var corners = new Vector3[8];
+            for (int i = 0; i < 8; i++) corners[i] = c.transform.TransformPoint(box.center + Vector3.Scale(box.size * 0.5f, Sign(i)));
+            return corners;
+        }
+
+        private static bool Overlaps(Vector3[] a, Vector3[] b, Vector3 axis)
+        {
+            float aMin = float.PositiveInfinity, aMax = float.NegativeInfinity, bMin = float.PositiveInfinity, bMax = float.NegativeInfinity;
+            foreach (Vector3 p in a)
+            {
+                float x = Vector3.Dot(p, axis);
+                aMin = Mathf.Min(aMin, x);
+                aMax = Mathf.Max(aMax, x);
+            }
+            foreach (Vector3 p in b)
+            {
+                float x = Vector3.Dot(p, axis);
+                bMin = Mathf.Min(bMin, x);
+                bMax = Mathf.Max(bMax, x);
+            }
+            return aMax >= bMin && bMax >= aMin;
+        }
+
+        private static Vector3 Sign(int corner) =>
+            new Vector3((corner & 1) == 0 ? -1f : 1f, (corner & 2) == 0 ? -1f : 1f, (corner & 4) == 0 ? -1f : 1f);
+
+        private static Vector3 Axis(int i) => i == 0 ? Vector3.right : i == 1 ? Vector3.up : Vector3.forward;
+
+        private static float At(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
 
         // One fixed step of the bodies that exist when it starts.
         internal static void Step(float dt)
