@@ -302,20 +302,22 @@ namespace UnityEngine
 
         private static bool Overlaps(Vector3[] a, Vector3[] b, Vector3 axis)
         {
-            float aMin = float.PositiveInfinity, aMax = float.NegativeInfinity, bMin = float.PositiveInfinity, bMax = float.NegativeInfinity;
-            foreach (Vector3 p in a)
-            {
-                float x = Vector3.Dot(p, axis);
-                aMin = Mathf.Min(aMin, x);
-                aMax = Mathf.Max(aMax, x);
-            }
-            foreach (Vector3 p in b)
-            {
-                float x = Vector3.Dot(p, axis);
-                bMin = Mathf.Min(bMin, x);
-                bMax = Mathf.Max(bMax, x);
-            }
+            Span(a, axis, out float aMin, out float aMax);
+            Span(b, axis, out float bMin, out float bMax);
             return aMax >= bMin && bMax >= aMin;
+        }
+
+        // The interval the points cover along the axis.
+        private static void Span(Vector3[] points, Vector3 axis, out float min, out float max)
+        {
+            min = float.PositiveInfinity;
+            max = float.NegativeInfinity;
+            foreach (Vector3 p in points)
+            {
+                float x = Vector3.Dot(p, axis);
+                min = Mathf.Min(min, x);
+                max = Mathf.Max(max, x);
+            }
         }
 
         private static Vector3 Sign(int corner) =>
