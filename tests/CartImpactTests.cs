@@ -297,13 +297,17 @@ namespace NetworkSync.Tests
             Assert.Equal(health, ph.health);
         }
 
-        [Fact]
-        public void OwnerForwardsItsImpactsToHost()
+        // Impacts made while the claim is still pending go out once the host grants it.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void OwnerForwardsItsImpactsToHost(bool pending)
         {
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabObject pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-            BKit.ClientOwn(pgo);
+            if (pending) pgo.GrabStarted(BKit.Grabber(2));
+            else BKit.ClientOwn(pgo);
             Host.Seconds(1.1f);
             Cloud.ClearSent();
             PhysGrabObjectImpactDetector d = pgo.impactDetector;
@@ -313,6 +317,8 @@ namespace NetworkSync.Tests
                 Engine.RunFrame();
             }
             d.OnCollisionStay(new Collision(Host.Keep(new GameObject("Wall")), null, null, Vector3.one, new ContactPoint(pgo.transform.position, Vector3.up)));
+            Host.Frames(1);
+            if (pending) Cloud.ReceiveEvent(1, 152, new[] { 5, 2, 1 });
             Host.Frames(1);
             int[] ints = (int[])((object[])BKit.Last(157).Content)[0];
             var kinds = Enumerable.Range(0, ints.Length / 6).Select(i => ints[6 * i + 2]).ToArray();

@@ -85,8 +85,10 @@ namespace NetworkSync.Tests
                 var shot = (object[])CKit.Sent(164).Single();
                 Assert.Equal(new[] { 20, 1, 1, 1, 0 }, (int[])shot[0]);
                 Assert.Equal(4, gun.itemBattery.batteryLifeInt);
+                Vector3 kicked = gun.physGrabObject.rb.linearVelocity;
                 Cloud.ReceiveRpc(Host.Master, 20, "ShootRPC");
                 Assert.Equal(4, gun.itemBattery.batteryLifeInt);
+                Assert.Equal(kicked, gun.physGrabObject.rb.linearVelocity);
             }
         }
 

@@ -95,11 +95,6 @@ namespace NetworkSync.Authority
         internal static int Add(Entry e, int kind, int target, int a, int b, float f0, Vector3 p, float f4)
         {
             if (e == null) return -1;
-            if (e.PendingLocal && e.Owner != Session.LocalActor)
-            {
-                ImpactStats.DropPending++;
-                return -1;
-            }
             // Reports for the same view, kind and target are merged into one slot. Impacts keep
             // the strongest force and its contact point, hits take the maximum of every field, and
             // breaks and effects keep the latest point. The returned index lets the caller edit
@@ -192,6 +187,7 @@ namespace NetworkSync.Authority
                     // Kind 0 is not a valid kind, so it marks the slot for removal by the
                     // compaction below.
                     r.Kind = 0;
+                    ImpactStats.DropPending++;
                     continue;
                 }
                 if (!e.PendingLocal && e.Owner == ownerId)

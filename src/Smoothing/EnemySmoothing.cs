@@ -139,7 +139,7 @@ namespace NetworkSync.Smoothing
                 NotEnemy.Add(key);
                 return null;
             }
-            // Rb may be null here. PtvUpdatePrefix falls back to the reflected rb field.
+            // Rb may be null here. PtvUpdatePrefix and DriveBody fall back to the reflected rb field.
             b = new Body { Ptv = ptv, Rb = ptv.GetComponent<Rigidbody>() };
             Bodies[key] = b;
             return b;
@@ -226,7 +226,7 @@ namespace NetworkSync.Smoothing
                 // Sleeping and teleport frames are left to FrameTick, which hard-sets the pose.
                 // Driving velocity here would fight that snap.
                 if (F_isSleeping.Invoke(ptv) || F_teleport.Invoke(ptv)) return; // Update() swaps the pose this tick
-                Rigidbody rb = b.Rb;
+                Rigidbody rb = b.Rb ? b.Rb : F_rb.Invoke(ptv);
                 if (!rb) return;
 
                 float fdt = Time.fixedDeltaTime;
