@@ -70,7 +70,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J1_ConfigFileHasEverySectionAndKey()
+        public void ConfigFileHasEverySectionAndKey()
         {
             Host.Fresh();
             string file = File.ReadAllText(Path.Combine(Host.ConfigDir, Plugin.Guid + ".cfg"));
@@ -96,14 +96,14 @@ namespace NetworkSync.Tests
         [InlineData("5. Network (Advanced)", "Release Settle Seconds", "50", "10")]
         [InlineData("5. Network (Advanced)", "Interpolation Delay Max", "0", "0.05")]
         [InlineData("3. Smoothing", "Delay Min", "0.001", "0.02")]
-        public void J1_ValuesOutsideTheirRangeAreClamped(string section, string key, string written, string kept)
+        public void ValuesOutsideTheirRangeAreClamped(string section, string key, string written, string kept)
         {
             Host.Fresh();
             Assert.Equal(kept, FreshCopy.Run(typeof(BootTests), nameof(BindValue), section + "|" + key + "|" + written));
         }
 
         [Fact]
-        public void J2_OldEntriesCarriedToRenamedKeys()
+        public void OldEntriesCarriedToRenamedKeys()
         {
             Host.Fresh();
             string file = File.ReadAllText(Path.Combine(Host.ConfigDir, Plugin.Guid + ".cfg"));
@@ -133,7 +133,7 @@ namespace NetworkSync.Tests
         [InlineData(@"[4. Smoothing]\nDelay Max = 0.3", "3. Smoothing", "Delay Max", "0.3", "carried 1")]
         [InlineData(@"[2. Main]\nOld Switch = true\n[9. Gone]\nState Rate = 12", "5. Network (Advanced)", "State Rate", "30", null)]
         [InlineData(@"[2. Network]\nState Rate = lots\nRelease Settle Seconds = 4", "5. Network (Advanced)", "Release Settle Seconds", "4", "Old setting [2. Network] State Rate not carried over")]
-        public void J2_MapsEachOldSectionOrDropsIt(string old, string section, string key, string value, string logged)
+        public void MapsEachOldSectionOrDropsIt(string old, string section, string key, string value, string logged)
         {
             Host.Fresh();
             string[] r = FreshCopy.Run(typeof(BootTests), nameof(Migrate), old + "|" + section + "|" + key).Split('|');
@@ -144,7 +144,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J3_EveryPatchClassApplied()
+        public void EveryPatchClassApplied()
         {
             Host.Fresh();
             int classes = typeof(Plugin).Assembly.GetTypes().Count(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0);
@@ -176,7 +176,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J3_AFailingPatchTurnsOffOnlyItsFeature()
+        public void AFailingPatchTurnsOffOnlyItsFeature()
         {
             Host.Fresh();
             int classes = typeof(Plugin).Assembly.GetTypes().Count(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0);
@@ -201,7 +201,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData("GrabEnded")]
         [InlineData("FixedUpdate")]
-        public void J3_MissingCriticalPatchBreaksHandAuthority(string method)
+        public void MissingCriticalPatchBreaksHandAuthority(string method)
         {
             Host.Fresh();
             string log = FreshCopy.Run(typeof(BootTests), nameof(CriticalMissing), method);
@@ -211,7 +211,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J4_PhotonHandlerWakeHooksIn()
+        public void PhotonHandlerWakeHooksIn()
         {
             Host.Fresh();
             Assert.Contains("Info: Photon ready - NetworkSync networking hooked.", CleanLog.Value);
@@ -228,7 +228,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J4_PhotonStartedEarlyHooksLate()
+        public void PhotonStartedEarlyHooksLate()
         {
             Host.Fresh();
             string r = FreshCopy.Run(typeof(BootTests), nameof(EarlyPhoton));
@@ -265,7 +265,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData("4", "state=Failed 4 FAILED after 4 tries: InvalidOperationException: listener broke", "Error: NetworkSync could not hook into Photon after 4 tries - it stays inactive (vanilla game). Last error: InvalidOperationException: listener broke", false)]
         [InlineData("2", "state=HookedLate 3 hooked late", "Info: Photon ready - NetworkSync networking hooked", true)]
-        public void J4_ThrowingInitsRetriedEveryTwoSecondsUpToFourTries(string throws, string state, string line, bool active)
+        public void ThrowingInitsRetriedEveryTwoSecondsUpToFourTries(string throws, string state, string line, bool active)
         {
             Host.Fresh();
             string r = FreshCopy.Run(typeof(BootTests), nameof(FailingInits), throws);
@@ -278,7 +278,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J4_SystemsTickOncePerFrameAndStepHoweverManyHandlers()
+        public void SystemsTickOncePerFrameAndStepHoweverManyHandlers()
         {
             Host.Fresh();
             Probe p = Probe.Reset();

@@ -15,7 +15,7 @@ namespace NetworkSync.Tests
         [InlineData(true, false, 1, 1023)]
         [InlineData(false, false, 0, 0)]
         [InlineData(false, true, 1, 467)]
-        public void J32_PlayersAdvertiseTheirCapabilities(bool host, bool handAuthority, int auth, int feat)
+        public void PlayersAdvertiseTheirCapabilities(bool host, bool handAuthority, int auth, int feat)
         {
             Host.Fresh();
             using (CKit.Set(Cfg.HandAuthority, handAuthority))
@@ -42,7 +42,7 @@ namespace NetworkSync.Tests
         [InlineData(1, 1023, true)]
         [InlineData(0, 1023, false)]
         [InlineData(1, 1023 & ~2, false)]
-        public void J32_HostGrantsByTheClaimersAdvert(int auth, int feat, bool granted)
+        public void HostGrantsByTheClaimersAdvert(int auth, int feat, bool granted)
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -55,7 +55,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J32_HostTakesObjectsBackWhenTheOwnerTurnsAuthorityOff()
+        public void HostTakesObjectsBackWhenTheOwnerTurnsAuthorityOff()
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -75,7 +75,7 @@ namespace NetworkSync.Tests
         [InlineData(typeof(ItemOrb), typeof(ItemOrbZeroGravity), true, "zero gravity")]
         [InlineData(typeof(ItemOrb), typeof(ItemOrbMagnet), true, "zero gravity")]
         [InlineData(typeof(ItemDrone), typeof(ItemDroneZeroGravity), false, "none")]
-        public void J34_EffectsActOnTargetsThisClientSimulates(Type item, Type effect, bool owned, string seen)
+        public void EffectsActOnTargetsThisClientSimulates(Type item, Type effect, bool owned, string seen)
         {
             Host.Fresh();
             Host.ClientRoom();

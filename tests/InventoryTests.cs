@@ -33,7 +33,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J27_EquipHappensAtOnceAndHandsTheItemBackFrozen()
+        public void EquipHappensAtOnceAndHandsTheItemBackFrozen()
         {
             Host.Fresh();
             var item = HeldItem(out Inventory inv, out _);
@@ -54,7 +54,7 @@ namespace NetworkSync.Tests
         [InlineData("echo", ItemEquippable.ItemState.Equipped, true)]
         [InlineData("refused", ItemEquippable.ItemState.Idle, false)]
         [InlineData("silence", ItemEquippable.ItemState.Unequipping, false)]
-        public void J27_PredictedEquipSettlesOnTheHostsAnswer(string answer, ItemEquippable.ItemState state, bool inSlot)
+        public void PredictedEquipSettlesOnTheHostsAnswer(string answer, ItemEquippable.ItemState state, bool inSlot)
         {
             Host.Fresh();
             var item = HeldItem(out Inventory inv, out _);
@@ -70,7 +70,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J27_TakeOutIsSimulatedAtOnceAndClaimed()
+        public void TakeOutIsSimulatedAtOnceAndClaimed()
         {
             Host.Fresh();
             var item = HeldItem(out _, out PhysGrabber me);
@@ -93,7 +93,7 @@ namespace NetworkSync.Tests
         [InlineData(2, true)]
         [InlineData(3, false)]
         [InlineData(0, false)]
-        public void J27_HostGrantsTakeOutOnlyToWhoUnequipped(int unequippedBy, bool granted)
+        public void HostGrantsTakeOutOnlyToWhoUnequipped(int unequippedBy, bool granted)
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
@@ -113,7 +113,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void J28_StrongmanStowIsPredictedAndRolledBackWithoutAnswer(bool hostAgrees)
+        public void StrongmanStowIsPredictedAndRolledBackWithoutAnswer(bool hostAgrees)
         {
             Host.Fresh();
             Assert.Equal("hooked", NajRolesCargo.StateText);
@@ -139,7 +139,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J28_StrongmanTakeOutIsInHandAtOnceAndTheHostsAgreementKeepsIt()
+        public void StrongmanTakeOutIsInHandAtOnceAndTheHostsAgreementKeepsIt()
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -166,7 +166,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void J28_HostGrantsTakeOutOfCargoItDropped(bool dropped)
+        public void HostGrantsTakeOutOfCargoItDropped(bool dropped)
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -187,7 +187,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void J33_HiddenObjectIsHandedBackFrozen(bool instantInventory)
+        public void HiddenObjectIsHandedBackFrozen(bool instantInventory)
         {
             Host.Fresh();
             using (CKit.Set(Cfg.InstantInventory, instantInventory))
@@ -212,7 +212,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J33_HostReactivationLiftsTheDeactivateLock()
+        public void HostReactivationLiftsTheDeactivateLock()
         {
             Host.Fresh();
             Host.HostRoom(2);

@@ -71,7 +71,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J21_ClientPredictsShotAndEatsTheHostEcho()
+        public void ClientPredictsShotAndEatsTheHostEcho()
         {
             Host.Fresh();
             using (CKit.Set(Cfg.InstantGuns, true))
@@ -100,7 +100,7 @@ namespace NetworkSync.Tests
         [InlineData("spread", false)]
         [InlineData("nan", false)]
         [InlineData("origin", false)]
-        public void J21_HostAppliesOnlyValidShots(string change, bool applied)
+        public void HostAppliesOnlyValidShots(string change, bool applied)
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -126,7 +126,7 @@ namespace NetworkSync.Tests
         [InlineData(2, 0f, true)]
         [InlineData(2, 0.4f, false)]
         [InlineData(3, 0f, false)]
-        public void J21_HostLaserFollowsTheOwnersAim(int aimedBy, float aimAge, bool followed)
+        public void HostLaserFollowsTheOwnersAim(int aimedBy, float aimAge, bool followed)
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
@@ -148,7 +148,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void J22_OwnedMeleeSwingsLocallyInsteadOfRpc(bool instantMelee)
+        public void OwnedMeleeSwingsLocallyInsteadOfRpc(bool instantMelee)
         {
             Host.Fresh();
             using (CKit.Set(Cfg.InstantMelee, instantMelee))
@@ -179,7 +179,7 @@ namespace NetworkSync.Tests
         private static int Ts(int agoMs) => PhotonNetwork.ServerTimestamp - agoMs;
 
         [Fact]
-        public void J23_HostGivesContestedUpgradeToEarliestPress()
+        public void HostGivesContestedUpgradeToEarliestPress()
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
@@ -201,7 +201,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void J23_ClientForwardsUpgradePressFromItsHand(bool holding)
+        public void ClientForwardsUpgradePressFromItsHand(bool holding)
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -218,7 +218,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J23_ClientWandCastIsForwardedToHost()
+        public void ClientWandCastIsForwardedToHost()
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -254,7 +254,7 @@ namespace NetworkSync.Tests
         [InlineData(typeof(TrafficLightValuable), "ActiveTrap")]
         [InlineData(typeof(ToyMonkeyTrap), "ActiveTrap")]
         [InlineData(typeof(FrogTrap), "ActiveTrap")]
-        public void J23_ValuableScriptsClassifyOnceTheirSimPatchLands(Type script, string kind)
+        public void ValuableScriptsClassifyOnceTheirSimPatchLands(Type script, string kind)
         {
             Host.Fresh();
             var pgo = Host.Spawn(46, Vector3.zero, typeof(ValuableObject), script);
@@ -276,7 +276,7 @@ namespace NetworkSync.Tests
         [InlineData("orb-notheirs", 0)]
         [InlineData("orb-far", 0)]
         [InlineData("kind", 0)]
-        public void J23_HostAppliesForwardedToolActions(string row, int applied)
+        public void HostAppliesForwardedToolActions(string row, int applied)
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
@@ -310,7 +310,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(1023, true)]
         [InlineData(1023 & ~2, false)]
-        public void J24_ClientClaimsSpecialItemOnlyWhenHostServesIt(int masterFeat, bool claims)
+        public void ClientClaimsSpecialItemOnlyWhenHostServesIt(int masterFeat, bool claims)
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -327,7 +327,7 @@ namespace NetworkSync.Tests
         [InlineData(typeof(ItemMine), "mine armed")]
         [InlineData(typeof(ItemOrb), "orb active")]
         [InlineData(typeof(ItemTracker), "tracker on")]
-        public void J24_HostReclaimsSpecialItemInHostOnlyState(Type script, string why)
+        public void HostReclaimsSpecialItemInHostOnlyState(Type script, string why)
         {
             Host.Fresh();
             using (CKit.Verbose())
@@ -355,7 +355,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J25_CarriedHeadJumpsOnItsClientOwner()
+        public void CarriedHeadJumpsOnItsClientOwner()
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -373,7 +373,7 @@ namespace NetworkSync.Tests
 
         // The owner of a carried head keeps the host's one-second pause between spectator jumps.
         [Fact]
-        public void J25_OwnerJumpPauseRunsAtTheHostsPace()
+        public void OwnerJumpPauseRunsAtTheHostsPace()
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -396,7 +396,7 @@ namespace NetworkSync.Tests
         [InlineData("timer", false)]
         [InlineData("spectated", false)]
         [InlineData("scripted", false)]
-        public void J25_HeadIsClaimedOnlyWhileFreeToMove(string row, bool claims)
+        public void HeadIsClaimedOnlyWhileFreeToMove(string row, bool claims)
         {
             Host.Fresh();
             using (CKit.Set(Cfg.InstantHeads, row != "config"))
@@ -419,7 +419,7 @@ namespace NetworkSync.Tests
         [InlineData(typeof(ValuableCar), true, true)]
         [InlineData(typeof(ValuableCar), false, false)]
         [InlineData(typeof(MusicBoxTrap), false, true)]
-        public void J26_ClientClaimsTrapValuablesByItsOwnSetting(Type trap, bool activeTraps, bool claims)
+        public void ClientClaimsTrapValuablesByItsOwnSetting(Type trap, bool activeTraps, bool claims)
         {
             Host.Fresh();
             using (CKit.Set(Cfg.InstantActiveTraps, activeTraps))
@@ -440,7 +440,7 @@ namespace NetworkSync.Tests
         [InlineData(typeof(AnimalCrateTrap), "trapTriggered", "animal crate pounding")]
         [InlineData(typeof(BottleTrap), "trapActive", "bottle flying")]
         [InlineData(typeof(WizardBroomValuable), "trapTriggered", "broom flying")]
-        public void J26_HostReclaimsTrapThatActsOnItsOwn(Type trap, string trigger, string why)
+        public void HostReclaimsTrapThatActsOnItsOwn(Type trap, string trigger, string why)
         {
             Host.Fresh();
             using (CKit.Verbose())

@@ -45,7 +45,7 @@ namespace NetworkSync.Tests
         private static object[] OwnCfg => (object[])A.Prop("ss.cfg");
 
         [Fact]
-        public void J10_F10ShowsPagesWithThePlayers()
+        public void F10ShowsPagesWithThePlayers()
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -73,7 +73,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J10_ClientCountsEachNewGrantFromTheHost()
+        public void ClientCountsEachNewGrantFromTheHost()
         {
             Host.Fresh();
             Host.ClientRoom(2, 3);
@@ -91,7 +91,7 @@ namespace NetworkSync.Tests
         [InlineData(true, KeyCode.F10, true, 1)]
         [InlineData(false, KeyCode.RightArrow, false, 0)]
         [InlineData(false, KeyCode.F10, true, 1)]
-        public void J10_PageKeysFollowNavigationSetting(bool nav, KeyCode key, bool shift, int by)
+        public void PageKeysFollowNavigationSetting(bool nav, KeyCode key, bool shift, int by)
         {
             Host.Fresh();
             Panel.Show("Players");
@@ -112,7 +112,7 @@ namespace NetworkSync.Tests
         [InlineData("Plain", "", @"#3\s+Plain\s+none\s+off\s+off")]
         [InlineData("NoAuth", "ss.mv=0.4.3;ss.v=8;ss.auth=0", @"#3\s+NoAuth\s+0\.4\.3\s+off\s+off")]
         [InlineData("<b>Bold</b>\nX", "", @"#3\s+\(b\)Bold\(/b\) X\s+none")]
-        public void J10_PlayersPageShowsEachPeersModState(string nick, string props, string line)
+        public void PlayersPageShowsEachPeersModState(string nick, string props, string line)
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -131,7 +131,7 @@ namespace NetworkSync.Tests
         [InlineData("junk", @"no settings from: P2, P3 \(no NetworkSync or an older version\)")]
         [InlineData("format0", @"no settings from: P2, P3")]
         [InlineData("short", @"no settings from: P2, P3")]
-        public void J10_SettingsPageComparesEachPeersPayload(string payload, string shown)
+        public void SettingsPageComparesEachPeersPayload(string payload, string shown)
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -151,7 +151,7 @@ namespace NetworkSync.Tests
         [InlineData("PageDown,PageUp", 1)]
         [InlineData("UpArrow", 1)]
         [InlineData("DownArrow,DownArrow,Home", 1)]
-        public void J10_LongPagesScrollWithinTheirLines(string keys, int first)
+        public void LongPagesScrollWithinTheirLines(string keys, int first)
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -173,7 +173,7 @@ namespace NetworkSync.Tests
         [InlineData("forced", @"session\s+inactive - forced vanilla by another tool, client")]
         [InlineData("offline", @"session\s+inactive - singleplayer, you host")]
         [InlineData("client", @"session\s+active \(host runs NetworkSync\), client, ping 42 ms")]
-        public void J10_NetworkPageNamesWhySessionIsInactive(string how, string shown)
+        public void NetworkPageNamesWhySessionIsInactive(string how, string shown)
         {
             Host.Fresh();
             Cloud.PingMs = 42;
@@ -189,7 +189,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J10_ModsPageLabelsKnownMods()
+        public void ModsPageLabelsKnownMods()
         {
             Host.Fresh();
             string mods = Panel.Show("Mods");
@@ -223,7 +223,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J11_CoverageNamesTheSettingAGunNeeds()
+        public void CoverageNamesTheSettingAGunNeeds()
         {
             Host.Fresh();
             GameData();
@@ -241,7 +241,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J11_WithoutGameDataCoverageSaysSoAndRetries()
+        public void WithoutGameDataCoverageSaysSoAndRetries()
         {
             Host.Fresh();
             string log = Rescan();
@@ -253,7 +253,7 @@ namespace NetworkSync.Tests
         [InlineData(1023 & ~(4 | 8), "note: the host can't serve guns, gun shots right now")]
         [InlineData(0, "note: the host can't serve doors, special items, guns")]
         [InlineData(1023, null)]
-        public void J11_ClientIsToldWhatTheHostCannotServe(int feat, string note)
+        public void ClientIsToldWhatTheHostCannotServe(int feat, string note)
         {
             Host.Fresh();
             Cloud.Describe(Host.Master, "Host", Host.Modded(feat));
@@ -264,7 +264,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J11_EnterListsTheVanillaObjectsAndWhy()
+        public void EnterListsTheVanillaObjectsAndWhy()
         {
             Host.Fresh();
             GameData();
@@ -279,7 +279,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J11_CoverageSwitchedOffAfterErrorsSaysSo()
+        public void CoverageSwitchedOffAfterErrorsSaysSo()
         {
             Host.Fresh();
             Probe p = Probe.Reset();
@@ -296,7 +296,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void J12_VerboseLogsWhyAClaimWasDenied(bool verbose)
+        public void VerboseLogsWhyAClaimWasDenied(bool verbose)
         {
             Host.Fresh();
             Host.HostRoom();
@@ -317,7 +317,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(false, 5)]
         [InlineData(true, 8)]
-        public void J12_VerboseLogsEveryErrorWithItsStack(bool verbose, int logged)
+        public void VerboseLogsEveryErrorWithItsStack(bool verbose, int logged)
         {
             Host.Fresh();
             Probe p = Probe.Reset();
@@ -333,7 +333,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J12_VerboseLogsResetsWithTrackedCount()
+        public void VerboseLogsResetsWithTrackedCount()
         {
             Host.Fresh();
             Host.ClientRoom();

@@ -29,7 +29,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J5_ConflictingModBlocksAuthority()
+        public void ConflictingModBlocksAuthority()
         {
             Host.Fresh();
             string r = FreshCopy.Run(typeof(SessionTests), nameof(WithMods), "com.Revival.revivalsync=RevivalSync");
@@ -46,7 +46,7 @@ namespace NetworkSync.Tests
         [InlineData("someone.else=RevivalSync", null, "v=8 active=True by= | auth=1")]
         [InlineData("Vippy.REPOFidelity=R.E.P.O. Fidelity", null, "v=8 active=True by= | auth=1")]
         [InlineData("com.Revival.networktweaksrevived=X;com.Revival.revivalsync=Y", "Error: 'NetworkTweaksRevived' is installed.", "v=-1 active=False by=RevivalSync, NetworkTweaksRevived |")]
-        public void J5_WarningsOnlyWarnAndOnlyGuidsBlock(string mods, string logged, string state)
+        public void WarningsOnlyWarnAndOnlyGuidsBlock(string mods, string logged, string state)
         {
             Host.Fresh();
             string r = FreshCopy.Run(typeof(SessionTests), nameof(WithMods), mods);
@@ -56,7 +56,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J6_AreaThrowing20TimesIn10sIsSwitchedOffAndShared()
+        public void AreaThrowing20TimesIn10sIsSwitchedOffAndShared()
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -82,7 +82,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(9f, true)]
         [InlineData(10.5f, false)]
-        public void J6_ErrorWindowIsFixedTenSeconds(float gap, bool off)
+        public void ErrorWindowIsFixedTenSeconds(float gap, bool off)
         {
             Host.Fresh();
             Probe p = Probe.Reset();
@@ -118,14 +118,14 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J6_AuthSystemOffHandsEverythingBack()
+        public void AuthSystemOffHandsEverythingBack()
         {
             Host.Fresh();
             Assert.Equal("5,2,1 | 5,1,2 | auth=0 broken=True", FreshCopy.Run(typeof(SessionTests), nameof(AuthSysOff)));
         }
 
         [Fact]
-        public void J7_ModdedHostActivatesSession()
+        public void ModdedHostActivatesSession()
         {
             Host.Fresh();
             var changes = new List<bool>();
@@ -152,7 +152,7 @@ namespace NetworkSync.Tests
         [InlineData("8")]
         [InlineData(-1)]
         [InlineData(9)]
-        public void J7_HostWithoutExactFormatStaysVanilla(object v)
+        public void HostWithoutExactFormatStaysVanilla(object v)
         {
             Host.Fresh();
             Hashtable props = Host.Modded();
@@ -168,7 +168,7 @@ namespace NetworkSync.Tests
         [Theory]
         [InlineData(false, false)]
         [InlineData(true, true)]
-        public void J7_MasterSwitchRecomputes(bool newMasterModded, bool active)
+        public void MasterSwitchRecomputes(bool newMasterModded, bool active)
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -180,7 +180,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J7_OfflineNeverActive()
+        public void OfflineNeverActive()
         {
             Host.Fresh();
             PhotonNetwork.OfflineMode = true;
@@ -194,7 +194,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J8_ChangedSettingPublishedHalfASecondAfterTheLastEdit()
+        public void ChangedSettingPublishedHalfASecondAfterTheLastEdit()
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -216,7 +216,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J8_ErrorCountAloneWaitsFiveSecondsSincePublish()
+        public void ErrorCountAloneWaitsFiveSecondsSincePublish()
         {
             Host.Fresh();
             Safe.ResetAll();
@@ -246,7 +246,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J9_ForceVanillaHandsBackAndAdvertisesMinusOne()
+        public void ForceVanillaHandsBackAndAdvertisesMinusOne()
         {
             Host.Fresh();
             var seen = new List<bool>();
@@ -271,7 +271,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J9_OffAgainAndLeavingRoomResume()
+        public void OffAgainAndLeavingRoomResume()
         {
             Host.Fresh();
             var seen = new List<bool>();
@@ -296,7 +296,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J9_ThrowingListenerDoesNotStopOthers()
+        public void ThrowingListenerDoesNotStopOthers()
         {
             Host.Fresh();
             var seen = new List<bool>();
@@ -328,7 +328,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J9_SetBeforePhotonOnlyStoresTheFlag()
+        public void SetBeforePhotonOnlyStoresTheFlag()
         {
             Host.Fresh();
             Assert.Equal("0 v=-1 active=False forced=True", FreshCopy.Run(typeof(SessionTests), nameof(ForcedBeforePhoton)));

@@ -29,7 +29,7 @@ namespace NetworkSync.Tests
         [InlineData("player", "forced vanilla", 0.25f)]
         [InlineData("enemy", "on", 0f)]
         [InlineData("enemy", "config off", 0.167f)]
-        public void J30_RemoteBodiesAreDrawnFromTheBuffer(string who, string row, float shownX)
+        public void RemoteBodiesAreDrawnFromTheBuffer(string who, string row, float shownX)
         {
             Host.Fresh();
             bool player = who == "player";
@@ -62,7 +62,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J30_HostDrawsRemoteGrabBeamFromTheBuffer()
+        public void HostDrawsRemoteGrabBeamFromTheBuffer()
         {
             Host.Fresh();
             Host.HostRoom(2);
@@ -83,7 +83,7 @@ namespace NetworkSync.Tests
         [InlineData(0.0, 0.06, 0.2, 0.16)]
         [InlineData(0.0, 0.15, 0.2, 0.25)]
         [InlineData(0.1, 0.06, 0.12, 0.228)]
-        public void J31_NetClockRendersBehindByTransitAndDelay(double jitterEvery2nd, double min, double max, double behind)
+        public void NetClockRendersBehindByTransitAndDelay(double jitterEvery2nd, double min, double max, double behind)
         {
             var c = new NetClock();
             Assert.True(double.IsNegativeInfinity(c.RenderTime(0, min, max)));
@@ -99,7 +99,7 @@ namespace NetworkSync.Tests
         }
 
         [Fact]
-        public void J31_NetClockRelearnsAfterTheSenderClockRestarts()
+        public void NetClockRelearnsAfterTheSenderClockRestarts()
         {
             var c = new NetClock();
             for (int i = 0; i < 30; i++) c.Observe(100 + i / 30.0, 100.1 + i / 30.0);
@@ -117,7 +117,7 @@ namespace NetworkSync.Tests
         [InlineData(-5.0, 0.5f, "Added", 1)]
         [InlineData(1.1, 6f, "Teleported", 1)]
         [InlineData(1.8, 0.5f, "Added", 4)]
-        public void J31_PoseBufferAddRules(double t, float x, string result, int count)
+        public void PoseBufferAddRules(double t, float x, string result, int count)
         {
             var b = new PoseBuffer(false, 5f);
             b.Add(0.9, Vector3.zero, Quaternion.identity, Vector3.zero, Vector3.zero, 1 / 30.0);
@@ -133,7 +133,7 @@ namespace NetworkSync.Tests
         [InlineData(0.05, 1.5f, false)]
         [InlineData(1.0, 5f, false)]
         [InlineData(0.3, 0f, true)]
-        public void J31_PoseBufferSamples(double rt, float x, bool pause)
+        public void PoseBufferSamples(double rt, float x, bool pause)
         {
             var b = new PoseBuffer(false, 5f);
             var v = pause ? Vector3.zero : new Vector3(30f, 0f, 0f);

@@ -42,7 +42,7 @@ namespace NetworkSync.Tests
         private static int Kind(object content) => (int)((object[])content)[0];
 
         [Fact]
-        public void J29_ClientTumblesAtOnceAndStreamsTheBodyItIsGiven()
+        public void ClientTumblesAtOnceAndStreamsTheBodyItIsGiven()
         {
             Host.Fresh();
             Host.ClientRoom();
@@ -69,7 +69,7 @@ namespace NetworkSync.Tests
         [InlineData("denied", true, false)]
         [InlineData("unconfirmed", false, false)]
         [InlineData("off", false, false)]
-        public void J29_ClientTumbleWithoutGrantStopsStreaming(string row, bool tumbling, bool streaming)
+        public void ClientTumbleWithoutGrantStopsStreaming(string row, bool tumbling, bool streaming)
         {
             Host.Fresh();
             using (CKit.Set(Cfg.InstantTumble, row != "off"))
@@ -106,7 +106,7 @@ namespace NetworkSync.Tests
         [InlineData("override", 0, "-")]
         [InlineData("force", 0, "force")]
         [InlineData("silent", 0, "silent")]
-        public void J29_HostLendsTheTumbleBodyAndTakesItBack(string row, int lastOn, string reclaim)
+        public void HostLendsTheTumbleBodyAndTakesItBack(string row, int lastOn, string reclaim)
         {
             Host.Fresh();
             Host.HostRoom(2);
