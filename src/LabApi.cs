@@ -41,7 +41,7 @@ namespace NetworkSync
         /// <summary>NetworkSync's own version.</summary>
         public static string ModVersion
         {
-            get { return "0.4.3"; }
+            get { return Plugin.Version; }
         }
 
         // -------- object-feature states --------

@@ -35,7 +35,7 @@ namespace NetworkSync
             // The instance must exist before ApplyPatches, which patches through this static.
             Harmony = new HarmonyX(Guid);
             ApplyPatches();
-            Log.LogInfo(Name + " " + Version + " loaded (protocol " + 8 +
+            Log.LogInfo(Name + " " + Version + " loaded (protocol " + Net.Proto.Version +
                         "). Waiting for Photon.");
             CheckEarlyPhoton();
         }

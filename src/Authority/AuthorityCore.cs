@@ -28,7 +28,7 @@ namespace NetworkSync.Authority
     //   kinematically until the carry window runs out.
     internal static class AuthorityCore
     {
-        public const string PropAuth = "ss.auth";
+        public const string PropAuth = Proto.PropAuth;
         internal const string SysArea = "auth.sys";
         internal const string CarryArea = "cart.carry";
 
@@ -126,11 +126,11 @@ namespace NetworkSync.Authority
                 MarkBroken("critical patch missing: " + missing);
             }
             Runner.Register(new Sys());
-            Bus.On(151, OnClaimMsg);
-            Bus.On(152, OnOwnerMsg);
-            Bus.On(155, OnOwnerMsg);
-            Bus.On(153, OnReleaseMsg);
-            Bus.On(154, StateStream.OnState);
+            Bus.On(Proto.EvClaim, OnClaimMsg);
+            Bus.On(Proto.EvOwner, OnOwnerMsg);
+            Bus.On(Proto.EvTable, OnOwnerMsg);
+            Bus.On(Proto.EvRelease, OnReleaseMsg);
+            Bus.On(Proto.EvState, StateStream.OnState);
             Session.PlayerLeft += OnPlayerLeft;
             Session.PlayerJoined += OnPlayerJoined;
             Session.PlayerPropsChanged += OnPlayerPropsChanged;
@@ -139,7 +139,7 @@ namespace NetworkSync.Authority
             Session.ActiveChanged += active =>
             {
                 if (!active) ResetAll("session inactive", handBack: false);
-                else Safe.Run("auth", ApplyPendingOwners);
+                else Safe.Run(Auth.Area, ApplyPendingOwners);
             };
             Safe.Disabled += OnAreaDisabled;
             ContactClaims.Init();
@@ -159,7 +159,7 @@ namespace NetworkSync.Authority
 
         private static void OnAreaDisabled(string area)
         {
-            if (area != "auth" && area != SysArea) return;
+            if (area != Auth.Area && area != SysArea) return;
             if (area == SysArea)
             {
                 // the sys area itself died: stop publishing the authority
@@ -1058,13 +1058,13 @@ namespace NetworkSync.Authority
                 return true;
             }
             // Reason 4 comes from inventory takeouts and goes through its own rules.
-            if (reason == 4)
+            if (reason == Proto.ReasonInventory)
                 return TryGrantTakeout(e, actor, reason, out why);
-            if (reason == 1 && actor != master && InstantInventory.HostPocketCartGrab(e, actor))
+            if (reason == Proto.ReasonGrab && actor != master && InstantInventory.HostPocketCartGrab(e, actor))
                 return TryGrantTakeout(e, actor, reason, out why);
             if (actor != master && SpecialItems.CargoOnlyFor(e, actor))
             {
-                if (reason != 2 ||
+                if (reason != Proto.ReasonCart ||
                     e.Pgo != null && e.Pgo.playerGrabbing.Count > 0)
                 {
                     why = "cargo-only object (its master logic runs while held: only rides in a client's cart)";
@@ -1074,12 +1074,12 @@ namespace NetworkSync.Authority
             if (actor != master && (why = SpecialItems.GrantRefusal(e, reason, actor)) != null)
                 return false;
             if (actor != master && !TransferAllowed(e, actor, out why)) return false;
-            if (actor != master && reason == 3)
+            if (actor != master && reason == Proto.ReasonContact)
                 if ((why = ContactClaims.HostRefusal(e)) != null) return false;
             if (actor != master && Auth.GrantVetoed(e, actor, reason, out why)) return false;
             if (HostLocked(e, out why)) return false;
             var pgo = e.Pgo;
-            if (reason == 2 && HeldByOtherThan(pgo, actor))
+            if (reason == Proto.ReasonCart && HeldByOtherThan(pgo, actor))
             {
                 why = "held by another player (grabbing wins over cart membership)";
                 return false;
@@ -1090,14 +1090,14 @@ namespace NetworkSync.Authority
                 if (ActorHolds(pgo, e.Owner)) { why = "current owner still holds it"; return false; }
                 // Contact claims (reason 3) never move an object from one client to another. The
                 // one exception is a door nobody holds, at least 1.5 s after HostOwnerSince.
-                if (reason == 3 && !(e.Kind == EligKind.Door && pgo.playerGrabbing.Count == 0 &&
+                if (reason == Proto.ReasonContact && !(e.Kind == EligKind.Door && pgo.playerGrabbing.Count == 0 &&
                                      Time.unscaledTime - e.HostOwnerSince >= 1.5f))
                 {
                     why = "contact claims never take from a client";
                     return false;
                 }
             }
-            else if (reason == 3 && pgo.playerGrabbing.Count > 0)
+            else if (reason == Proto.ReasonContact && pgo.playerGrabbing.Count > 0)
             {
                 why = "held";
                 return false;
@@ -1111,7 +1111,7 @@ namespace NetworkSync.Authority
             var master = Session.MasterActor;
             // Takeouts are for clients only; the host already simulates the object.
             if (actor == master) { why = "host"; return false; }
-            if ((why = InstantInventory.HostTakeoutRefusal(e, actor, reason == 1)) != null)
+            if ((why = InstantInventory.HostTakeoutRefusal(e, actor, reason == Proto.ReasonGrab)) != null)
                 return false;
             if (!TransferAllowed(e, actor, out why)) return false;
             if (Auth.GrantVetoed(e, actor, reason, out why)) return false;
@@ -1281,7 +1281,7 @@ namespace NetworkSync.Authority
                 if (e.Owner == actor)
                 {
                     try { HostReclaim(e, "left"); }
-                    catch (Exception ex) { Safe.Report("auth", ex); }
+                    catch (Exception ex) { Safe.Report(Auth.Area, ex); }
                 }
             }
             FlushOwners();
@@ -1302,7 +1302,7 @@ namespace NetworkSync.Authority
                 // a late property change: resend the owner table
                 SendTable(actor);
             }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
         }
 
         private static void SendTable(int actor)
@@ -1327,7 +1327,7 @@ namespace NetworkSync.Authority
                 var n = Math.Min(OwnerChunk * 3, owned.Count - i);
                 var msg = new int[n];
                 owned.CopyTo(i, msg, 0, n);
-                Bus.ToActorReliable(actor, 155, msg);
+                Bus.ToActorReliable(actor, Proto.EvTable, msg);
             }
         }
 
@@ -1341,7 +1341,7 @@ namespace NetworkSync.Authority
             for (var i = 0; i < keys.Count; i++)
             {
                 try { Resolve(keys[i]); }
-                catch (Exception e) { Safe.Report("auth", e); }
+                catch (Exception e) { Safe.Report(Auth.Area, e); }
             }
         }
 
@@ -1358,7 +1358,7 @@ namespace NetworkSync.Authority
                 return;
             }
             // Only grab claims (reason 1) start simulating before the host answers.
-            ClientClaim(e, reason, optimisticAllowed: reason == 1);
+            ClientClaim(e, reason, optimisticAllowed: reason == Proto.ReasonGrab);
         }
 
         /// <summary>
@@ -1375,7 +1375,7 @@ namespace NetworkSync.Authority
             // release is still unanswered.
             var departDebt = e.Owner == Session.MasterActor ||
                              (e.Owner == self && e.ReleaseSent);
-            return ClientClaim(e, 3, optimistic && departDebt &&
+            return ClientClaim(e, Proto.ReasonContact, optimistic && departDebt &&
                                pgo.playerGrabbing.Count == 0);
         }
 
@@ -1386,7 +1386,7 @@ namespace NetworkSync.Authority
             var pgo = e.Pgo;
             if (e.Owner != Session.MasterActor || e.PendingLocal ||
                 pgo.playerGrabbing.Count > 0) return false;
-            ClientClaim(e, 3, optimisticAllowed: true);
+            ClientClaim(e, Proto.ReasonContact, optimisticAllowed: true);
             // The result tells the caller whether the claim went optimistic.
             return e.PendingLocal;
         }
@@ -1415,7 +1415,7 @@ namespace NetworkSync.Authority
             if (ClaimBatch.Count >= MaxClaimPairs * 2) return false;
             var now = Time.unscaledTime;
             ClaimBatch.Add(e.ViewId);
-            ClaimBatch.Add(4);
+            ClaimBatch.Add(Proto.ReasonInventory);
             e.LastClaimTime = now;
             NetStats.ClaimsSent++;
             e.ReleaseSent = false;
@@ -1451,7 +1451,7 @@ namespace NetworkSync.Authority
         private static bool ClientClaim(Entry e, int reason, bool optimisticAllowed)
         {
             if (!MasterAuthOn()) return false;
-            if (e.CargoOnly && reason != 2) return false;
+            if (e.CargoOnly && reason != Proto.ReasonCart) return false;
             if (!SpecialItems.ClientMayClaim(e, reason)) return false;
             var pgo = e.Pgo;
             if (pgo == null || !pgo.isActiveAndEnabled || pgo.dead) return false;
@@ -1471,7 +1471,7 @@ namespace NetworkSync.Authority
             {
                 ClaimBatch.Add(e.ViewId);
                 ClaimBatch.Add(reason);
-                if (reason == 1) e.GrabClaimTime = now;
+                if (reason == Proto.ReasonGrab) e.GrabClaimTime = now;
             }
             NetStats.ClaimsSent++;
             e.ReleaseSent = false;
@@ -1609,7 +1609,7 @@ namespace NetworkSync.Authority
                     else { Recount(); Reconcile(e); }
                 }
             }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
         }
 
         private static void OnOwnerMsg(int sender, object data)
@@ -1654,7 +1654,7 @@ namespace NetworkSync.Authority
                     ApplyOwner(e, owner, epoch);
                 }
             }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
         }
 
         private static void OnReleaseMsg(int sender, object data)
@@ -1701,7 +1701,7 @@ namespace NetworkSync.Authority
                     NetStats.ReleasesApplied++;
                 }
             }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
         }
 
         private static void ApplyFinalState(Entry e, float[] f, int o, bool sleeping)
@@ -1747,7 +1747,7 @@ namespace NetworkSync.Authority
                 ResetAll("authority disabled", handBack: Session.Active && PhotonNetwork.InRoom);
             }
             wasEnabled = enabled;
-            if (!enabled || Safe.IsDisabled("auth")) return;
+            if (!enabled || Safe.IsDisabled(Auth.Area)) return;
             var master = PhotonNetwork.IsMasterClient;
             // RestoreAll uses this to restore followers on the host after the master role has
             // moved.
@@ -1763,7 +1763,7 @@ namespace NetworkSync.Authority
                     SweepDead();
                 }
             }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
             for (var i = 0; i < Tracked.Count; i++)
             {
                 var e = Tracked[i];
@@ -1777,14 +1777,14 @@ namespace NetworkSync.Authority
                     // frame.
                     Reconcile(e);
                 }
-                catch (Exception ex) { Safe.Report("auth", ex); }
+                catch (Exception ex) { Safe.Report(Auth.Area, ex); }
             }
             try
             {
                 HeldTick(master, now);
                 StateStream.OwnerTick(Tracked, now);
             }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
             // Everything queued this frame goes out once, at the end.
             FlushAll();
         }
@@ -1793,7 +1793,7 @@ namespace NetworkSync.Authority
         {
             // With no client-owned, pending or carried objects there is nothing to drive in the
             // fixed step.
-            if (!Enabled() || Safe.IsDisabled("auth") || ActiveCount == 0)
+            if (!Enabled() || Safe.IsDisabled(Auth.Area) || ActiveCount == 0)
             {
                 NetStats.RenderDelayMs = 0f;
                 return;
@@ -1804,7 +1804,7 @@ namespace NetworkSync.Authority
                 catch (Exception e) { Safe.Report(CarryArea, e); }
             }
             try { StateStream.FollowFixed(Tracked); }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
         }
 
         private static void HostTickEntry(Entry e, float now)
@@ -1988,7 +1988,7 @@ namespace NetworkSync.Authority
                     if (!ActorHolds(pgo, e.Owner) && now - e.LastClaimTime > TakeoverRetry)
                     {
                         e.LastClaimTime = now;
-                        TryGrant(e, self, 1, out _);
+                        TryGrant(e, self, Proto.ReasonGrab, out _);
                     }
                     continue;
                 }
@@ -1996,13 +1996,13 @@ namespace NetworkSync.Authority
                 {
                     // A host-owned object we hold is claimed again every 1.5 s, without simulating
                     // ahead.
-                    if (now - e.LastClaimTime > ReclaimRetryWhileHeld) ClientClaim(e, 1, false);
+                    if (now - e.LastClaimTime > ReclaimRetryWhileHeld) ClientClaim(e, Proto.ReasonGrab, false);
                     continue;
                 }
                 var ownerHolds = ActorHolds(pgo, e.Owner);
                 if (!ownerHolds && now - e.LastClaimTime > TakeoverRetry)
                 {
-                    ClientClaim(e, 1, false);
+                    ClientClaim(e, Proto.ReasonGrab, false);
                 }
             }
         }
@@ -2030,19 +2030,19 @@ namespace NetworkSync.Authority
                 foreach (var kvp in DenyBatch)
                 {
                     if (kvp.Value.Count == 0) continue;
-                    Bus.ToActorReliable(kvp.Key, 151, kvp.Value.ToArray());
+                    Bus.ToActorReliable(kvp.Key, Proto.EvClaim, kvp.Value.ToArray());
                     kvp.Value.Clear();
                 }
                 if (ClaimBatch.Count > 0)
                 {
                     // The host grants its own claims directly, so its batch is only cleared.
                     if (!PhotonNetwork.IsMasterClient)
-                        Bus.ToMaster(151, ClaimBatch.ToArray());
+                        Bus.ToMaster(Proto.EvClaim, ClaimBatch.ToArray());
                     ClaimBatch.Clear();
                 }
                 FlushReleases();
             }
-            catch (Exception e) { Safe.Report("auth", e); }
+            catch (Exception e) { Safe.Report(Auth.Area, e); }
         }
 
         private static void FlushOwners()
@@ -2056,7 +2056,7 @@ namespace NetworkSync.Authority
                     var n = Math.Min(OwnerChunk * 3, OwnerBatch.Count - i);
                     var msg = new int[n];
                     OwnerBatch.CopyTo(i, msg, 0, n);
-                    Bus.ToOthersReliable(152, msg);
+                    Bus.ToOthersReliable(Proto.EvOwner, msg);
                 }
             }
             OwnerBatch.Clear();
@@ -2078,7 +2078,7 @@ namespace NetworkSync.Authority
                     ReleaseIds.CopyTo(i * 2, ids, 0, k * 2);
                     ReleaseFloats.CopyTo(i * 13, floats, 0, k * 13);
                     ReleaseFlags.CopyTo(i, flags, 0, k);
-                    Bus.ToMaster(153, new object[] { ids, floats, flags });
+                    Bus.ToMaster(Proto.EvRelease, new object[] { ids, floats, flags });
                 }
             }
             ReleaseIds.Clear();
@@ -2105,7 +2105,7 @@ namespace NetworkSync.Authority
                     !e.PendingLocal && !e.ReleaseSent) QueueRelease(e);
                 return;
             }
-            RequestClaim(pgo, 1);
+            RequestClaim(pgo, Proto.ReasonGrab);
             if (!PhotonNetwork.IsMasterClient)
             {
                 if (e.PendingLocal || e.Owner == Session.LocalActor)
@@ -2257,7 +2257,7 @@ namespace NetworkSync.Authority
         // before the session is active: park owner states but never simulate
         private static bool CanParkEarly(int sender) =>
             !Session.Active && !Broken && Cfg.HandAuthority.Value &&
-            !Conflicts.BlockAuthority && !Safe.IsDisabled("auth") && PhotonNetwork.InRoom &&
+            !Conflicts.BlockAuthority && !Safe.IsDisabled(Auth.Area) && PhotonNetwork.InRoom &&
             !PhotonNetwork.OfflineMode &&
             sender == Session.MasterActor && Session.HasMod(sender);
 
@@ -2303,7 +2303,7 @@ namespace NetworkSync.Authority
             var master = PhotonNetwork.IsMasterClient;
             // The host advertises authority regardless of its own hand-authority setting. Clients
             // need that setting.
-            var auth = ((master || Cfg.HandAuthority.Value) && !Broken && !Safe.IsDisabled("auth") && !LabApi.ForceVanilla)
+            var auth = ((master || Cfg.HandAuthority.Value) && !Broken && !Safe.IsDisabled(Auth.Area) && !LabApi.ForceVanilla)
                 ? 1
                 : 0;
             var cart = auth == 1 && (master ? CartGroups.Ready : CartGroups.CartsAllowed) ? 1 : 0;
@@ -2317,7 +2317,7 @@ namespace NetworkSync.Authority
             var now = Time.unscaledTime;
             if (now < nextPublish) return;
             nextPublish = now + 1f;
-            lp.SetCustomProperties(new Hashtable { { PropAuth, auth }, { "ss.cart", cart }, { "ss.feat", feat } });
+            lp.SetCustomProperties(new Hashtable { { PropAuth, auth }, { Proto.PropCart, cart }, { Proto.PropFeatures, feat } });
             publishedRoom = room;
             publishedActor = lp.ActorNumber;
             publishedValue = auth;
@@ -2329,7 +2329,7 @@ namespace NetworkSync.Authority
         {
             var m = PhotonNetwork.MasterClient;
             if (m?.CustomProperties == null) return false;
-            return m.CustomProperties.TryGetValue("ss.cart", out var v) && v is int i && i == 1;
+            return m.CustomProperties.TryGetValue(Proto.PropCart, out var v) && v is int i && i == 1;
         }
 
         // ---- small helpers -------------------------------------------------

@@ -66,7 +66,7 @@ namespace NetworkSync.Authority
             Hashtable props = player?.CustomProperties;
             if (props == null) return false;
             // Only an int 1 means on; a missing key or any other type or value means off.
-            return props.TryGetValue("ss.cart", out object v) && v is int iv ? iv == 1 : false;
+            return props.TryGetValue(Proto.PropCart, out object v) && v is int iv ? iv == 1 : false;
         }
 
         static readonly List<Entry> ClientCarts = new List<Entry>();
@@ -695,7 +695,7 @@ namespace NetworkSync.Authority
                             && Auth.OwnerOf(d.Pgo) != d.Actor
                             && !HeldByOther(d.Pgo, d.Actor))
                         {
-                            Auth.HostGrant(d.Pgo, d.Actor, 2);
+                            Auth.HostGrant(d.Pgo, d.Actor, Proto.ReasonCart);
                             // Counted only when ownership changed at once.
                             if (Auth.OwnerOf(d.Pgo) == d.Actor) NetStats.CargoGrants++;
                         }

@@ -162,7 +162,7 @@ namespace NetworkSync.Authority
             queue.Add(e);
         }
 
-        private static readonly List<Entry> queue = new List<Entry>(16);
+        private static readonly List<Entry> queue = new List<Entry>(MaxQueued);
         // claims filed but not yet landed
         private static readonly List<Entry> watch = new List<Entry>();
         private static int budget = MaxPerSecond;

@@ -38,9 +38,9 @@ namespace NetworkSync.Authority
 
         private static bool MasterServesShots()
         {
-            // Clients predict only while the host's bits carry 8. Otherwise every shot goes the
-            // normal way.
-            return (SpecialItems.MasterBits() & 8) != 0;
+            // Clients predict only while the host's bits carry FeatGunShots. Otherwise every shot
+            // goes the normal way.
+            return (SpecialItems.MasterBits() & Proto.FeatGunShots) != 0;
         }
 
         // ------------------------------------------------ shooter: predict
@@ -188,7 +188,7 @@ namespace NetworkSync.Authority
 
             // Reliable, since each shot is sent once. Aim uses an unreliable send because it
             // repeats every AimInterval.
-            Bus.ToMaster(164, new object[] { ints, floats });
+            Bus.ToMaster(Proto.EvGunShot, new object[] { ints, floats });
             Sent++;
 
             // One ShootRPC echo and n bullet echoes are expected back from the host for this shot.
@@ -315,7 +315,7 @@ namespace NetworkSync.Authority
             Transform aimMuzzle = laser.muzzleTransform;
             Vector3 o = aimMuzzle.position;
             Vector3 f = aimMuzzle.forward;
-            Bus.ToMasterUnreliable(165, new object[]
+            Bus.ToMasterUnreliable(Proto.EvGunAim, new object[]
             {
                 new int[] { e.ViewId, e.Epoch },
                 new float[] { o.x, o.y, o.z, f.x, f.y, f.z },
@@ -653,8 +653,8 @@ namespace NetworkSync.Authority
             // Guards against registering the message handlers and session events twice.
             if (inited) { return; }
             inited = true;
-            Bus.On((byte)164, delegate(int s, object d) { Safe.Run(Area, delegate { OnShotMsg(s, d); }); });
-            Bus.On((byte)165, delegate(int s, object d) { Safe.Run(Area, delegate { OnAimMsg(s, d); }); });
+            Bus.On(Proto.EvGunShot, delegate(int s, object d) { Safe.Run(Area, delegate { OnShotMsg(s, d); }); });
+            Bus.On(Proto.EvGunAim, delegate(int s, object d) { Safe.Run(Area, delegate { OnAimMsg(s, d); }); });
             Session.RoomLeft += Clear;
             Session.MasterSwitched += Clear;
             Session.ActiveChanged += delegate(bool a) { if (!a) { Clear(); } };

@@ -123,7 +123,7 @@ namespace NetworkSync.Authority
             }
             Queue.RemoveAll(r => r.Kind == 0);
             // Send one message per tick with 4 ints per record. Two records give 8 ints.
-            if (payload != null) Net.Bus.ToMaster(159, payload.ToArray());
+            if (payload != null) Net.Bus.ToMaster(Net.Proto.EvHinge, payload.ToArray());
         }
 
         static bool HasPendingBefore(int index, int viewId)
@@ -284,7 +284,7 @@ namespace NetworkSync.Authority
             // Subscribe only once, however often Init is called.
             if (inited) return;
             inited = true;
-            Net.Bus.On(159, OnMsg);
+            Net.Bus.On(Net.Proto.EvHinge, OnMsg);
             Auth.OwnerChanged += OnOwnerChanged;
             Auth.ReleaseVetoes.Add(SpecialItems.DoorReleaseVeto);
             Net.Session.RoomLeft += Clear;

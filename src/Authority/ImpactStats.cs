@@ -54,15 +54,15 @@ namespace NetworkSync.Authority
         {
             switch (kind)
             {
-                case 1: return "ImpactLight";
-                case 2: return "ImpactMedium";
-                case 3: return "ImpactHeavy";
-                case 4: return "BreakLight";
-                case 5: return "BreakMedium";
-                case 6: return "BreakHeavy";
-                case 7: return "ImpactEffect";
-                case 8: return "PlayerHit";
-                case 9: return "EnemyHit";
+                case ImpactForward.KImpactLight: return "ImpactLight";
+                case ImpactForward.KImpactMedium: return "ImpactMedium";
+                case ImpactForward.KImpactHeavy: return "ImpactHeavy";
+                case ImpactForward.KBreakLight: return "BreakLight";
+                case ImpactForward.KBreakMedium: return "BreakMedium";
+                case ImpactForward.KBreakHeavy: return "BreakHeavy";
+                case ImpactForward.KImpactEffect: return "ImpactEffect";
+                case ImpactForward.KPlayerHit: return "PlayerHit";
+                case ImpactForward.KEnemyHit: return "EnemyHit";
                 // Any kind outside 1 to 9, including 0 and negatives, still prints, for example 12
                 // gives "kind12".
                 default: return "kind" + kind;

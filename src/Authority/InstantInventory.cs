@@ -80,14 +80,14 @@ namespace NetworkSync.Authority {
 
         /// <summary>The bits this client serves to others, 0 when it must not.</summary>
         public static int LocalBits() =>
-            Cfg.InstantInventory != null && Cfg.InstantInventory.Value && Healthy ? 128 : 0;
+            Cfg.InstantInventory != null && Cfg.InstantInventory.Value && Healthy ? Proto.FeatInventory : 0;
 
         /// <summary>Host side: the bits the host serves, 0 when it cannot.</summary>
         public static int ServeBits() =>
-            Healthy ? 128 : 0;
+            Healthy ? Proto.FeatInventory : 0;
 
         /// <summary>Whether the room's master serves instant inventory.</summary>
-        public static bool MasterServes => (SpecialItems.MasterBits() & 128) != 0;
+        public static bool MasterServes => (SpecialItems.MasterBits() & Proto.FeatInventory) != 0;
         /// <summary>True when this client predicts: switched on, patched, in a room, not the
         /// host - and the host serves the request.</summary>
         public static bool PredictLive =>
@@ -390,8 +390,8 @@ namespace NetworkSync.Authority {
             if (SpecialItems.CargoOnlyFor(e, actor)) return "cargo-only";
             // A cargo drop recorded for this player skips the remaining checks.
             if (NajRolesCargo.HostDroppedFor(e.ViewId, actor)) return null;
-            if ((SpecialItems.ActorBits(actor) & 128) == 0) return "instant inventory off for that player";
-            if ((byte)e.Kind < 5) return "not an inventory item";
+            if ((SpecialItems.ActorBits(actor) & Proto.FeatInventory) == 0) return "instant inventory off for that player";
+            if (e.Kind < EligKind.Item) return "not an inventory item";
             if (e.Pgo && e.Pgo.isCart && !cartGrab) return "pocket cart (only its force grab claims it)";
             var iv = e.Equip;
             if (!iv) return "not an inventory item";

@@ -133,7 +133,7 @@ namespace NetworkSync.Authority
                 int[] ids = new int[n * 2];
                 // Layout per object: position 0–2, rotation 3–6, velocity 7–9, angular velocity
                 // 10–12.
-                float[] st = new float[n * 13];
+                float[] st = new float[n * Proto.StateStride];
                 byte[] flags = new byte[n];
                 int[] car = null;
                 for (int i = 0; i < n; i++)
@@ -175,7 +175,7 @@ namespace NetworkSync.Authority
                     }
                     ids[2 * i] = e.ViewId;
                     ids[2 * i + 1] = e.Epoch;
-                    int o = i * 13;
+                    int o = i * Proto.StateStride;
                     st[o + 0] = pos.x; st[o + 1] = pos.y; st[o + 2] = pos.z;
                     st[o + 3] = rot.x; st[o + 4] = rot.y; st[o + 5] = rot.z; st[o + 6] = rot.w;
                     st[o + 7] = vel.x; st[o + 8] = vel.y; st[o + 9] = vel.z;
@@ -267,7 +267,7 @@ namespace NetworkSync.Authority
         public static void OnState(int sender, object data)
         {
             try { Receive(sender, data); }
-            catch (Exception ex) { Safe.Report("auth", ex); }
+            catch (Exception ex) { Safe.Report(Auth.Area, ex); }
         }
 
         static void Receive(int sender, object data)
@@ -291,7 +291,7 @@ namespace NetworkSync.Authority
             if (args.Length > 5 || (args.Length == 5 && (car = args[4] as int[]) == null))
             { NetStats.BadPayloads++; return; }
             int count = ids.Length / 2;
-            if (count == 0 || count > 64 || ids.Length != count * 2 || st.Length != count * 13
+            if (count == 0 || count > 64 || ids.Length != count * 2 || st.Length != count * Proto.StateStride
                 || (flags != null && flags.Length != count) || (car != null && car.Length != count)
                 || double.IsNaN(stamp) || double.IsInfinity(stamp)) { NetStats.BadPayloads++; return; }
             if (sender == Session.LocalActor || !Session.HasMod(sender)) { NetStats.BadPayloads++; return; }
@@ -305,10 +305,10 @@ namespace NetworkSync.Authority
                 // An epoch mismatch means the ownership this packet was sent under has since
                 // changed.
                 if (e == null || e.Owner != sender || e.Epoch != ids[2 * i + 1] || e.PendingLocal) { NetStats.StaleDropped++; continue; }
-                int o = i * 13;
+                int o = i * Proto.StateStride;
                 // A NaN or infinite value in any field drops the object.
                 bool ok = true;
-                for (int k = 0; k < 13; k++)
+                for (int k = 0; k < Proto.StateStride; k++)
                 {
                     float v = st[o + k];
                     if (float.IsNaN(v) || float.IsInfinity(v)) { ok = false; break; }
@@ -405,7 +405,7 @@ namespace NetworkSync.Authority
                     bool rider = e.RelCarrier != 0 && e.RelBuffer != null && e.RelBuffer.Count > 0;
                     if ((pass == 1) != rider) continue;
                     try { FollowOne(e, rider, smooth, now, fnow, min, max); }
-                    catch (Exception ex) { Safe.Report("auth", ex); }
+                    catch (Exception ex) { Safe.Report(Auth.Area, ex); }
                 }
             }
         }
@@ -652,7 +652,7 @@ namespace NetworkSync.Authority
                 p.OnPhotonSerializeView(new PhotonStream(false, new object[] { held }),
                     new PhotonMessageInfo(master, e.IgnoredPacketTs, p.photonView));
             }
-            catch (Exception ex) { Safe.Report("auth", ex); }
+            catch (Exception ex) { Safe.Report(Auth.Area, ex); }
         }
 
         public static void SeedSmoothed(Entry e, Vector3 pos, Quaternion rot)

@@ -100,7 +100,7 @@ namespace NetworkSync.Authority
             // Payload layout: ints {kind, viewId, epoch, a, b} and floats {f}. For an upgrade
             // toggle the epoch slot carries the press timestamp, a is the toggle (non-zero means
             // on) and b is the presser's player view.
-            Bus.ToMaster(167, new object[] { new int[] { kind, viewId, epoch, a, b },
+            Bus.ToMaster(Proto.EvTool, new object[] { new int[] { kind, viewId, epoch, a, b },
                                                             new float[] { f } });
             Sent++;
         }
@@ -458,7 +458,7 @@ namespace NetworkSync.Authority
             // Guards against subscribing the handlers twice.
             if (inited) return;
             inited = true;
-            Bus.On(167, OnMsg);
+            Bus.On(Proto.EvTool, OnMsg);
             Auth.OwnerChanged += OnOwnerChanged;
             Session.RoomLeft += Clear;
             Session.MasterSwitched += Clear;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using NetworkSync.Core;
+using NetworkSync.Net;
 using NetworkSync.Patches;
 using Photon.Pun;
 using UnityEngine;
@@ -155,7 +156,7 @@ namespace NetworkSync.Authority
                 case EligKind.Melee:
                 case EligKind.Head: return !Safe.IsDisabled(Area) && ToolForward.Ready;
                 case EligKind.TrapValuable:
-                case EligKind.ActiveTrap: return !Safe.IsDisabled("valuables");
+                case EligKind.ActiveTrap: return !Safe.IsDisabled(ValuableItems.Area);
                 default: return true;
             }
         }
@@ -166,11 +167,11 @@ namespace NetworkSync.Authority
         {
             switch (k)
             {
-                case EligKind.Tool: return 1 << 4;
-                case EligKind.Melee: return 1 << 5;
-                case EligKind.Head: return 1 << 6;
-                case EligKind.TrapValuable: return 1 << 8;
-                case EligKind.ActiveTrap: return 1 << 9;
+                case EligKind.Tool: return Proto.FeatTools;
+                case EligKind.Melee: return Proto.FeatMelee;
+                case EligKind.Head: return Proto.FeatHeads;
+                case EligKind.TrapValuable: return Proto.FeatValuables;
+                case EligKind.ActiveTrap: return Proto.FeatActiveTraps;
                 default: return 0;
             }
         }
@@ -181,11 +182,11 @@ namespace NetworkSync.Authority
         public static int LocalBits()
         {
             int bits = 0;
-            if (SpecialItems.LocalReady(EligKind.Tool)) bits |= 1 << 4;
-            if (SpecialItems.LocalReady(EligKind.Melee)) bits |= 1 << 5;
-            if (SpecialItems.LocalReady(EligKind.Head)) bits |= 1 << 6;
-            if (SpecialItems.LocalReady(EligKind.TrapValuable)) bits |= 1 << 8;
-            if (SpecialItems.LocalReady(EligKind.ActiveTrap)) bits |= 1 << 9;
+            if (SpecialItems.LocalReady(EligKind.Tool)) bits |= Proto.FeatTools;
+            if (SpecialItems.LocalReady(EligKind.Melee)) bits |= Proto.FeatMelee;
+            if (SpecialItems.LocalReady(EligKind.Head)) bits |= Proto.FeatHeads;
+            if (SpecialItems.LocalReady(EligKind.TrapValuable)) bits |= Proto.FeatValuables;
+            if (SpecialItems.LocalReady(EligKind.ActiveTrap)) bits |= Proto.FeatActiveTraps;
             return bits;
         }
 
@@ -195,11 +196,11 @@ namespace NetworkSync.Authority
         public static int ServeBits()
         {
             int bits = 0;
-            if (SpecialItems.ServeReady(EligKind.Tool)) bits |= 1 << 4;
-            if (SpecialItems.ServeReady(EligKind.Melee)) bits |= 1 << 5;
-            if (SpecialItems.ServeReady(EligKind.Head)) bits |= 1 << 6;
-            if (SpecialItems.ServeReady(EligKind.TrapValuable)) bits |= 1 << 8;
-            if (SpecialItems.ServeReady(EligKind.ActiveTrap)) bits |= 1 << 9;
+            if (SpecialItems.ServeReady(EligKind.Tool)) bits |= Proto.FeatTools;
+            if (SpecialItems.ServeReady(EligKind.Melee)) bits |= Proto.FeatMelee;
+            if (SpecialItems.ServeReady(EligKind.Head)) bits |= Proto.FeatHeads;
+            if (SpecialItems.ServeReady(EligKind.TrapValuable)) bits |= Proto.FeatValuables;
+            if (SpecialItems.ServeReady(EligKind.ActiveTrap)) bits |= Proto.FeatActiveTraps;
             return bits;
         }
 

@@ -659,7 +659,7 @@ namespace NetworkSync.Diag
             {
                 return "hand authority broken on this PC (game update?)";
             }
-            if (Safe.IsDisabled("auth") || Safe.IsDisabled("auth.sys"))
+            if (Safe.IsDisabled(Auth.Area) || Safe.IsDisabled(AuthorityCore.SysArea))
             {
                 return "hand authority switched off after errors";
             }
@@ -699,7 +699,7 @@ namespace NetworkSync.Diag
             if (e.Cart)
             {
                 on = Cfg.CartAuthority != null && Cfg.CartAuthority.Value;
-                servable = CartGroups.Ready && !Safe.IsDisabled("cart");
+                servable = CartGroups.Ready && !Safe.IsDisabled(CartGroups.Area);
                 if (e.Kind != EligKind.Plain)
                 {
                     // a cargo cart instant depends on the type gate too

@@ -27,9 +27,9 @@ namespace NetworkSync.Diag
         {
             byte code = ev.Code;
             // Other event codes return before a closure is allocated.
-            if (code != 151 && code != 152)
+            if (code != Net.Proto.EvClaim && code != Net.Proto.EvOwner)
                 return;
-            Safe.Run("overlay", () =>
+            Safe.Run(Overlay.Area, () =>
             {
                 CheckRoom();
                 int[] data;
@@ -37,7 +37,7 @@ namespace NetworkSync.Diag
                 // ignored.
                 if (ev.Sender <= 0 || (data = ev.CustomData as int[]) == null)
                     return;
-                if (code == 151)
+                if (code == Net.Proto.EvClaim)
                 {
                     // One claim per pair of ints, at least one: 6 ints count as 3, and a single
                     // int counts as 1.

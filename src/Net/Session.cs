@@ -68,9 +68,9 @@ namespace NetworkSync.Net
             if (p == null)
                 return false;
             // Any other type or value, including -1, counts as not running the mod.
-            if (p.CustomProperties != null && p.CustomProperties.TryGetValue("ss.v", out object val) &&
+            if (p.CustomProperties != null && p.CustomProperties.TryGetValue(Proto.PropVersion, out object val) &&
                 val is int v)
-                return v == 8;
+                return v == Proto.Version;
             return false;
         }
 
@@ -84,7 +84,7 @@ namespace NetworkSync.Net
         {
             Safe.Run("session", () =>
             {
-                var props = new Hashtable { { "ss.v", Advertised }, { "ss.mv", "0.4.3" } };
+                var props = new Hashtable { { Proto.PropVersion, Advertised }, { Proto.PropModVersion, Plugin.Version } };
                 SettingsShare.AddTo(props);
                 PhotonNetwork.LocalPlayer.SetCustomProperties(props);
                 Recompute();
@@ -94,7 +94,7 @@ namespace NetworkSync.Net
         //The advertised marker: the current format, or -1 when authority is blocked by a
         //conflict, vanilla is forced or the hook failed (which promises the vanilla game).
         private static int Advertised =>
-            !Core.Conflicts.BlockAuthority && !LabApi.ForceVanilla && Bootstrap.State != Bootstrap.BootState.Failed ? 8 : -1;
+            !Core.Conflicts.BlockAuthority && !LabApi.ForceVanilla && Bootstrap.State != Bootstrap.BootState.Failed ? Proto.Version : -1;
 
         internal static void RefreshAdvertised()
         {
@@ -104,7 +104,7 @@ namespace NetworkSync.Net
             {
                 Player lp = PhotonNetwork.LocalPlayer;
                 // Only ss.v is resent here. ss.cfg and ss.mv keep their last published values.
-                lp.SetCustomProperties(new Hashtable { { "ss.v", Advertised } });
+                PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { Proto.PropVersion, Advertised } });
             }
             Recompute();
         }
@@ -134,14 +134,14 @@ namespace NetworkSync.Net
         {
             if (changed == null)
                 return;
-            bool markerChanged = changed.ContainsKey("ss.v");
+            bool markerChanged = changed.ContainsKey(Proto.PropVersion);
             // Only a change to ss.v can change Active, so other property updates skip Recompute.
             if (markerChanged)
                 Safe.Run("session", Recompute);
             //Surfaced only when the mod marker or the auth payload changed, so unrelated player
             //props never wake any listener.
             if (target != null && (markerChanged ||
-                changed.ContainsKey("ss.auth")) &&
+                changed.ContainsKey(Proto.PropAuth)) &&
                 PlayerPropsChanged != null)
             {
                 // The actor number is copied before the deferred call, so the lambda does not hold
@@ -358,7 +358,7 @@ namespace NetworkSync.Net
             if (h == null) return;
             Safe.Run(Area, () =>
             {
-                h["ss.cfg"] = BuildValue();
+                h[Proto.PropSettings] = BuildValue();
                 // Recording room and actor here stops Tick from republishing the same payload
                 // right after the join. If BuildValue throws, nothing is recorded and Tick
                 // publishes later.
@@ -438,7 +438,7 @@ namespace NetworkSync.Net
             if (cs != seenSeq) { seenSeq = cs; dirty = true; dueAt = now + Debounce; }
 
             if (!dirty || now < dueAt) return;
-            lp.SetCustomProperties(new Hashtable { { "ss.cfg", BuildValue() } });
+            lp.SetCustomProperties(new Hashtable { { Proto.PropSettings, BuildValue() } });
             MarkPublished();
         }
 
@@ -447,7 +447,7 @@ namespace NetworkSync.Net
             if (p?.CustomProperties == null) return null;
             // An absent or null property drops this actor's cached entry, so a later payload is
             // decoded fresh.
-            if (!p.CustomProperties.TryGetValue("ss.cfg", out object raw) || raw == null)
+            if (!p.CustomProperties.TryGetValue(Proto.PropSettings, out object raw) || raw == null)
             { Cache.Remove(p.ActorNumber); return null; }
             // The payload is compared by reference. A new object for this actor is decoded again,
             // while the same object returns the cached snapshot, even a cached null for an

@@ -181,7 +181,7 @@ namespace NetworkSync.Patches
                 if (entry != null && (entry.PendingLocal || entry.Owner == Net.Session.LocalActor))
                     __instance.cartActive = false;
             }
-            catch (Exception e) { Safe.Report("cart", e); }
+            catch (Exception e) { Safe.Report(CartGroups.Area, e); }
         }
     }
 }

@@ -66,7 +66,7 @@ namespace NetworkSync.Patches
             if (m == null) return false;
             var info = Harmony.GetPatchInfo(m);
             if (info == null) return false;
-            const string owner = "networksync.repo";
+            const string owner = Plugin.Guid;
             foreach (var p in info.Prefixes)
                 if (p.owner == owner) return true;
             foreach (var p in info.Postfixes)

@@ -85,8 +85,8 @@ namespace NetworkSync.Patches
             var info = Harmony.GetPatchInfo(m);
             if (info == null) return false;
             // The owner id must match the id of the Harmony instance that applies these patches.
-            foreach (var p in info.Prefixes) if (p.owner == "networksync.repo") return true;
-            foreach (var t in info.Transpilers) if (t.owner == "networksync.repo") return true;
+            foreach (var p in info.Prefixes) if (p.owner == Plugin.Guid) return true;
+            foreach (var t in info.Transpilers) if (t.owner == Plugin.Guid) return true;
             return false;
         }
     }
@@ -259,7 +259,7 @@ namespace NetworkSync.Patches
                     if (method == "ImpactEffectRPC" && args != null && args.Length != 0 && args[0] is Vector3 at)
                     {
                         Authority.ImpactStats.RepEffect++;
-                        ImpactCtx.Report(ImpactCtx.Detector, 7, 0, 0, 0, 0f, at, 0f);
+                        ImpactCtx.Report(ImpactCtx.Detector, Authority.ImpactForward.KImpactEffect, 0, 0, 0, 0f, at, 0f);
                     }
                 }
                 catch (Exception ex) { Core.Safe.Report(Area, ex); }
@@ -396,8 +396,8 @@ namespace NetworkSync.Patches
                 if (pgo)
                 {
                     pgo.impactHappenedTimer = 0.1f;
-                    if (kind == 3) pgo.impactHeavyTimer = 0.1f;
-                    else if (kind == 2) pgo.impactMediumTimer = 0.1f;
+                    if (kind == Authority.ImpactForward.KImpactHeavy) pgo.impactHeavyTimer = 0.1f;
+                    else if (kind == Authority.ImpactForward.KImpactMedium) pgo.impactMediumTimer = 0.1f;
                     else pgo.impactLightTimer = 0.1f;
                 }
             }
@@ -410,13 +410,13 @@ namespace NetworkSync.Patches
             try
             {
                 // Break* cooldowns advance on the deciding side only
-                if (kind == 6)
+                if (kind == Authority.ImpactForward.KBreakHeavy)
                 {
                     d.breakLevel3Cooldown = 0.6f;
                     d.breakLevel2Cooldown = 0.4f;
                     d.breakLevel1Cooldown = 0.3f;
                 }
-                else if (kind == 5)
+                else if (kind == Authority.ImpactForward.KBreakMedium)
                 {
                     d.breakLevel2Cooldown = 0.4f;
                     d.breakLevel1Cooldown = 0.3f;
@@ -424,7 +424,7 @@ namespace NetworkSync.Patches
                 else d.breakLevel1Cooldown = 0.3f;
                 // an enemy was reported in this pass: a heavy break of the pass detector goes
                 // onto that record instead of a report of its own
-                if (EnemyIdx >= 0 && kind == 6 && d == Detector)
+                if (EnemyIdx >= 0 && kind == Authority.ImpactForward.KBreakHeavy && d == Detector)
                 {
                     // An enemy record starts with F4 = -1, which means no break. Any value of 0 or
                     // more here marks the heavy break on that record.
@@ -463,7 +463,7 @@ namespace NetworkSync.Patches
             if (PlayerIdx >= 0 && Authority.ImpactForward.At(PlayerIdx).Target == view) return PlayerIdx;
             // Needs an active pass. A = -1 means no damage yet, B is the pass level, F0 is the
             // tumble flag, and F4 is the freeze time, starting at 0.1.
-            PlayerIdx = Report(Detector, 8, view, -1, Level, 0f, Detector.contactPoint, 0.1f);
+            PlayerIdx = Report(Detector, Authority.ImpactForward.KPlayerHit, view, -1, Level, 0f, Detector.contactPoint, 0.1f);
             Authority.ImpactStats.RepPlayer++;
             return PlayerIdx;
         }
@@ -525,7 +525,7 @@ namespace NetworkSync.Patches
                 {
                     // Each hurt enemy replaces EnemyIdx, so a later heavy break lands on the last
                     // one.
-                    EnemyIdx = Report(Detector, 9, pv.ViewID, Mathf.Max(0, damage), Level, 0f, Detector.contactPoint, -1f);
+                    EnemyIdx = Report(Detector, Authority.ImpactForward.KEnemyHit, pv.ViewID, Mathf.Max(0, damage), Level, 0f, Detector.contactPoint, -1f);
                     Authority.ImpactStats.RepEnemy++;
                 }
             }
@@ -612,7 +612,7 @@ namespace NetworkSync.Patches
                 return;
             // On failure the pass is ended, so a half-set context does not arm CollisionGate.
             try { ImpactCtx.TryBegin(__instance, collision); }
-            catch (Exception e) { ImpactCtx.End(); Core.Safe.Report("impact", e); }
+            catch (Exception e) { ImpactCtx.End(); Core.Safe.Report(Authority.ImpactForward.Area, e); }
         }
 
         [HarmonyFinalizer]

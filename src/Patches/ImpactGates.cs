@@ -34,7 +34,7 @@ namespace NetworkSync.Patches
                 NetStats.InCartRpcSkipped++;
                 return false;
             }
-            catch (Exception e) { Safe.Report("impact", e); return true; }
+            catch (Exception e) { Safe.Report(ImpactForward.Area, e); return true; }
         }
     }
 
@@ -47,7 +47,7 @@ namespace NetworkSync.Patches
         {
             // The exception is reported and swallowed, so vanilla OnCollisionStay still runs.
             try { ContactClaims.OnCollision(__instance, collision); }
-            catch (Exception e) { Safe.Report("auth.contact", e); }
+            catch (Exception e) { Safe.Report(ContactClaims.Area, e); }
         }
     }
 }

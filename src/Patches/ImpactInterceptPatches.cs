@@ -1,5 +1,6 @@
 using HarmonyLib;
 using UnityEngine;
+using NetworkSync.Authority;
 
 namespace NetworkSync.Patches
 {
@@ -17,7 +18,7 @@ namespace NetworkSync.Patches
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "ImpactHeavy")]
         [HarmonyPrefix]
         private static bool ImpactHeavy(PhysGrabObjectImpactDetector __instance, float force, Vector3 contactPoint)
-            => !ImpactCtx.Intercepting || ImpactCtx.OnImpact(__instance, 3, force, contactPoint);
+            => !ImpactCtx.Intercepting || ImpactCtx.OnImpact(__instance, ImpactForward.KImpactHeavy, force, contactPoint);
 
         /// <summary>
         /// When Intercepting is set, OnImpact's return value decides whether the vanilla body also
@@ -26,7 +27,7 @@ namespace NetworkSync.Patches
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "ImpactMedium")]
         [HarmonyPrefix]
         private static bool ImpactMedium(PhysGrabObjectImpactDetector __instance, float force, Vector3 contactPoint)
-            => !ImpactCtx.Intercepting || ImpactCtx.OnImpact(__instance, 2, force, contactPoint);
+            => !ImpactCtx.Intercepting || ImpactCtx.OnImpact(__instance, ImpactForward.KImpactMedium, force, contactPoint);
 
         /// <summary>
         /// Light is ordinal 1. The break levels continue at 4 to 6, so impacts and breaks share one
@@ -35,7 +36,7 @@ namespace NetworkSync.Patches
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "ImpactLight")]
         [HarmonyPrefix]
         private static bool ImpactLight(PhysGrabObjectImpactDetector __instance, float force, Vector3 contactPoint)
-            => !ImpactCtx.Intercepting || ImpactCtx.OnImpact(__instance, 1, force, contactPoint);
+            => !ImpactCtx.Intercepting || ImpactCtx.OnImpact(__instance, ImpactForward.KImpactLight, force, contactPoint);
 
         /// <summary>
         /// BreakHeavy is the only break that forwards minimumValue. Medium and Light send 0f
@@ -44,7 +45,7 @@ namespace NetworkSync.Patches
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "BreakHeavy")]
         [HarmonyPrefix]
         private static bool BreakHeavy(PhysGrabObjectImpactDetector __instance, Vector3 contactPoint, float minimumValue)
-            => !ImpactCtx.Intercepting || ImpactCtx.OnBreak(__instance, 6, contactPoint, minimumValue);
+            => !ImpactCtx.Intercepting || ImpactCtx.OnBreak(__instance, ImpactForward.KBreakHeavy, contactPoint, minimumValue);
 
         /// <summary>
         /// Medium break is ordinal 5. Keep it between Light (4) and Heavy (6).
@@ -52,7 +53,7 @@ namespace NetworkSync.Patches
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "BreakMedium")]
         [HarmonyPrefix]
         private static bool BreakMedium(PhysGrabObjectImpactDetector __instance, Vector3 contactPoint)
-            => !ImpactCtx.Intercepting || ImpactCtx.OnBreak(__instance, 5, contactPoint, 0f);
+            => !ImpactCtx.Intercepting || ImpactCtx.OnBreak(__instance, ImpactForward.KBreakMedium, contactPoint, 0f);
 
         /// <summary>
         /// Light break is ordinal 4, one above the heaviest impact (3).
@@ -60,7 +61,7 @@ namespace NetworkSync.Patches
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "BreakLight")]
         [HarmonyPrefix]
         private static bool BreakLight(PhysGrabObjectImpactDetector __instance, Vector3 contactPoint)
-            => !ImpactCtx.Intercepting || ImpactCtx.OnBreak(__instance, 4, contactPoint, 0f);
+            => !ImpactCtx.Intercepting || ImpactCtx.OnBreak(__instance, ImpactForward.KBreakLight, contactPoint, 0f);
 
         // Mass-driven break (PUNCH-5): skipped inside the window.
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break")]

@@ -57,7 +57,7 @@ namespace NetworkSync.Patches
         /// Errors from this group are reported under the "inventory" key, the same key the Safe.Run
         /// calls and PgoReactivateUnlock use.
         /// </summary>
-        internal static void Report(Exception ex) => Safe.Report("inventory", ex);
+        internal static void Report(Exception ex) => Safe.Report(InstantInventory.Area, ex);
     }
 
     // === Request side (every connected player) ===
@@ -101,7 +101,7 @@ namespace NetworkSync.Patches
             // This mirrors the prefix capture. Without it, every equip request on every peer would
             // start a provisional equip.
             if (!__state) return;
-            Safe.Run("inventory", delegate
+            Safe.Run(InstantInventory.Area, delegate
             {
                 InstantInventory.OnLocalRequestEquip(__instance, spot, requestingPlayerId);
             });
@@ -120,7 +120,7 @@ namespace NetworkSync.Patches
         {
             if (Cfg.InstantInventory == null || !Cfg.InstantInventory.Value
                 || PhotonNetwork.IsMasterClient) return;
-            Safe.Run("inventory", delegate
+            Safe.Run(InstantInventory.Area, delegate
             {
                 InstantInventory.OnLocalPerformUnequip(__instance, requestingPlayerId);
             });
@@ -159,7 +159,7 @@ namespace NetworkSync.Patches
             // Clients return here, so the host record is written exactly once per completed
             // unequip.
             if (!PhotonNetwork.IsMasterClient) return;
-            Safe.Run("inventory", delegate
+            Safe.Run(InstantInventory.Area, delegate
             {
                 InstantInventory.OnHostCompleteUnequip(__instance, isForceUnequip, _info);
             });
@@ -201,7 +201,7 @@ namespace NetworkSync.Patches
             // This is gated on Tracked rather than ActiveCount, and also stops when the inventory
             // group is disabled.
             if (AuthorityCore.Tracked.Count == 0 || !PhotonNetwork.IsMasterClient
-                || Safe.IsDisabled("inventory")) return;
+                || Safe.IsDisabled(InstantInventory.Area)) return;
             try { InstantInventory.OnHostReactivate(__instance); }
             catch (Exception ex) { InventoryPatches.Report(ex); }
         }

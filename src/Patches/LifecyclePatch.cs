@@ -174,6 +174,6 @@ internal static class LevelStartReset
         try { AuthorityCore.OnLevelStart(); }
         catch (Exception ex) { ObjectPatches.Report(ex); }
         try { ToolForward.OnLevelStart(); }
-        catch (Exception ex) { Safe.Report("tools.fwd", ex); }
+        catch (Exception ex) { Safe.Report(ToolForward.Area, ex); }
     }
 }

@@ -76,7 +76,7 @@ namespace NetworkSync.Patches
         /// <summary>
         /// Object-authority errors are reported under the "auth" key.
         /// </summary>
-        internal static void Report(Exception ex) => Safe.Report("auth", ex);
+        internal static void Report(Exception ex) => Safe.Report(Auth.Area, ex);
 
         // Replaces the first call to `original` with a call to `gate`, which takes
         // the instance: a ldarg.0 is put in front of it and inherits the call's

@@ -55,7 +55,7 @@ internal static class RevolverSpinPatches
             // else sends nothing.
             if (e.Owner != NetworkSync.Net.Session.LocalActor) return;
             // The impulse is passed through unchanged, with the entry's view id and epoch.
-            NetworkSync.Authority.ToolForward.Send(2, e.ViewId, e.Epoch, 0, 0, impulse);
+            NetworkSync.Authority.ToolForward.Send(NetworkSync.Authority.ToolForward.KRevolverSpin, e.ViewId, e.Epoch, 0, 0, impulse);
         }
         catch (System.Exception x) { ToolPatches.Report(x); }
     }

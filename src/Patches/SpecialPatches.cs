@@ -68,10 +68,10 @@ internal static class SpecialPatches
         if (pi == null) return false;
         // Only patches registered under this owner id count; another mod's patch on the same
         // method does not.
-        foreach (var p in pi.Prefixes) if (p.owner == "networksync.repo") return true;
-        foreach (var p in pi.Postfixes) if (p.owner == "networksync.repo") return true;
-        foreach (var p in pi.Transpilers) if (p.owner == "networksync.repo") return true;
-        foreach (var p in pi.Finalizers) if (p.owner == "networksync.repo") return true;
+        foreach (var p in pi.Prefixes) if (p.owner == Plugin.Guid) return true;
+        foreach (var p in pi.Postfixes) if (p.owner == Plugin.Guid) return true;
+        foreach (var p in pi.Transpilers) if (p.owner == Plugin.Guid) return true;
+        foreach (var p in pi.Finalizers) if (p.owner == Plugin.Guid) return true;
         return false;
     }
 
@@ -148,7 +148,7 @@ internal static class SpecialPatches
         // Every switch must be on. If any feature is off or disabled, clients destroy the joint
         // again.
         return Session.Active && Cfg.HandAuthority.Value && Cfg.InstantDoors != null && Cfg.InstantDoors.Value
-            && !Conflicts.BlockAuthority && !Safe.IsDisabled(Area) && !Safe.IsDisabled("auth");
+            && !Conflicts.BlockAuthority && !Safe.IsDisabled(Area) && !Safe.IsDisabled(Auth.Area);
     }
 
 }
@@ -224,7 +224,7 @@ internal static class HingeFixedGate
             if (pgo.mediumImpactImpulse && (__state & 4) == 0) { raised |= 2; pgo.mediumImpactImpulse = false; }
             if (pgo.heavyImpactImpulse && (__state & 8) == 0) { raised |= 4; pgo.heavyImpactImpulse = false; }
             // All newly raised impulses go out as one event, as bits 1/2/4.
-            if (raised != 0) HingeForward.Report(pgo, 4, raised);
+            if (raised != 0) HingeForward.Report(pgo, HingeForward.KImpulse, raised);
         }
         catch (Exception ex) { SpecialPatches.Report(ex); }
     }
@@ -260,7 +260,7 @@ internal static class HingeImpulseIntercepts
             if (!SpecialPatches.OwnerClient(__instance.physGrabObject)) return true;
             __instance.closed = false;
             __instance.WallTagSet();
-            HingeForward.Report(__instance.physGrabObject, 1, 0);
+            HingeForward.Report(__instance.physGrabObject, HingeForward.KOpen, 0);
             return false; // no RPC
         }
         catch (Exception ex) { SpecialPatches.Report(ex); return true; }
@@ -275,7 +275,7 @@ internal static class HingeImpulseIntercepts
             __instance.closed = true;
             __instance.WallTagSet();
             // Flag bit 1 is heavy and bit 2 is sound.
-            HingeForward.Report(__instance.physGrabObject, 2, (heavy ? 1 : 0) | (_sound ? 2 : 0));
+            HingeForward.Report(__instance.physGrabObject, HingeForward.KClose, (heavy ? 1 : 0) | (_sound ? 2 : 0));
             return false; // no RPC
         }
         catch (Exception ex) { SpecialPatches.Report(ex); return true; }
@@ -305,7 +305,7 @@ internal static class HingeImpulseIntercepts
                 child.gameObject.layer = layer;
             // The joint is dropped before the break is forwarded.
             HingeForward.DestroyJoint(__instance);
-            HingeForward.Report(pgo, 3, 0);
+            HingeForward.Report(pgo, HingeForward.KBreak, 0);
             return false;
         }
         catch (Exception ex) { SpecialPatches.Report(ex); return true; }

@@ -54,7 +54,7 @@ namespace NetworkSync.Patches
         /// plugin patches with.
         /// </summary>
         private static bool Ours(Patch p, Type patchClass) =>
-            p.owner == "networksync.repo" && (patchClass == null || p.PatchMethod.DeclaringType == patchClass);
+            p.owner == Plugin.Guid && (patchClass == null || p.PatchMethod.DeclaringType == patchClass);
 
         internal static void Report(Exception ex) => Safe.Report(Area, ex);
 
@@ -481,7 +481,7 @@ namespace NetworkSync.Patches
                     return !__instance.GetComponent<ItemUpgrade>()
                            || !Authority.ToolForward.HostQueuesOwnPress(__instance, toggle, player);
                 }
-                catch (Exception ex) { Safe.Report("tools.fwd", ex); return true; }
+                catch (Exception ex) { Safe.Report(Authority.ToolForward.Area, ex); return true; }
             }
             try
             {
@@ -492,7 +492,7 @@ namespace NetworkSync.Patches
                 if (!view || view.ViewID == 0) return true;
                 // 1 marks a toggle press. The toggle state is sent as 0 or 1 and the last value is
                 // unused.
-                Authority.ToolForward.Send(1, view.ViewID, Photon.Pun.PhotonNetwork.ServerTimestamp, toggle ? 1 : 0, player, 0f);
+                Authority.ToolForward.Send(Authority.ToolForward.KUpgradeToggle, view.ViewID, Photon.Pun.PhotonNetwork.ServerTimestamp, toggle ? 1 : 0, player, 0f);
                 return false;
             }
             catch (Exception ex) { ToolPatches.Report(ex); return true; }

@@ -57,7 +57,7 @@ internal static class TumblePatches
         return true;
     }
 
-    internal static void Report(Exception e) => Safe.Report("tumble", e);
+    internal static void Report(Exception e) => Safe.Report(TumblePrediction.Area, e);
 }
 
 [HarmonyPatch(typeof(PlayerTumble), nameof(PlayerTumble.TumbleRequest))]

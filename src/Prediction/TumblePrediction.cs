@@ -44,8 +44,8 @@ namespace NetworkSync.Prediction
         private const float CastSkin = 0.05f;
 
         // ---- body ownership messages ---------------------------------------------------
-        private const int HintCode = 158;
-        private const int BodyCode = 168;
+        private const int HintCode = Proto.EvTumbleHint;
+        private const int BodyCode = Proto.EvTumbleBody;
         private const int KState = 1;       // client->host {view, tid} + time + [float x13]
         private const int KOwner = 2;       // host->client {view, tid, on, lagMs}
         private const int KRelease = 3;     // client->host {view, tid} + optional [float x13] final state

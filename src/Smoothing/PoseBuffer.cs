@@ -163,9 +163,9 @@ namespace NetworkSync.Smoothing
                 float dt = (float)(age < maxExtrap ? age : maxExtrap);
                 pos = a.Pos + a.Vel * dt;
                 rot = a.Rot;
-                // 57.29578 converts radians to degrees. Spins of 360 degrees or more are ignored,
-                // and the rotation is capped at 30 degrees.
-                float deg = a.AngVel.magnitude * dt * 57.29578f;
+                // Spins of 360 degrees or more are ignored, and the rotation is capped at 30
+                // degrees.
+                float deg = a.AngVel.magnitude * dt * Mathf.Rad2Deg;
                 if (deg > 0.01f && deg < 360f)
                 {
                     if (deg > 30f) deg = 30f;

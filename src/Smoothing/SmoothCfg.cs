@@ -42,8 +42,8 @@ namespace NetworkSync.Smoothing
             // Only the player area uses a shared constant. The other two strings must match their
             // classes' areas by hand.
             if (area == RemotePlayerSmoothing.Area) PlayersOff = true;
-            else if (area == "smooth.enemies") EnemiesOff = true;
-            else if (area == "smooth.pullers") PullersOff = true;
+            else if (area == EnemySmoothing.Area) EnemiesOff = true;
+            else if (area == GrabPullerSmoothing.Area) PullersOff = true;
         }
 
         /// <summary>
