@@ -1199,8 +1199,8 @@ namespace NetworkSync.Authority
             }
             // A follower is kinematic only because it follows, so its saved flag tells whether the
             // body is kinematic in its own right.
-            var backing = e.Role == Role.Follow ? e.Saved && e.SavedKinematic : rb.isKinematic;
-            if (backing) { why = "kinematic (deactivated/overridden/not spawned)"; return true; }
+            var ownKinematic = e.Role == Role.Follow ? e.Saved && e.SavedKinematic : rb.isKinematic;
+            if (ownKinematic) { why = "kinematic (deactivated/overridden/not spawned)"; return true; }
             if (pgo.timerAlterDeactivate > 0f) { why = "deactivated"; return true; }
             if (HeldByUnmodded(pgo)) { why = "held by a player without NetworkSync"; return true; }
             return false;
@@ -1373,9 +1373,9 @@ namespace NetworkSync.Authority
             var self = Session.LocalActor;
             // An optimistic body claim is allowed while the host owns the object, or while our own
             // release is still unanswered.
-            var departDebt = e.Owner == Session.MasterActor ||
+            var hostOwnsOrReleasing = e.Owner == Session.MasterActor ||
                              (e.Owner == self && e.ReleaseSent);
-            return ClientClaim(e, Proto.ReasonContact, optimistic && departDebt &&
+            return ClientClaim(e, Proto.ReasonContact, optimistic && hostOwnsOrReleasing &&
                                pgo.playerGrabbing.Count == 0);
         }
 

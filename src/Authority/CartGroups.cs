@@ -767,7 +767,7 @@ namespace NetworkSync.Authority
             bool master = PhotonNetwork.IsMasterClient;
             if (!master && AuthorityCore.ActiveCount == 0) return;
 
-            int master_ = NetworkSync.Net.Session.MasterActor;
+            int masterActor = NetworkSync.Net.Session.MasterActor;
             List<Entry> tracked = AuthorityCore.Tracked;
             int carts = 0, track = 0, inside = 0;
             float spd = 0f;
@@ -777,7 +777,7 @@ namespace NetworkSync.Authority
                 PhysGrabObject pgo = ce.Pgo;
                 if (!pgo || !pgo.isCart) continue;
                 // On the host, active means client-owned; on a client, simulated here.
-                bool active = master ? ce.Owner != master_ : ce.Role == Role.LocalSim;
+                bool active = master ? ce.Owner != masterActor : ce.Role == Role.LocalSim;
                 if (!active) continue;
                 PhysGrabObjectImpactDetector d = pgo.impactDetector;
                 PhysGrabCart cart = d ? d.cart : null;

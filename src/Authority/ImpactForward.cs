@@ -409,8 +409,8 @@ namespace NetworkSync.Authority
             ImpactStats.AppBreak++;
             if (Cfg.Verbose != null && Cfg.Verbose.Value)
             {
-                string ran = vo ? "value " + before.ToString("0") + " -> " + vo.dollarValueCurrent.ToString("0") + (pgo.dead ? " (destroyed)" : "") : "no value";
-                Plugin.Log.LogInfo("[impact] applied " + ImpactStats.KindName(kind) + " on " + pgo.name + " (" + pgo.photonView.ViewID + ") from actor " + sender + ": " + ran + (d.isIndestructible ? " [indestructible now: effects only]" : ""));
+                string valueNote = vo ? "value " + before.ToString("0") + " -> " + vo.dollarValueCurrent.ToString("0") + (pgo.dead ? " (destroyed)" : "") : "no value";
+                Plugin.Log.LogInfo("[impact] applied " + ImpactStats.KindName(kind) + " on " + pgo.name + " (" + pgo.photonView.ViewID + ") from actor " + sender + ": " + valueNote + (d.isIndestructible ? " [indestructible now: effects only]" : ""));
             }
         }
         private static void ApplyPlayerHit(PhysGrabObject pgo, PhysGrabObjectImpactDetector d,

@@ -357,10 +357,10 @@ namespace NetworkSync.Authority
                 buf.Add(new Snapshot { Time = stamp, Pos = pv, Rot = rv, Vel = vel, AngVel = angv }, recvTime);
                 if (carView != 0)
                 {
-                    SnapshotBuffer rb = e.RelBuffer ?? (e.RelBuffer = new SnapshotBuffer());
+                    SnapshotBuffer relBuf = e.RelBuffer ?? (e.RelBuffer = new SnapshotBuffer());
                     // Samples relative to different carriers cannot be mixed.
-                    if (e.RelCarrier != carView) { rb.Clear(); e.RelCarrier = carView; }
-                    rb.Add(new Snapshot { Time = stamp, Pos = lp, Rot = lrv, Vel = lv, AngVel = lav }, recvTime);
+                    if (e.RelCarrier != carView) { relBuf.Clear(); e.RelCarrier = carView; }
+                    relBuf.Add(new Snapshot { Time = stamp, Pos = lp, Rot = lrv, Vel = lv, AngVel = lav }, recvTime);
                     NetStats.RelIn++;
                 }
                 else if (e.RelCarrier != 0) { e.RelBuffer?.Clear(); e.RelCarrier = 0; }

@@ -165,11 +165,11 @@ namespace NetworkSync.Authority
                         sender, playerViewId));
                 return;
             }
-            PhysGrabObject ppgo = it.GetComponent<PhysGrabObject>();
+            PhysGrabObject pgo = it.GetComponent<PhysGrabObject>();
             // Dropped only when the player is neither grabbing the orb nor within 6 units (36
             // squared). A missing PhysGrabObject fails both tests.
-            if ((ppgo == null || pa.physGrabber == null || !ppgo.playerGrabbing.Contains(pa.physGrabber))
-                && (ppgo == null || (it.transform.position - pa.transform.position).sqrMagnitude > MaxUpgradeDistanceSqr))
+            if ((pgo == null || pa.physGrabber == null || !pgo.playerGrabbing.Contains(pa.physGrabber))
+                && (pgo == null || (it.transform.position - pa.transform.position).sqrMagnitude > MaxUpgradeDistanceSqr))
             {
                 Dropped++;
                 if (Cfg.Verbose != null && Cfg.Verbose.Value)
@@ -177,7 +177,7 @@ namespace NetworkSync.Authority
                         sender, pv.name));
                 return;
             }
-            if (Contested(viewId, ppgo))
+            if (Contested(viewId, pgo))
             {
                 // The sender's stamp, bounded by the host clock: a stamp from the future counts as
                 // now, one older than MaxPressAgeMs counts as that old.

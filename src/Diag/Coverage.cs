@@ -327,7 +327,7 @@ namespace NetworkSync.Diag
             var rm = RunManager.instance;
             // One budget of 12 per frame is shared by finished loads and queue pops. If 5 loads
             // finished this frame, only 7 queue entries are taken.
-            int done = MaxClassifyPerTick;
+            int budget = MaxClassifyPerTick;
             // Walks backwards so RemoveAt(i) does not skip the entry that slides into slot i.
             for (int i = InFlight.Count - 1; i >= 0; i--)
             {
@@ -350,10 +350,10 @@ namespace NetworkSync.Diag
                     Prefabs.Add(new Entry { Name = f.Item1, Group = f.Item2,
                         Kind = EligKind.None, Why = "prefab could not be loaded" });
                 }
-                done--;
+                budget--;
             }
             // cheap loop: pool lookups first, then at most the capped async batch
-            while (Queue.Count > 0 && InFlight.Count < MaxInFlight && done-- > 0)
+            while (Queue.Count > 0 && InFlight.Count < MaxInFlight && budget-- > 0)
             {
                 // Pops from the end for O(1) removal. Group attribution was already fixed by
                 // SeenKeys at Enqueue, so pop order does not change which group wins.
@@ -951,13 +951,13 @@ namespace NetworkSync.Diag
             {
                 return;
             }
-            int hm = SpecialItems.MasterBits();
+            int hostBits = SpecialItems.MasterBits();
             var need = new List<string>();
-            foreach (var nm in Overlay.FeatNames)
+            foreach (var feat in Overlay.FeatNames)
             {
                 // Each FeatNames entry is a (bit, name) pair. A bit missing from the host's mask
                 // means the host can't serve that feature.
-                if ((hm & nm.Item1) == 0) { need.Add(nm.Item2); }
+                if ((hostBits & feat.Item1) == 0) { need.Add(feat.Item2); }
             }
             if (!CartGroups.HostCartsOn) { need.Add("carts"); }
             if (need.Count > 0)

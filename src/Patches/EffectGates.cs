@@ -117,23 +117,23 @@ namespace NetworkSync.Patches
                 if (!(bool)rb || rb.isKinematic) return;
                 Transform ownerTransform = owner.transform;
                 // This is the horizontal distance only, because height is zeroed on both points.
-                float num = Vector3.Distance(
+                float flatDistance = Vector3.Distance(
                     new Vector3(rb.position.x, 0f, rb.position.z),
                     new Vector3(ownerTransform.position.x, 0f, ownerTransform.position.z));
                 Vector3 normalized = (ownerTransform.position - rb.position).normalized;
-                float num2 = 2f;
+                float strength = 2f;
                 // Mass is clamped to the range 0.2 to 1, and the slowdown radius is twice that.
                 // For mass 0.5 the radius is 1.0: at distance 0.75 the strength is (0.75-0.5)/1 =
                 // 0.25, at 0.5 or closer it is 0, and beyond 1.0 it stays at 2.
-                float num3 = Mathf.Clamp(rb.mass / 1f, 0.2f, 1f);
-                float num4 = num3 * 2f;
-                if (num < num4)
-                    num2 = Mathf.Clamp(num - num3, 0f, num4) / num4;
-                Vector3 v = SemiFunc.PhysFollowDirection(rb.transform, normalized, rb, 10f) * num2;
+                float clampedMass = Mathf.Clamp(rb.mass, 0.2f, 1f);
+                float slowRadius = clampedMass * 2f;
+                if (flatDistance < slowRadius)
+                    strength = Mathf.Clamp(flatDistance - clampedMass, 0f, slowRadius) / slowRadius;
+                Vector3 torque = SemiFunc.PhysFollowDirection(rb.transform, normalized, rb, 10f) * strength;
                 // Torque and force are divided by mass, so light and heavy targets react alike.
-                rb.AddTorque(v * 5f / rb.mass, ForceMode.Force);
-                Vector3 v2 = SemiFunc.PhysFollowPosition(rb.position, rb.position + normalized, rb.linearVelocity, 10f) * num2;
-                rb.AddForce(v2 * 2f / rb.mass);
+                rb.AddTorque(torque * 5f / rb.mass, ForceMode.Force);
+                Vector3 pull = SemiFunc.PhysFollowPosition(rb.position, rb.position + normalized, rb.linearVelocity, 10f) * strength;
+                rb.AddForce(pull * 2f / rb.mass);
                 target.OverrideFragility(0.65f);
             }
             catch (Exception ex) { EffectMirror.Report(ex); }

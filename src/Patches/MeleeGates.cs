@@ -14,18 +14,18 @@ internal static class MeleeGates
     /// </summary>
     [HarmonyPatch(typeof(ItemMelee), nameof(ItemMelee.FixedUpdate)), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Fixed(IEnumerable<CodeInstruction> instructions) =>
-        ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GHostOrSim, 1, "ItemMelee.FixedUpdate");
+        ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GHostOrSim, 1, "ItemMelee.FixedUpdate");
 
     [HarmonyPatch(typeof(ItemMelee), "TurnWeapon"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Turn(IEnumerable<CodeInstruction> instructions) =>
-        ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GHostOrSim, 1, "ItemMelee.TurnWeapon");
+        ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GHostOrSim, 1, "ItemMelee.TurnWeapon");
 
     /// <summary>
     /// Unlike FixedUpdate and TurnWeapon, this method gets GSim rather than GHostOrSim.
     /// </summary>
     [HarmonyPatch(typeof(ItemMelee), nameof(ItemMelee.ScrollSwingAnimationTick)), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Scroll(IEnumerable<CodeInstruction> instructions) =>
-        ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ItemMelee.ScrollSwingAnimationTick");
+        ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ItemMelee.ScrollSwingAnimationTick");
 }
 
 [HarmonyPatch(typeof(ItemMelee), nameof(ItemMelee.ScrollRotateLogic))]

@@ -124,7 +124,7 @@ namespace NetworkSync.Patches
         // Shared by PGO.FixedUpdate / PGO.OverrideTimersTick -- the first
         // IsMasterClientOrSingleplayer() call becomes the authority predicate.
         // Fails closed to the original predicate.
-        internal static readonly MethodInfo IMCoS =
+        internal static readonly MethodInfo IsMasterOrSingleplayer =
             AccessTools.Method(typeof(SemiFunc), "IsMasterClientOrSingleplayer");
 
         // True when this peer is the Master and the object's registry entry is
@@ -180,7 +180,7 @@ namespace NetworkSync.Patches
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            return ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+            return ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
                 AccessTools.Method(typeof(PgoFixedUpdateGate), nameof(Gate)), "PGO.FixedUpdate");
         }
 
@@ -203,7 +203,7 @@ namespace NetworkSync.Patches
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            return ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+            return ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
                 AccessTools.Method(typeof(PgoOverrideTimersGate), nameof(Gate)), "PGO.OverrideTimersTick");
         }
 
@@ -386,10 +386,10 @@ namespace NetworkSync.Patches
         {
             // If the ownership check throws, centered stays false and the object is thrown as
             // vanilla does.
-            bool centered = false;
-            try { centered = ObjectPatches.HostAndClientOwned(pgo, out Entry e); }
+            bool clientOwned = false;
+            try { clientOwned = ObjectPatches.HostAndClientOwned(pgo, out _); }
             catch (Exception ex) { ObjectPatches.Report(ex); }
-            if (centered) { NetStats.HostThrowsSkipped++; return; }
+            if (clientOwned) { NetStats.HostThrowsSkipped++; return; }
             pgo.Throw(grabber);
         }
     }

@@ -13,7 +13,7 @@ internal static class RevolverSpinPatches
     /// </summary>
     [HarmonyPatch(typeof(ItemGunRevolver), "FixedUpdate"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-        ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ItemGunRevolver.FixedUpdate");
+        ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ItemGunRevolver.FixedUpdate");
 
     // Body followed here: reset the rattle before the gated update runs.
     [HarmonyPatch(typeof(ItemGunRevolver), "FixedUpdate"), HarmonyPrefix]

@@ -178,7 +178,7 @@ internal static class HingeFixedGate
 {
     [HarmonyPatch("FixedUpdate"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
-        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
             AccessTools.Method(typeof(SpecialPatches), nameof(SpecialPatches.HingeGate)),
             "PhysGrabHinge.FixedUpdate");
 
@@ -406,7 +406,7 @@ internal static class GunUpdateMasterGate
 {
     [HarmonyPatch("UpdateMaster"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
-        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
             AccessTools.Method(typeof(SpecialPatches), nameof(SpecialPatches.GunGate)),
             "ItemGun.UpdateMaster");
 }
@@ -416,7 +416,7 @@ internal static class GunAimGate
 {
     [HarmonyPatch("AimTargetUpdate"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
-        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
             AccessTools.Method(typeof(SpecialPatches), nameof(SpecialPatches.GunGate)),
             "ItemGun.AimTargetUpdate");
 }
@@ -426,7 +426,7 @@ internal static class GunLaserKickGate
 {
     [HarmonyPatch("FixedUpdate"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
-        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
             AccessTools.Method(typeof(SpecialPatches), nameof(SpecialPatches.LaserGate)),
             "ItemGunLaser.FixedUpdate");
 }
@@ -471,7 +471,7 @@ internal static class MineStunHoldGate
 {
     [HarmonyPatch("Update"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
-        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
             AccessTools.Method(typeof(SpecialPatches), nameof(SpecialPatches.MineStunGate)),
             "ItemMineStun.Update");
 }
@@ -481,7 +481,7 @@ internal static class TrackerHoldGate
 {
     [HarmonyPatch("PhysGrabOverrides"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
-        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IMCoS,
+        => ObjectPatches.SwapFirstCall(instructions, ObjectPatches.IsMasterOrSingleplayer,
             AccessTools.Method(typeof(SpecialPatches), nameof(SpecialPatches.TrackerGate)),
             "ItemTracker.PhysGrabOverrides");
 }

@@ -97,7 +97,7 @@ namespace NetworkSync.Patches
 
         private static readonly Dictionary<string, bool> ReadyCache = new Dictionary<string, bool>(StringComparer.Ordinal);
 
-        internal static readonly MethodInfo IMCoS = AccessTools.Method(typeof(SemiFunc), nameof(SemiFunc.IsMasterClientOrSingleplayer));
+        internal static readonly MethodInfo IsMasterOrSingleplayer = AccessTools.Method(typeof(SemiFunc), nameof(SemiFunc.IsMasterClientOrSingleplayer));
         internal static readonly MethodInfo IsMaster = AccessTools.Method(typeof(SemiFunc), nameof(SemiFunc.IsMasterClient));
         internal static readonly MethodInfo GSim = AccessTools.Method(typeof(ToolGates), nameof(ToolGates.Sim));
         internal static readonly MethodInfo GHostOrSim = AccessTools.Method(typeof(ToolGates), nameof(ToolGates.HostOrSim));
@@ -275,7 +275,7 @@ namespace NetworkSync.Patches
 
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, MethodBase __originalMethod) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1,
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1,
                 $"{__originalMethod.DeclaringType?.Name}.{__originalMethod.Name}");
     }
 
@@ -339,7 +339,7 @@ namespace NetworkSync.Patches
     {
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GHostOrSim, 2, "ItemLadder.FixedUpdate");
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GHostOrSim, 2, "ItemLadder.FixedUpdate");
     }
 
     [HarmonyPatch(typeof(ItemLeafBlower), "FixedUpdate")]
@@ -347,7 +347,7 @@ namespace NetworkSync.Patches
     {
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ItemLeafBlower.FixedUpdate");
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ItemLeafBlower.FixedUpdate");
     }
 
     [HarmonyPatch]
@@ -356,7 +356,7 @@ namespace NetworkSync.Patches
         [HarmonyPatch(typeof(ItemWalkieTalkie), "FixedUpdate")]
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ItemWalkieTalkie.FixedUpdate");
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ItemWalkieTalkie.FixedUpdate");
 
         [HarmonyPatch(typeof(ItemWalkieTalkie), "PlayDenyBrokenSoundRPC")]
         [HarmonyPrefix]
@@ -389,7 +389,7 @@ namespace NetworkSync.Patches
     {
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ItemReviveItem.FixedUpdate");
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ItemReviveItem.FixedUpdate");
     }
 
     [HarmonyPatch]
@@ -524,7 +524,7 @@ namespace NetworkSync.Patches
     {
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ValuableFlashlight.aimLogic");
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ValuableFlashlight.aimLogic");
     }
 
     [HarmonyPatch(typeof(ValuableWizardTimeGlass), "StateActive")]
@@ -552,7 +552,7 @@ namespace NetworkSync.Patches
     {
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ValuableWizardStaff.FixedUpdate");
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ValuableWizardStaff.FixedUpdate");
     }
 
     [HarmonyPatch(typeof(ValuableShootingCowboy), "FireBullet")]
@@ -588,6 +588,6 @@ namespace NetworkSync.Patches
     {
         [HarmonyTranspiler]
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
-            ToolPatches.SwapAll(instructions, ToolPatches.IMCoS, ToolPatches.GSim, 1, "ValuableMusicInstrument.StateAttached");
+            ToolPatches.SwapAll(instructions, ToolPatches.IsMasterOrSingleplayer, ToolPatches.GSim, 1, "ValuableMusicInstrument.StateAttached");
     }
 }

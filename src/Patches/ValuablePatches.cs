@@ -39,7 +39,7 @@ internal static class ValuablePatches
 
     /// SwapAll over ToolPatches.IMCoS with the given gate and expected count.
     internal static IEnumerable<CodeInstruction> Swap(IEnumerable<CodeInstruction> ins, MethodInfo gate, int expected, System.Reflection.MethodBase where) =>
-        ToolPatches.SwapAll(ins, ToolPatches.IMCoS, gate, expected, where?.DeclaringType?.Name + "." + where?.Name);
+        ToolPatches.SwapAll(ins, ToolPatches.IsMasterOrSingleplayer, gate, expected, where?.DeclaringType?.Name + "." + where?.Name);
 
     /// <summary>
     /// The Needs table keys by type name with ordinal comparison. One key can list several types,

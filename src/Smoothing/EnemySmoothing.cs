@@ -393,13 +393,13 @@ namespace NetworkSync.Smoothing
                     if (!IsClient() || !Refs()) return;
                     Body b = Lookup(__instance);
                     if (b == null) return;
-                    int stampIgnore = info.SentServerTimestamp;
+                    int stamp = info.SentServerTimestamp;
                     // Buffered only when vanilla took this packet as its latest sample. Otherwise
                     // the reflected network pose is not this packet's.
-                    if (__instance.receivedServerTimestamp != stampIgnore) return; // not the latest - no fresh snapshot
-                    if (b.HasStamp && b.LastStamp == stampIgnore) return;          // resend: clock + buffer untouched
+                    if (__instance.receivedServerTimestamp != stamp) return; // not the latest - no fresh snapshot
+                    if (b.HasStamp && b.LastStamp == stamp) return;          // resend: clock + buffer untouched
                     b.HasStamp = true;
-                    b.LastStamp = stampIgnore;
+                    b.LastStamp = stamp;
                     double ts = info.SentServerTime;
                     MasterClock.Observe(ts, SmoothTime.Now);
                     // A sleeping sender's pose gets zero velocities, so sampling past it cannot

@@ -76,8 +76,8 @@ namespace NetworkSync.Smoothing
             if (!e.Buf.Sample(renderTime, MaxExtrap, out Vector3 pos, out _, out _, out _)) return;
             // Field and transform are written together, so whichever the grabber reads agrees.
             g.physGrabPointPullerPosition = pos;
-            Transform z = g.physGrabPointPuller;
-            if (z) z.position = pos;
+            Transform puller = g.physGrabPointPuller;
+            if (puller) puller.position = pos;
         }
 
         static Entry GetOrCreate(PhysGrabber g)

@@ -227,10 +227,10 @@ namespace NetworkSync.Sync
             pos = h00 * a.Pos + h10 * du * a.Vel + h01 * b.Pos + h11 * du * b.Vel;
 
             // Clamp overshoot to the segment hull so late packets cannot fling anything.
-            Vector3 lo = Vector3.Lerp(a.Pos, b.Pos, t);
+            Vector3 onLine = Vector3.Lerp(a.Pos, b.Pos, t);
             // Compared squared. With a and b 1 unit apart, the limit is sqrt(1.25) ≈ 1.12 units
             // off the line, and 0.5 units when they coincide.
-            if ((pos - lo).sqrMagnitude > (b.Pos - a.Pos).sqrMagnitude + 0.25f)
+            if ((pos - onLine).sqrMagnitude > (b.Pos - a.Pos).sqrMagnitude + 0.25f)
                 pos = Vector3.Lerp(a.Pos, b.Pos, t);
 
             rot = Quaternion.Slerp(a.Rot, b.Rot, t);
