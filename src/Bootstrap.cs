@@ -168,8 +168,7 @@ namespace NetworkSync
 
         internal static void RaisePhotonReady()
         {
-            System.Action handler = PhotonReady;
-            handler?.Invoke();
+            PhotonReady?.Invoke();
         }
 
         /// <summary>

@@ -279,7 +279,7 @@ internal static class Auth
             {
                 continue;
             }
-            why = Core.Safe.Run(HandlerArea("grantVeto", f), () => f(e, actor, reason), (string)null);
+            why = Core.Safe.Run(HandlerArea("grantVeto", f), () => f(e, actor, reason), null);
             // The first non-null reason wins and later vetoes are not asked.
             if (why != null)
             {

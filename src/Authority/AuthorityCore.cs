@@ -1999,8 +1999,7 @@ namespace NetworkSync.Authority
                     if (now - e.LastClaimTime > ReclaimRetryWhileHeld) ClientClaim(e, Proto.ReasonGrab, false);
                     continue;
                 }
-                var ownerHolds = ActorHolds(pgo, e.Owner);
-                if (!ownerHolds && now - e.LastClaimTime > TakeoverRetry)
+                if (!ActorHolds(pgo, e.Owner) && now - e.LastClaimTime > TakeoverRetry)
                 {
                     ClientClaim(e, Proto.ReasonGrab, false);
                 }

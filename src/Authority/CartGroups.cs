@@ -453,7 +453,7 @@ namespace NetworkSync.Authority
                 }
                 int cartActor = e.Owner;
                 // The owner's cart switch is off (or not published): take the cart back.
-                if (ActorCartsOn(cartActor) != true)
+                if (!ActorCartsOn(cartActor))
                 {
                     BlockedSince.Remove(e.ViewId);
                     Defer(Op.Reclaim, e.Pgo, 0, null, "owner's cart authority off");
@@ -689,7 +689,7 @@ namespace NetworkSync.Authority
                     switch (d.Op)
                     {
                     case Op.Grant:
-                        if (master && Ready && ActorCartsOn(d.Actor) == true
+                        if (master && Ready && ActorCartsOn(d.Actor)
                             // Only while the cart still belongs to the actor.
                             && d.Cart && Auth.OwnerOf(d.Cart) == d.Actor
                             && Auth.OwnerOf(d.Pgo) != d.Actor

@@ -210,8 +210,7 @@ namespace NetworkSync.Authority
                     {
                         if (e.Owner != hostActor || e.PendingLocal) continue;
                         budget--;
-                        bool ok = AuthorityCore.RequestContactClaim(e);
-                        if (ok)
+                        if (AuthorityCore.RequestContactClaim(e))
                         {
                             // The flag stays set until WatchTick, OnOwnerChanged or a local grab
                             // clears it.

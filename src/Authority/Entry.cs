@@ -26,7 +26,7 @@ namespace NetworkSync.Authority
         public RigidbodyInterpolation SavedInterp;
         public CollisionDetectionMode SavedCcd;
 
-        public SnapshotBuffer Buffer;  // when Role == Remote
+        public SnapshotBuffer Buffer;  // when Role == Follow
         public float LastHeard;
         public bool SnapPending;
         public bool BlendActive;

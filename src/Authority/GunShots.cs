@@ -115,7 +115,7 @@ namespace NetworkSync.Authority
             Vector3 muzzlePos = gun.gunMuzzle.position;
             Vector3 fwd = gun.gunMuzzle.forward;   // un-jittered, so our predicted bullets land where our gun looks
             float range = gun.gunRange;
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct() + LayerMask.GetMask("Enemy");
+            int mask = SemiFunc.LayerMaskGetVisionObstruct() + LayerMask.GetMask("Enemy");
 
             Vector3[] ends = new Vector3[n];
             bool[] haveEnd = new bool[n];
@@ -600,7 +600,7 @@ namespace NetworkSync.Authority
             RaycastHit hit;
             // The host still traces from the shooter's origin and direction. Only the end point
             // comes from the host's world.
-            if (Physics.Raycast(o, aim.Fwd, out hit, range, (int)SemiFunc.LayerMaskGetVisionObstruct()))
+            if (Physics.Raycast(o, aim.Fwd, out hit, range, SemiFunc.LayerMaskGetVisionObstruct()))
             {
                 end = hit.point;
                 onObstacle = true;

@@ -486,10 +486,9 @@ namespace NetworkSync.Authority
                 Pendings.RemoveAt(i);
                 // A destroyed item drops its prediction without an undo.
                 if (p.Item == null) continue;
-                var alive = p.Relay as UnityEngine.Object;
                 // Expiry and destruction share the removal above, but only a relay that still
                 // exists gets its slot array rolled back.
-                if ((object)alive == null || alive == null) continue;
+                if ((object)relayObject == null || relayObject == null) continue;
                 Rollbacks++;
                 Plugin.Log.LogInfo($"[najcargo] no answer from the host for the {p.Op} of {p.Item.name} - undoing it");
                 Core.Safe.Run(Area, () => Undo(p));

@@ -3,7 +3,6 @@ using NetworkSync.Core;
 using NetworkSync.Net;
 using NetworkSync.Patches;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace NetworkSync.Authority
@@ -135,8 +134,7 @@ namespace NetworkSync.Authority
         public static int ActorBits(int actor)
         {
             if (actor == Session.LocalActor) return PhotonNetwork.IsMasterClient ? ServeBits() : LocalBits();
-            Player player = PhotonNetwork.CurrentRoom?.GetPlayer(actor);
-            Hashtable props = player?.CustomProperties;
+            Hashtable props = PhotonNetwork.CurrentRoom?.GetPlayer(actor)?.CustomProperties;
             return props != null && props.TryGetValue(Proto.PropFeatures, out object v) && v is int i ? i : 0;
         }
 

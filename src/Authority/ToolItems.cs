@@ -117,7 +117,7 @@ namespace NetworkSync.Authority
         public static EligKind? TableKind(string scriptName)
         {
             EligKind k;
-            return Primary.TryGetValue(scriptName, out k) ? (EligKind?)k : null;
+            return Primary.TryGetValue(scriptName, out k) ? k : null;
         }
 
         /// <summary>
@@ -226,9 +226,9 @@ namespace NetworkSync.Authority
             e.ToolCannon = null; e.ToolBox = null; e.ToolHead = null; e.ValScript = null;
             // Relies on enum order: values from Tool upward are rows of this class, and from
             // TrapValuable upward are trap rows that carry only ValScript.
-            if (pgo == null || (byte)e.Kind < (byte)EligKind.Tool) return;
+            if (pgo == null || e.Kind < EligKind.Tool) return;
             e.ValScript = ValuableItems.FindScript(pgo);
-            if ((byte)e.Kind >= (byte)EligKind.TrapValuable) return;
+            if (e.Kind >= EligKind.TrapValuable) return;
             e.ToolDrone = pgo.GetComponent<ItemDrone>();
             e.ToolLadder = pgo.GetComponent<ItemLadder>();
             e.ToolWalkie = pgo.GetComponent<ItemWalkieTalkie>();
@@ -242,9 +242,9 @@ namespace NetworkSync.Authority
         public static string HostOnlyReason(Entry e, bool cargo = false)
         {
             // Kinds below Tool are not judged here.
-            if ((byte)e.Kind < (byte)EligKind.Tool) return null;
+            if (e.Kind < EligKind.Tool) return null;
             // Trap rows are decided entirely by the valuable rules.
-            if ((byte)e.Kind >= (byte)EligKind.TrapValuable) return ValuableItems.HostOnlyReason(e, cargo);
+            if (e.Kind >= EligKind.TrapValuable) return ValuableItems.HostOnlyReason(e, cargo);
 
             // Anything the game's equip state is handling stays put.
             ItemEquippable eq = e.Equip;
@@ -280,7 +280,7 @@ namespace NetworkSync.Authority
                     ItemValuableBox box = e.ToolBox;
                     // Relies on enum order: every state from ExtractionStart onward counts as
                     // extracting.
-                    if (box && (int)box.currentState >= (int)ItemValuableBox.State.ExtractionStart)
+                    if (box && box.currentState >= ItemValuableBox.State.ExtractionStart)
                         return "box extracting";
                     // A tool that passes every tool check is still subject to the valuable rules.
                     return ValuableItems.HostOnlyReason(e, cargo);

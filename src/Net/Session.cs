@@ -102,7 +102,6 @@ namespace NetworkSync.Net
             if (!Bootstrap.PhotonReady) return;
             if (PhotonNetwork.InRoom && PhotonNetwork.LocalPlayer != null)
             {
-                Player lp = PhotonNetwork.LocalPlayer;
                 // Only ss.v is resent here. ss.cfg and ss.mv keep their last published values.
                 PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { Proto.PropVersion, Advertised } });
             }

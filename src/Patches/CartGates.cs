@@ -64,9 +64,9 @@ namespace NetworkSync.Patches
         private static void HostDeriveCartActive(PhysGrabCart cart)
         {
             var area = cart.physGrabObjectGrabArea;
-            if (!(bool)area || !(bool)cart.inCart) return;
+            if (!area || !cart.inCart) return;
             var inBox = cart.inCart.GetComponent<BoxCollider>();
-            if (!(bool)inBox) return;
+            if (!inBox) return;
             var grabbers = area.listOfAllGrabbers;
             for (int i = 0; i < grabbers.Count; i++)
             {
@@ -176,7 +176,7 @@ namespace NetworkSync.Patches
             {
                 var po = __instance.physGrabObject;
                 // A cart that is still held keeps cartActive.
-                if (!(bool)po || po.playerGrabbing.Count > 0) return;
+                if (!po || po.playerGrabbing.Count > 0) return;
                 var entry = Auth.Get(po);
                 if (entry != null && (entry.PendingLocal || entry.Owner == Net.Session.LocalActor))
                     __instance.cartActive = false;

@@ -26,15 +26,15 @@ namespace NetworkSync.Patches
         /// </summary>
         internal static PhysGrabObject DroneTarget(ItemDrone d, ItemEquippable eq)
         {
-            if (!d || ((bool)eq && eq.isEquipped) || !d.itemActivated || !d.magnetActive) return null;
+            if (!d || (eq && eq.isEquipped) || !d.itemActivated || !d.magnetActive) return null;
             var target = d.magnetTargetPhysGrabObject;
-            return (bool)target && ToolGates.OwnerClient(target) ? target : null;
+            return target && ToolGates.OwnerClient(target) ? target : null;
         }
         /// <summary>
         /// The orb's own object is excluded, so an orb never applies its effect to itself.
         /// </summary>
         internal static bool OrbTarget(PhysGrabObject item, PhysGrabObject self) =>
-            (bool)item && item != self && ToolGates.OwnerClient(item);
+            item && item != self && ToolGates.OwnerClient(item);
         internal static void Report(Exception ex) => Safe.Report(Area, ex);
     }
 
@@ -49,7 +49,7 @@ namespace NetworkSync.Patches
             try
             {
                 var target = EffectMirror.DroneTarget(__instance.itemDrone, __instance.itemEquippable);
-                if (!(bool)target) return;
+                if (!target) return;
                 // These values are re-applied on every tick. They therefore hold only while the
                 // drone keeps this target and this machine owns it.
                 target.OverrideMass(1f, 0.1f);
@@ -70,7 +70,7 @@ namespace NetworkSync.Patches
             try
             {
                 var target = EffectMirror.DroneTarget(__instance.itemDrone, __instance.itemEquippable);
-                if (!(bool)target) return;
+                if (!target) return;
                 target.OverrideDrag(0.1f, 0.1f);
                 target.OverrideAngularDrag(0.1f, 0.1f);
                 target.OverrideZeroGravity(0.1f);
@@ -89,7 +89,7 @@ namespace NetworkSync.Patches
             try
             {
                 var target = EffectMirror.DroneTarget(__instance.itemDrone, __instance.itemEquippable);
-                if (!(bool)target) return;
+                if (!target) return;
                 target.OverrideIndestructible(0.1f);
             }
             catch (Exception ex) { EffectMirror.Report(ex); }
@@ -110,11 +110,11 @@ namespace NetworkSync.Patches
                 var drone = __instance.itemDrone;
                 var target = EffectMirror.DroneTarget(drone, __instance.itemEquippable);
                 // Enemies are never pulled by the torque drone.
-                if (!(bool)target || target.isEnemy) return;
+                if (!target || target.isEnemy) return;
                 var owner = drone.droneOwner;
-                if (!(bool)owner || owner.isDisabled) return;
+                if (!owner || owner.isDisabled) return;
                 var rb = target.rb;
-                if (!(bool)rb || rb.isKinematic) return;
+                if (!rb || rb.isKinematic) return;
                 Transform ownerTransform = owner.transform;
                 // This is the horizontal distance only, because height is zeroed on both points.
                 float flatDistance = Vector3.Distance(
@@ -151,7 +151,7 @@ namespace NetworkSync.Patches
             try
             {
                 var orb = __instance.itemOrb;
-                if (!(bool)orb || !orb.itemActive) return;
+                if (!orb || !orb.itemActive) return;
                 // Each affected object is filtered through OrbTarget, so only targets owned here
                 // are touched.
                 var affected = orb.objectAffected;
@@ -178,7 +178,7 @@ namespace NetworkSync.Patches
             try
             {
                 var orb = __instance.itemOrb;
-                if (!(bool)orb || !orb.itemActive) return;
+                if (!orb || !orb.itemActive) return;
                 var affected = orb.objectAffected;
                 for (int i = 0; i < affected.Count; i++)
                 {
@@ -203,7 +203,7 @@ namespace NetworkSync.Patches
             try
             {
                 var orb = __instance.itemOrb;
-                if (!(bool)orb || !orb.itemActive) return;
+                if (!orb || !orb.itemActive) return;
                 var affected = orb.objectAffected;
                 for (int i = 0; i < affected.Count; i++)
                 {
@@ -226,7 +226,7 @@ namespace NetworkSync.Patches
             try
             {
                 var orb = __instance.itemOrb;
-                if (!(bool)orb || !orb.itemActive) return;
+                if (!orb || !orb.itemActive) return;
                 var affected = orb.objectAffected;
                 for (int i = 0; i < affected.Count; i++)
                 {
@@ -253,14 +253,14 @@ namespace NetworkSync.Patches
             {
                 var orb = __instance.itemOrb;
                 var po = __instance.physGrabObject;
-                if (!(bool)orb || !orb.itemActive || !(bool)po || !(bool)po.rb) return;
+                if (!orb || !orb.itemActive || !po || !po.rb) return;
                 var affected = orb.objectAffected;
                 for (int i = 0; i < affected.Count; i++)
                 {
                     var target = affected[i];
                     if (!EffectMirror.OrbTarget(target, po)) continue;
                     var rb = target.rb;
-                    if (!(bool)rb || rb.isKinematic) continue;
+                    if (!rb || rb.isKinematic) continue;
                     var toOrb = po.transform.position - target.transform.position;
                     // The pull applies only beyond 0.45, leaving close targets alone. Its strength
                     // is mass×10 clamped to 0.2..5, e.g. mass 0.1 gives 1 and mass 2 gives 5.

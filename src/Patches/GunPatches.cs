@@ -83,7 +83,7 @@ namespace NetworkSync.Patches
             if (!SpecialPatches.OwnerClient(po) || info.Sender == null || !info.Sender.IsMasterClient)
                 return;
             var rb = po.rb;
-            if (!(bool)rb || rb.isKinematic || !(bool)g.gunMuzzle) return;
+            if (!rb || rb.isKinematic || !g.gunMuzzle) return;
             // The impulse is opposite the muzzle's forward and applied at the muzzle, so it both
             // pushes and twists the gun.
             rb.AddForceAtPosition(-g.gunMuzzle.forward * force,
@@ -114,7 +114,7 @@ namespace NetworkSync.Patches
         [HarmonyPrefix]
         static bool ShootPre(ItemGun __instance, PhotonMessageInfo _info)
         {
-            if (!(bool)__instance) return true;
+            if (!__instance) return true;
             try
             {
                 // The host brackets each shot: HostShootBegin runs here and HostShootEnd runs in
@@ -148,7 +148,7 @@ namespace NetworkSync.Patches
         [HarmonyPrefix]
         static void DryPre(ItemGun __instance, PhotonMessageInfo _info)
         {
-            if (AuthorityCore.ActiveCount == 0 || !(bool)__instance || PhotonNetwork.IsMasterClient) return;
+            if (AuthorityCore.ActiveCount == 0 || !__instance || PhotonNetwork.IsMasterClient) return;
             try
             {
                 // Only dry fires sent by the host are handled here.
@@ -189,7 +189,7 @@ namespace NetworkSync.Patches
         [HarmonyPrefix]
         static bool BulletRpcPre(ItemGun __instance, PhotonMessageInfo _info)
         {
-            if (AuthorityCore.ActiveCount == 0 || !(bool)__instance) return true;
+            if (AuthorityCore.ActiveCount == 0 || !__instance) return true;
             // Returning false skips the vanilla bullet RPC for a consumed echo. On error, vanilla
             // runs.
             try { return !GunShots.ConsumeBulletEcho(__instance, _info); }

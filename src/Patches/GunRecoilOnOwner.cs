@@ -25,7 +25,7 @@ namespace NetworkSync.Patches
 
         private static void Kick(ItemGun g, PhotonMessageInfo info, float force)
         {
-            if (AuthorityCore.ActiveCount == 0 || !(bool)g) return; // off → inert
+            if (AuthorityCore.ActiveCount == 0 || !g) return; // off → inert
             try
             {
                 PhysGrabObject pgo = g.physGrabObject;
@@ -34,7 +34,7 @@ namespace NetworkSync.Patches
                 var body = pgo.rb;
                 // A kinematic body ignores added forces, and without a muzzle there is no
                 // direction to push along.
-                if (!(bool)body || body.isKinematic || !(bool)g.gunMuzzle) return;
+                if (!body || body.isKinematic || !g.gunMuzzle) return;
                 // Impulse opposite the muzzle direction, applied at the muzzle so an off-centre
                 // muzzle also adds torque.
                 body.AddForceAtPosition(-g.gunMuzzle.forward * force, g.gunMuzzle.position,

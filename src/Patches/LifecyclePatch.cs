@@ -128,9 +128,8 @@ internal static class PtvSerializeGate
         if (e == null) return true;
         // The original that would read this value is skipped, so it is read here to consume the
         // datagram.
-        object n = stream.ReceiveNext();
+        byte[] blob = stream.ReceiveNext() as byte[];
         NetStats.VanillaPacketsIgnored++;
-        byte[] blob = n as byte[];
         // Every ignored datagram is counted, but only one from the master client is kept.
         if (blob != null && info.Sender != null && info.Sender == PhotonNetwork.MasterClient)
         {

@@ -91,8 +91,8 @@ internal static class MeleeScrollLocal
 
         // Example: axis (0,1,0) and grab-to-swing direction (1,0,0) cross to (0,0,-1); with dir 1
         // the -dir factor flips that to (0,0,1) times force and strength scale.
-        var direction = (Vector3)(Vector3.Cross(axis, (m.swingPoint.position - m.forceGrabPoint.position).normalized)
-            * m.scrollSwingForce * m.MeleeStrengthScale(0.3f) * -dir);
+        var direction = Vector3.Cross(axis, (m.swingPoint.position - m.forceGrabPoint.position).normalized)
+            * m.scrollSwingForce * m.MeleeStrengthScale(0.3f) * -dir;
         // Scaling by mass makes the velocity change equal to direction, whatever the weapon's
         // mass.
         rb.AddForceAtPosition(direction * rb.mass, m.swingPoint.position, ForceMode.Impulse);

@@ -129,7 +129,7 @@ public class ItemGun : MonoBehaviour
             Vector3 dir = gunMuzzle.forward;
             if (gunRandomSpread > 0f)
                 dir = Quaternion.AngleAxis(Random.Range(0f, gunRandomSpread / 2f), Vector3.Cross(dir, Random.onUnitSphere).normalized) * dir;
-            if (Physics.Raycast(gunMuzzle.position, dir, out RaycastHit hit, gunRange, (int)SemiFunc.LayerMaskGetVisionObstruct()))
+            if (Physics.Raycast(gunMuzzle.position, dir, out RaycastHit hit, gunRange, SemiFunc.LayerMaskGetVisionObstruct()))
             {
                 _endPosition = hit.point;
                 _hit = true;
@@ -207,7 +207,7 @@ public class ItemGunLaser : MonoBehaviour
         Vector3 o = muzzleTransform.position, f = muzzleTransform.forward;
         Vector3 end = o + f * itemGun.gunRange;
         bool onObstacle = false;
-        if (Physics.Raycast(o, f, out RaycastHit hit, itemGun.gunRange, (int)SemiFunc.LayerMaskGetVisionObstruct()))
+        if (Physics.Raycast(o, f, out RaycastHit hit, itemGun.gunRange, SemiFunc.LayerMaskGetVisionObstruct()))
         {
             end = hit.point;
             onObstacle = true;
