@@ -51,7 +51,7 @@ namespace NetworkSync.Net
         public const int ReasonContact = 3;
         public const int ReasonInventory = 4;
 
-        // Signal bits per target
+        // Floats per target in the state stream
         public const int StateStride = 13;
     }
 }

@@ -4,7 +4,7 @@ using NetworkSync.Authority;
 
 namespace NetworkSync.Patches
 {
-    // Impact interception host side (F). Each vanilla impact/break method runs on
+    // Impact interception host side. Each vanilla impact/break method runs on
     // clients too (CollisionImpact RPC relay), but a PvP hit there is a no-op, so
     // routing every client copy to one host handler dedupes to exactly one collector
     // report and one player hit. Prefix false = replace: the vanilla body (particles,
@@ -63,12 +63,12 @@ namespace NetworkSync.Patches
         private static bool BreakLight(PhysGrabObjectImpactDetector __instance, Vector3 contactPoint)
             => !ImpactCtx.Intercepting || ImpactCtx.OnBreak(__instance, ImpactForward.KBreakLight, contactPoint, 0f);
 
-        // Mass-driven break (PUNCH-5): skipped inside the window.
+        // Mass-driven break: skipped inside the window.
         [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break")]
         [HarmonyPrefix]
         private static bool Break() => !ImpactCtx.Intercepting;
 
-        // PlayerHurt transport (PUNCH-4 PvP): damage + vanilla damage impulse applied
+        // PlayerHurt transport (PvP): damage + vanilla damage impulse applied
         // once through the intercept handlers.
         [HarmonyPatch(typeof(PlayerHealth), "HurtOther")]
         [HarmonyPrefix]
@@ -108,7 +108,7 @@ namespace NetworkSync.Patches
             => !ImpactCtx.Intercepting || __instance == ImpactCtx.Pgo
                 || ImpactCtx.OnPlayerFreeze(_time);
 
-        // PUNCH-16/17: ShopKeeper hit on a player -- host path skipped inside the window.
+        // ShopKeeper hit on a player -- host path skipped inside the window.
         [HarmonyPatch(typeof(SemiFunc), "PlayerShopKeeperPhysObjectHitPlayerHost")]
         [HarmonyPrefix]
         private static bool ShopKeeperHit() => !ImpactCtx.Intercepting;
@@ -119,7 +119,7 @@ namespace NetworkSync.Patches
         private static bool EnemyHurt(EnemyHealth __instance, int _damage)
             => !ImpactCtx.Intercepting || ImpactCtx.OnEnemyHurt(__instance, _damage);
 
-        // PUNCH-18: enemy stun is Intercepting-scoped like every other impact gate,
+        // Enemy stun is Intercepting-scoped like every other impact gate,
         // so it never fires from a replayed impact inside the window.
         [HarmonyPatch(typeof(EnemyStateStunned), "Set")]
         [HarmonyPrefix]

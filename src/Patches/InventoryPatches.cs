@@ -8,7 +8,7 @@ using NetworkSync.Core;
 
 namespace NetworkSync.Patches
 {
-    // Instant inventory (G): equip/unequip are pulled out of the request-to-confirm
+    // Instant inventory: equip/unequip are pulled out of the request-to-confirm
     // round trip and into a provisional local state. Vanilla server confirm / reject /
     // timeout resolve the intent. Every hook keeps a disabled/not-applicable
     // pass-through.
@@ -62,7 +62,7 @@ namespace NetworkSync.Patches
 
     // === Request side (every connected player) ===
 
-    // Optimistic activation. The gate (G4/G5) lives HERE, never in the authority
+    // Optimistic activation. The gate lives HERE, never in the authority
     // hooks. Prefix captures local-and-live; postfix runs the optimistic equip
     // only when the prefix captured it.
     [HarmonyPatch(typeof(ItemEquippable), "RequestEquip")]
@@ -127,8 +127,8 @@ namespace NetworkSync.Patches
         }
     }
 
-    // The two own-state messages can overtake each other on a relayed channel
-    // (G12). Whether an incoming state change runs vanilla is decided by the
+    // The two own-state messages can overtake each other on a relayed channel.
+    // Whether an incoming state change runs vanilla is decided by the
     // instant-inventory state; on any failure vanilla runs.
     [HarmonyPatch(typeof(ItemEquippable), "RPC_UpdateItemState")]
     internal static class ItemStateEchoFilter

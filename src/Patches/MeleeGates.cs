@@ -9,7 +9,7 @@ namespace NetworkSync.Patches;
 internal static class MeleeGates
 {
     /// <summary>
-    /// The trailing 1 is the expected number of IMCoS sites in this method; the last argument names
+    /// The trailing 1 is the expected number of IsMasterOrSingleplayer sites in this method; the last argument names
     /// the site for reporting.
     /// </summary>
     [HarmonyPatch(typeof(ItemMelee), nameof(ItemMelee.FixedUpdate)), HarmonyTranspiler]

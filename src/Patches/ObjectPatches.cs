@@ -12,9 +12,8 @@ using NetworkSync.Net;
 
 namespace NetworkSync.Patches
 {
-    // PHYS-6 host-owned physics authority (P0 + P1-B + P1-C + P1-F +
-    // PUNCH-6/7/15). Every vanilla call is preserved -- only the authority
-    // decision differs.
+    // Host-owned physics authority. Every vanilla call is preserved -- only the
+    // authority decision differs.
     internal static class ObjectPatches
     {
         // Returns the first missing critical patch -- method name, or a note that
@@ -146,7 +145,7 @@ namespace NetworkSync.Patches
 
     // === Simulate gates (PhysGrabObject.FixedUpdate / OverrideTimersTick) ===
 
-    // PROTO-4: prefix/finalizer toggle -- restores the vanilla flag even if the
+    // Prefix/finalizer toggle -- restores the vanilla flag even if the
     // method body or a fellow postfix throws.
     [HarmonyPatch(typeof(PhysGrabObject), "PhysicsGrabbingManipulation")]
     internal static class PgoManipulationGate
@@ -172,7 +171,7 @@ namespace NetworkSync.Patches
         }
     }
 
-    // PROTO-5: the first authority predicate in FixedUpdate becomes Gate, which
+    // The first authority predicate in FixedUpdate becomes Gate, which
     // fails closed to vanilla.
     [HarmonyPatch(typeof(PhysGrabObject), "FixedUpdate")]
     internal static class PgoFixedUpdateGate
@@ -196,7 +195,7 @@ namespace NetworkSync.Patches
         }
     }
 
-    // PHYS-7 (0.3.0): timer tick also runs where this peer simulates the object.
+    // The timer tick also runs where this peer simulates the object.
     [HarmonyPatch(typeof(PhysGrabObject), "OverrideTimersTick")]
     internal static class PgoOverrideTimersGate
     {
@@ -317,7 +316,7 @@ namespace NetworkSync.Patches
         }
     }
 
-    // PHYS-10 throw-authority gate (PUNCH-12-F). On a client that owns the object
+    // Throw-authority gate. On a client that owns the object
     // (or is about to), a Master-sent remove of a remote grabber that is still in
     // playerGrabbing throws the object locally, as long as its body is not
     // kinematic.
@@ -350,7 +349,7 @@ namespace NetworkSync.Patches
         }
     }
 
-    // PHYS-12 host twin: every Throw(PhysGrabber) call in GrabEndedRPC goes
+    // Host twin: every Throw(PhysGrabber) call in GrabEndedRPC goes
     // through HostThrowGate. On the host, the throw of an object owned by a
     // client is skipped; every other case throws as vanilla does.
     [HarmonyPatch(typeof(PhysGrabObject), "GrabEndedRPC")]
@@ -384,7 +383,7 @@ namespace NetworkSync.Patches
 
         public static void HostThrowGate(PhysGrabObject pgo, PhysGrabber grabber)
         {
-            // If the ownership check throws, centered stays false and the object is thrown as
+            // If the ownership check throws, clientOwned stays false and the object is thrown as
             // vanilla does.
             bool clientOwned = false;
             try { clientOwned = ObjectPatches.HostAndClientOwned(pgo, out _); }
@@ -394,7 +393,7 @@ namespace NetworkSync.Patches
         }
     }
 
-    // Adaptive network throttle (PHYS-11 / PUNCH-10-B): while the host tracks an
+    // Adaptive network throttle: while the host tracks an
     // object owned by a client, its throttle divisor is forced to 1 so it syncs
     // every frame; every other object keeps vanilla's divisor.
     [HarmonyPatch(typeof(PhysGrabObject), "NetworkThrottleDivisorGet")]
@@ -414,7 +413,7 @@ namespace NetworkSync.Patches
         }
     }
 
-    // === Master-side reclaim hook (PHYS-13) ===
+    // === Master-side reclaim hook ===
 
     // A client-owned object that falls below the death height or has a live
     // enemy-interact timer is reclaimed by the host (enemy reclaims only when

@@ -9,7 +9,7 @@ namespace NetworkSync.Patches;
 internal static class RevolverSpinPatches
 {
     /// <summary>
-    /// Swaps the single IMCoS site for GSim.
+    /// Swaps the single IsMasterOrSingleplayer site for GSim.
     /// </summary>
     [HarmonyPatch(typeof(ItemGunRevolver), "FixedUpdate"), HarmonyTranspiler]
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>

@@ -37,7 +37,7 @@ internal static class ValuablePatches
         ["MusicBoxTrap"] = new[] { (typeof(MusicBoxTrap), new[] { nameof(MusicBoxTrap.Update) }) },
     };
 
-    /// SwapAll over ToolPatches.IMCoS with the given gate and expected count.
+    /// SwapAll over ToolPatches.IsMasterOrSingleplayer with the given gate and expected count.
     internal static IEnumerable<CodeInstruction> Swap(IEnumerable<CodeInstruction> ins, MethodInfo gate, int expected, System.Reflection.MethodBase where) =>
         ToolPatches.SwapAll(ins, ToolPatches.IsMasterOrSingleplayer, gate, expected, where?.DeclaringType?.Name + "." + where?.Name);
 

@@ -297,8 +297,7 @@ namespace NetworkSync.Smoothing
             Bodies.Clear();
             Roots.Clear();
             NotEnemy.Clear();
-            // Clears Bodies, Roots and NotEnemy too, so a body re-registers and re-seeds from
-            // fresh packets.
+            // With the clock restarted too, a body re-registers and re-seeds from fresh packets.
             MasterClock.Reset();
         }
 

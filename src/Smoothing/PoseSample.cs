@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace NetworkSync.Smoothing
 {
-    // Returned by PoseStream.Add: how the sample was taken.
+    // Returned by PoseBuffer.Add: how the sample was taken.
     internal enum AddResult
     {
         Rejected,

@@ -39,8 +39,6 @@ namespace NetworkSync.Smoothing
 
         private static void OnAreaDisabled(string area)
         {
-            // Only the player area uses a shared constant. The other two strings must match their
-            // classes' areas by hand.
             if (area == RemotePlayerSmoothing.Area) PlayersOff = true;
             else if (area == EnemySmoothing.Area) EnemiesOff = true;
             else if (area == GrabPullerSmoothing.Area) PullersOff = true;
