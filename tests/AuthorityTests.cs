@@ -18,23 +18,23 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabObject pgo = Host.Spawn(5, new Vector3(0, 1, 0), typeof(ValuableObject));
-            PhysGrabber g = BKit.Grabber(2);
+            PhysGrabber g = AuthKit.Grabber(2);
             pgo.GrabStarted(g);
             Host.Frames(1);
-            Assert.Equal(new[] { 5, 1 }, BKit.Ints(151));
-            Assert.Equal(ReceiverGroup.MasterClient, BKit.Last(151).Receivers);
+            Assert.Equal(new[] { 5, 1 }, AuthKit.Ints(151));
+            Assert.Equal(ReceiverGroup.MasterClient, AuthKit.Last(151).Receivers);
             Assert.False(pgo.rb.isKinematic);
             Cloud.ReceiveEvent(1, 152, new[] { 5, 2, 1 });
             Assert.Equal(2, Auth.OwnerOf(pgo));
             Cloud.ClearSent();
             Host.Frames(3);
-            var st = (object[])BKit.Last(154).Content;
+            var st = (object[])AuthKit.Last(154).Content;
             Assert.Equal(new[] { 5, 1 }, (int[])st[1]);
-            Assert.False(BKit.Last(154).Reliable);
+            Assert.False(AuthKit.Last(154).Reliable);
             pgo.GrabEnded(g);
             pgo.rb.Sleep();
             Host.Seconds(0.4f);
-            var rel = (object[])BKit.Last(153).Content;
+            var rel = (object[])AuthKit.Last(153).Content;
             Assert.Equal(new[] { 5, 1 }, (int[])rel[0]);
             Assert.Equal(13, ((float[])rel[1]).Length);
             Assert.Equal(new byte[] { 1 }, (byte[])rel[2]);
@@ -48,14 +48,14 @@ namespace NetworkSync.Tests
             PhysGrabObject pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
             Cloud.ReceiveEvent(2, 151, new[] { 5, 1 });
             Host.Frames(1);
-            Assert.Equal(new[] { 5, 2, 1 }, BKit.Ints(152));
-            Assert.Equal(ReceiverGroup.Others, BKit.Last(152).Receivers);
+            Assert.Equal(new[] { 5, 2, 1 }, AuthKit.Ints(152));
+            Assert.Equal(ReceiverGroup.Others, AuthKit.Last(152).Receivers);
             Assert.True(pgo.rb.isKinematic);
             Cloud.ClearSent();
             float[] f = { 3, 4, 5, 0, 0, 0, 1, 1, 0, 0, 0, 0, 0 };
             Cloud.ReceiveEvent(2, 153, new object[] { new[] { 5, 1 }, f, new byte[] { 0 } });
             Host.Frames(1);
-            Assert.Equal(new[] { 5, 1, 2 }, BKit.Ints(152));
+            Assert.Equal(new[] { 5, 1, 2 }, AuthKit.Ints(152));
             Assert.False(pgo.rb.isKinematic);
             Assert.InRange(pgo.transform.position.x, 3f, 3.1f);
             Assert.Equal(1f, pgo.rb.linearVelocity.x, 3);
@@ -79,8 +79,8 @@ namespace NetworkSync.Tests
             if (why == "kinematic") pgo.rb.isKinematic = true;
             if (why == "ownerHolds" || why == "recentlyReclaimed")
             {
-                BKit.HostGrant(5, 2);
-                BKit.Grabber(2);
+                AuthKit.HostGrant(5, 2);
+                AuthKit.Grabber(2);
                 Cloud.ReceiveRpc(2, 5, "GrabLinkRPC", 202, Vector3.zero, 1);
                 if (why == "recentlyReclaimed") pgo.OverrideKinematic(0.01f);
                 Host.Frames(2);
@@ -88,9 +88,9 @@ namespace NetworkSync.Tests
             Cloud.ClearSent();
             Cloud.ReceiveEvent(3, 151, new[] { view, 1 });
             Host.Frames(1);
-            Assert.Equal(new[] { view, owner, epoch }, BKit.Ints(151));
-            Assert.Equal(new[] { 3 }, BKit.Last(151).TargetActors);
-            Assert.Null(BKit.Last(152));
+            Assert.Equal(new[] { view, owner, epoch }, AuthKit.Ints(151));
+            Assert.Equal(new[] { 3 }, AuthKit.Last(151).TargetActors);
+            Assert.Null(AuthKit.Last(152));
         }
 
         // A release counts only from the owner with its epoch and a well-formed payload.
@@ -102,14 +102,14 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
             Cloud.ClearSent();
             var f = new float[floats];
             f[6] = 1;
             Cloud.ReceiveEvent(sender, 153, new object[] { new[] { 5, epoch }, f });
             Host.Frames(1);
             Assert.Equal(2, Auth.OwnerOf(pgo));
-            Assert.Null(BKit.Last(152));
+            Assert.Null(AuthKit.Last(152));
         }
 
         [Fact]
@@ -117,7 +117,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
             Vector3 at = pgo.transform.position;
             float[] f = { float.NaN, 4, 5, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
             Cloud.ReceiveEvent(2, 153, new object[] { new[] { 5, 1 }, f });
@@ -130,12 +130,12 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            BKit.HostGrant(5, 2);
+            AuthKit.HostGrant(5, 2);
             Cloud.ClearSent();
             Cloud.Describe(3, "P3", Host.Modded());
             Cloud.PlayerEnters(3);
-            Assert.Equal(new[] { 5, 2, 1 }, (int[])BKit.Last(155).Content);
-            Assert.Equal(new[] { 3 }, BKit.Last(155).TargetActors);
+            Assert.Equal(new[] { 5, 2, 1 }, (int[])AuthKit.Last(155).Content);
+            Assert.Equal(new[] { 3 }, AuthKit.Last(155).TargetActors);
         }
 
         // Client side: the host's answers and silence decide what the claimer simulates.
@@ -149,7 +149,7 @@ namespace NetworkSync.Tests
             Host.ClientRoom(2, 3);
             PhysGrabObject pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
             pgo.rb.isKinematic = true;
-            pgo.GrabStarted(BKit.Grabber(2));
+            pgo.GrabStarted(AuthKit.Grabber(2));
             Host.Frames(1);
             Assert.True(AuthorityCore.Find(pgo).PendingLocal);
             if (how == "denied") Cloud.ReceiveEvent(1, 151, new[] { 5, 1, 0 });
@@ -182,9 +182,9 @@ namespace NetworkSync.Tests
             Host.ClientRoom(2);
             Cloud.SetProperties(1, new Hashtable { { "ss.auth", 0 } });
             PhysGrabObject pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-            pgo.GrabStarted(BKit.Grabber(2));
+            pgo.GrabStarted(AuthKit.Grabber(2));
             Host.Frames(2);
-            Assert.Null(BKit.Last(151));
+            Assert.Null(AuthKit.Last(151));
             Assert.NotEqual(Role.LocalSim, AuthorityCore.Find(pgo)?.Role ?? Role.Vanilla);
         }
 
@@ -209,9 +209,9 @@ namespace NetworkSync.Tests
             Host.ClientRoom(2, 3);
             PhysGrabObject pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
             Cloud.ReceiveEvent(1, 152, new[] { 5, 3, 1 });
-            PhysGrabber other = BKit.Grabber(3);
+            PhysGrabber other = AuthKit.Grabber(3);
             pgo.playerGrabbing.Add(other);
-            PhysGrabber g = BKit.Grabber(2);
+            PhysGrabber g = AuthKit.Grabber(2);
             pgo.GrabStarted(g);
             Host.Frames(1);
             Assert.False(AuthorityCore.Find(pgo).PendingLocal);
@@ -228,12 +228,12 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            BKit.Verbose(() =>
+            AuthKit.Verbose(() =>
             {
-                PhysGrabObject pgo = BKit.HostGrant(5, 2);
+                PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
                 Cloud.ClearSent();
                 Cloud.PlayerLeaves(2);
-                Assert.Equal(new[] { 5, 1, 2 }, BKit.Ints(152));
+                Assert.Equal(new[] { 5, 1, 2 }, AuthKit.Ints(152));
                 Assert.False(pgo.rb.isKinematic);
                 Assert.True(Host.Logged("[auth] host reclaimed Prop5 (5): left"));
             });
@@ -255,9 +255,9 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            BKit.Verbose(() =>
+            AuthKit.Verbose(() =>
             {
-                PhysGrabObject pgo = BKit.HostGrant(5, 2);
+                PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
                 Cloud.ClearSent();
                 switch (why)
                 {
@@ -273,7 +273,7 @@ namespace NetworkSync.Tests
                     case "inactive": pgo.gameObject.SetActive(false); break;
                 }
                 Host.Frames(2);
-                Assert.Equal(new[] { 5, 1, 2 }, BKit.Ints(152));
+                Assert.Equal(new[] { 5, 1, 2 }, AuthKit.Ints(152));
                 Assert.True(Host.Logged("(5): " + why), why);
             });
         }
@@ -292,7 +292,7 @@ namespace NetworkSync.Tests
         }
     }
 
-    internal static class BKit
+    internal static class AuthKit
     {
         public static PhysGrabber Grabber(int actor, int viewId = 0)
         {
@@ -338,7 +338,7 @@ namespace NetworkSync.Tests
 
         public static void With<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value, Action a)
         {
-            using (CKit.Set(entry, value)) a();
+            using (ItemKit.Set(entry, value)) a();
         }
     }
 }

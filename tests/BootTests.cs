@@ -15,8 +15,8 @@ using Xunit;
 
 namespace NetworkSync.Tests
 {
-    /// <summary>tests-a helpers: boots for fresh copies, a probe system, the panel as drawn.</summary>
-    internal static class A
+    /// <summary>Boot helpers: boots for fresh copies, a probe system, the panel as drawn.</summary>
+    internal static class BootKit
     {
         private sealed class LogTo : ILogListener
         {
@@ -27,7 +27,7 @@ namespace NetworkSync.Tests
         /// <summary>In a fresh copy: a config file (or none), steps before BepInEx loads the plug-in, then Photon.</summary>
         public static void Boot(string cfg, Action before = null, bool photon = true)
         {
-            Host.ConfigDir = Path.Combine(Path.GetTempPath(), "ns-tests-a-" + Guid.NewGuid().ToString("N"));
+            Host.ConfigDir = Path.Combine(Path.GetTempPath(), "ns-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Host.ConfigDir);
             Paths.ConfigPath = Host.ConfigDir;
             if (cfg != null) File.WriteAllText(CfgPath, cfg);
@@ -66,7 +66,7 @@ namespace NetworkSync.Tests
         public static string CleanBoot()
         {
             Host.Boot();
-            return A.LogText + "\nstate=" + Bootstrap.State + " " + Bootstrap.StatusText;
+            return BootKit.LogText + "\nstate=" + Bootstrap.State + " " + Bootstrap.StatusText;
         }
 
         [Fact]
@@ -86,7 +86,7 @@ namespace NetworkSync.Tests
         public static string BindValue()
         {
             string[] a = FreshCopy.Arg.Split('|');
-            A.Boot("[" + a[0] + "]\n" + a[1] + " = " + a[2] + "\n", photon: false);
+            BootKit.Boot("[" + a[0] + "]\n" + a[1] + " = " + a[2] + "\n", photon: false);
             return Cfg.HandAuthority.ConfigFile[new BepInEx.Configuration.ConfigDefinition(a[0], a[1])].GetSerializedValue();
         }
 
@@ -119,10 +119,10 @@ namespace NetworkSync.Tests
         public static string Migrate()
         {
             string[] a = FreshCopy.Arg.Split('|');
-            A.Boot(a[0].Replace("\\n", "\n"), photon: false);
+            BootKit.Boot(a[0].Replace("\\n", "\n"), photon: false);
             var f = Cfg.HandAuthority.ConfigFile;
-            int lines = File.ReadAllLines(A.CfgPath).Count(l => l.Contains(" = ") && !l.StartsWith("#"));
-            return f[new BepInEx.Configuration.ConfigDefinition(a[1], a[2])].GetSerializedValue() + "|" + (lines == f.Count) + "|" + A.LogText;
+            int lines = File.ReadAllLines(BootKit.CfgPath).Count(l => l.Contains(" = ") && !l.StartsWith("#"));
+            return f[new BepInEx.Configuration.ConfigDefinition(a[1], a[2])].GetSerializedValue() + "|" + (lines == f.Count) + "|" + BootKit.LogText;
         }
 
         [Theory]
@@ -169,10 +169,10 @@ namespace NetworkSync.Tests
         // Another mod rewrote the impact detector's master check first: only that feature goes off.
         public static string ForeignPatchFirst()
         {
-            A.Boot(null, () => new Harmony("other.mod").Patch(
+            BootKit.Boot(null, () => new Harmony("other.mod").Patch(
                 AccessTools.Method(typeof(PhysGrabObjectImpactDetector), "FixedUpdate"),
                 transpiler: new HarmonyMethod(typeof(BootTests), nameof(ForeignTranspiler))));
-            return A.LogText + "\nstate=" + Bootstrap.State;
+            return BootKit.LogText + "\nstate=" + Bootstrap.State;
         }
 
         [Fact]
@@ -190,12 +190,12 @@ namespace NetworkSync.Tests
 
         public static string CriticalMissing()
         {
-            A.Boot(null, photon: false);
+            BootKit.Boot(null, photon: false);
             new Harmony("other.mod").Unpatch(AccessTools.Method(typeof(PhysGrabObject), FreshCopy.Arg), HarmonyPatchType.All, Plugin.Guid);
             Cloud.Start();
             Host.ClientRoom();
             Host.Seconds(1.1f);
-            return A.LogText + "\nauth=" + A.Prop("ss.auth") + " broken=" + Authority.AuthorityCore.Broken;
+            return BootKit.LogText + "\nauth=" + BootKit.Prop("ss.auth") + " broken=" + Authority.AuthorityCore.Broken;
         }
 
         [Theory]
@@ -221,10 +221,10 @@ namespace NetworkSync.Tests
 
         public static string EarlyPhoton()
         {
-            A.Boot(null, () => Cloud.Start(), photon: false);
+            BootKit.Boot(null, () => Cloud.Start(), photon: false);
             string before = Bootstrap.State + " " + Bootstrap.HandlerExistedAtLoad;
             Host.Frames(1);
-            return before + "\n" + A.LogText + "\nstate=" + Bootstrap.State + " " + Bootstrap.StatusText;
+            return before + "\n" + BootKit.LogText + "\nstate=" + Bootstrap.State + " " + Bootstrap.StatusText;
         }
 
         [Fact]
@@ -251,7 +251,7 @@ namespace NetworkSync.Tests
         public static string FailingInits()
         {
             var t = new Thrower();
-            A.Boot(null, photon: false);
+            BootKit.Boot(null, photon: false);
             Logger.Listeners.Add(t);
             t.Left = int.Parse(FreshCopy.Arg);
             Cloud.Start();
@@ -259,7 +259,7 @@ namespace NetworkSync.Tests
             Host.Seconds(7f);
             Cloud.Describe(1, "Host", Host.Modded());
             Cloud.JoinRoom(2, 1);
-            return first + "\n" + A.LogText + "\nstate=" + Bootstrap.State + " " + Bootstrap.Attempts + " " + Bootstrap.StatusText + "\nactive=" + Net.Session.Active;
+            return first + "\n" + BootKit.LogText + "\nstate=" + Bootstrap.State + " " + Bootstrap.Attempts + " " + Bootstrap.StatusText + "\nactive=" + Net.Session.Active;
         }
 
         [Theory]

@@ -36,7 +36,7 @@ namespace NetworkSync.Tests
 
         private static List<int[]> Owners() => Cloud.Events.Where(e => e.Code == 152).Select(e => (int[])e.Content).ToList();
 
-        private static bool Sent152(int view, int owner, int epoch) =>
+        private static bool SentOwner(int view, int owner, int epoch) =>
             Owners().Any(a => Enumerable.Range(0, a.Length / 3).Any(i => a[3 * i] == view && a[3 * i + 1] == owner && a[3 * i + 2] == epoch));
 
         [Fact]
@@ -50,7 +50,7 @@ namespace NetworkSync.Tests
             Cloud.ReceiveEvent(2, 151, new[] { 10, 1 });
             Stay(cart, 0.05f, rider);
             Assert.Equal(new[] { 10, 2, 1 }, Owners()[0].Take(3));
-            Assert.True(Sent152(11, 2, 1));
+            Assert.True(SentOwner(11, 2, 1));
         }
 
         // The cart is refused while that player's cart switch is off or it carries something only the host may simulate.
@@ -68,7 +68,7 @@ namespace NetworkSync.Tests
             Cloud.ClearSent();
             Cloud.ReceiveEvent(2, 151, new[] { 10, 1 });
             Stay(cart, 0.05f, rider);
-            Assert.Equal(new[] { 10, 1, 0 }, BKit.Ints(151));
+            Assert.Equal(new[] { 10, 1, 0 }, AuthKit.Ints(151));
             Assert.Empty(Owners());
         }
 
@@ -93,8 +93,8 @@ namespace NetworkSync.Tests
             if (how == "release") Cloud.ReceiveEvent(2, 153, new object[] { new[] { 10, 1 }, f });
             if (how == "ownerCartOff") Cloud.SetProperties(2, new Hashtable { { "ss.cart", 0 } });
             Stay(cart, 0.7f, how == "blockerEnters" ? new[] { rider, blocker } : new[] { rider });
-            Assert.True(Sent152(10, 1, 2));
-            Assert.True(Sent152(11, 1, 2));
+            Assert.True(SentOwner(10, 1, 2));
+            Assert.True(SentOwner(11, 1, 2));
         }
 
         // The loot lying in the cart's inCart box rides with the cart at once, before the host answers.
@@ -103,7 +103,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom(2);
-            BKit.With(Cfg.CartAuthority, true, () =>
+            AuthKit.With(Cfg.CartAuthority, true, () =>
             {
                 PhysGrabCart cart = Cart(10);
                 cart.rb.isKinematic = true;
@@ -111,11 +111,11 @@ namespace NetworkSync.Tests
                 loot.gameObject.layer = LayerMask.NameToLayer("PhysGrabObject");
                 loot.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
                 int started = NetStats.CarryStarted;
-                cart.physGrabObject.GrabStarted(BKit.Grabber(2));
+                cart.physGrabObject.GrabStarted(AuthKit.Grabber(2));
                 Host.Frames(5);
                 cart.rb.position += Vector3.right;
                 Host.Frames(2);
-                Assert.Equal(new[] { 10, 1 }, BKit.Ints(151));
+                Assert.Equal(new[] { 10, 1 }, AuthKit.Ints(151));
                 Assert.False(cart.rb.isKinematic);
                 Assert.True(cart.cartActive);
                 Assert.Equal(started + 1, NetStats.CarryStarted);
@@ -133,12 +133,12 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             Cloud.SetProperties(1, new Hashtable { { "ss.cart", host } });
-            BKit.With(Cfg.CartAuthority, mine, () =>
+            AuthKit.With(Cfg.CartAuthority, mine, () =>
             {
                 PhysGrabCart cart = Cart(10);
-                cart.physGrabObject.GrabStarted(BKit.Grabber(2));
+                cart.physGrabObject.GrabStarted(AuthKit.Grabber(2));
                 Host.Frames(2);
-                Assert.Null(BKit.Last(151));
+                Assert.Null(AuthKit.Last(151));
             });
         }
 
@@ -148,17 +148,17 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom(2);
-            BKit.With(Cfg.CartAuthority, true, () =>
+            AuthKit.With(Cfg.CartAuthority, true, () =>
             {
                 PhysGrabCart cart = Cart(10);
-                PhysGrabber g = BKit.ClientOwn(cart.physGrabObject);
+                PhysGrabber g = AuthKit.ClientOwn(cart.physGrabObject);
                 cart.physGrabObject.GrabEnded(g);
                 cart.rb.useGravity = false;
                 cart.rb.linearVelocity = new Vector3(1, 0, 0);
                 Host.Seconds(9f);
-                Assert.Null(BKit.Last(153));
+                Assert.Null(AuthKit.Last(153));
                 Host.Seconds(1.5f);
-                Assert.NotNull(BKit.Last(153));
+                Assert.NotNull(AuthKit.Last(153));
             });
         }
 
@@ -169,7 +169,7 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabObject pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-            BKit.ClientOwn(pgo);
+            AuthKit.ClientOwn(pgo);
             Cloud.ReceiveRpc(1, 5, "InCartRPC", true);
             Assert.False(pgo.impactDetector.inCart);
             Cloud.ReceiveEvent(1, 152, new[] { 5, 1, 2 });
@@ -181,7 +181,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            BKit.HostGrant(5, 2);
+            AuthKit.HostGrant(5, 2);
             var f = new float[13];
             f[6] = 1;
             Cloud.ReceiveEvent(2, 153, new object[] { new[] { 5, 1 }, f });
@@ -204,7 +204,7 @@ namespace NetworkSync.Tests
             {
                 for (int i = 0; i < 20; i++) Safe.Report("cart", new Exception("x"));
                 Host.Frames(3);
-                Assert.Equal(new[] { 10, 1, 2 }, BKit.Ints(152));
+                Assert.Equal(new[] { 10, 1, 2 }, AuthKit.Ints(152));
                 Assert.True(Host.Logged("[cart] cart authority switched off"));
             }
             finally
@@ -222,7 +222,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
             PhysGrabObjectImpactDetector d = pgo.impactDetector;
             Cloud.ReceiveEvent(3, 157, Impact(pgo, 3));
             Assert.True(d.impactHeavyCooldown <= 0f);
@@ -245,7 +245,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
             PhysGrabObjectImpactDetector d = pgo.impactDetector;
             object[] msg = Impact(pgo, 3, how == "oldEpoch" ? 0 : 1, how == "nan" ? float.NaN : 200f, how == "far" ? 25f : 0f);
             if (how == "cooldown") d.impactHeavyCooldown = 0.4f;
@@ -270,7 +270,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
             if (how != "spawnGrace") Host.Seconds(1.1f);
             Cloud.ReceiveEvent(2, 154, new object[] { PhotonNetwork.Time, new[] { 5, 1 }, new float[] { 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 }, new byte[] { 1 } });
             if (how == "inCart") pgo.impactDetector.inCart = true;
@@ -288,8 +288,8 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
-            PhysGrabber victim = BKit.Grabber(3);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
+            PhysGrabber victim = AuthKit.Grabber(3);
             PlayerHealth ph = victim.playerAvatar.playerHealth = victim.gameObject.AddComponent<PlayerHealth>();
             Vector3 p = pgo.transform.position;
             victim.transform.position = p + new Vector3(away, 0, 0);
@@ -306,8 +306,8 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabObject pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-            if (pending) pgo.GrabStarted(BKit.Grabber(2));
-            else BKit.ClientOwn(pgo);
+            if (pending) pgo.GrabStarted(AuthKit.Grabber(2));
+            else AuthKit.ClientOwn(pgo);
             Host.Seconds(1.1f);
             Cloud.ClearSent();
             PhysGrabObjectImpactDetector d = pgo.impactDetector;
@@ -320,7 +320,7 @@ namespace NetworkSync.Tests
             Host.Frames(1);
             if (pending) Cloud.ReceiveEvent(1, 152, new[] { 5, 2, 1 });
             Host.Frames(1);
-            int[] ints = (int[])((object[])BKit.Last(157).Content)[0];
+            int[] ints = (int[])((object[])AuthKit.Last(157).Content)[0];
             var kinds = Enumerable.Range(0, ints.Length / 6).Select(i => ints[6 * i + 2]).ToArray();
             Assert.Equal(new[] { 3, 6, 7 }, kinds);
             Assert.Equal(new[] { 5, 1 }, ints.Take(2));
@@ -334,17 +334,17 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            BKit.HostGrant(5, 2);
+            AuthKit.HostGrant(5, 2);
             Cloud.ClearSent();
             try
             {
                 for (int i = 0; i < 20; i++) Safe.Report("impact", new Exception("x"));
                 Host.Frames(2);
-                Assert.Equal(new[] { 5, 1, 2 }, BKit.Ints(152));
+                Assert.Equal(new[] { 5, 1, 2 }, AuthKit.Ints(152));
                 Host.Seconds(1.1f);
                 Cloud.ReceiveEvent(2, 151, new[] { 5, 1 });
                 Host.Frames(1);
-                Assert.Equal(new[] { 5, 1, 2 }, BKit.Ints(151));
+                Assert.Equal(new[] { 5, 1, 2 }, AuthKit.Ints(151));
             }
             finally
             {

@@ -20,11 +20,11 @@ namespace NetworkSync.Tests
             PhysGrabObject held = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
             PhysGrabObject other = Host.Spawn(6, new Vector3(1, 0, 0), typeof(ValuableObject));
             other.rb.isKinematic = true;
-            BKit.ClientOwn(held);
+            AuthKit.ClientOwn(held);
             Cloud.ClearSent();
             Hit(held, other);
             Host.Frames(2);
-            Assert.Equal(new[] { 6, 3 }, BKit.Ints(151));
+            Assert.Equal(new[] { 6, 3 }, AuthKit.Ints(151));
             Assert.True(AuthorityCore.Find(other).PendingLocal);
             Assert.False(other.rb.isKinematic);
         }
@@ -44,13 +44,13 @@ namespace NetworkSync.Tests
             Host.ClientRoom(2, 3);
             PhysGrabObject held = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
             PhysGrabObject other = Host.Spawn(6, Vector3.one, why == "cart" ? typeof(PhysGrabCart) : typeof(ValuableObject));
-            PhysGrabber g = why == "notMine" ? null : BKit.ClientOwn(held);
-            if (why == "notMine") { held.GrabStarted(BKit.Grabber(2)); Cloud.ReceiveEvent(1, 151, new[] { 5, 1, 0 }); }
+            PhysGrabber g = why == "notMine" ? null : AuthKit.ClientOwn(held);
+            if (why == "notMine") { held.GrabStarted(AuthKit.Grabber(2)); Cloud.ReceiveEvent(1, 151, new[] { 5, 1, 0 }); }
             if (why == "inCart") other.impactDetector.inCart = true;
-            if (why == "held") other.playerGrabbing.Add(BKit.Grabber(3));
+            if (why == "held") other.playerGrabbing.Add(AuthKit.Grabber(3));
             if (why == "letGoLong") { held.GrabEnded(g); Host.Seconds(2.6f); }
             Cloud.ClearSent();
-            BKit.With(Cfg.ContactAuthority, why != "settingOff", () =>
+            AuthKit.With(Cfg.ContactAuthority, why != "settingOff", () =>
             {
                 Hit(held, other, why == "slow" ? 0.2f : 1f);
                 Host.Frames(2);
@@ -68,7 +68,7 @@ namespace NetworkSync.Tests
             Host.ClientRoom(2);
             PhysGrabObject held = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
             PhysGrabObject other = Host.Spawn(6, Vector3.one, typeof(ValuableObject));
-            BKit.ClientOwn(held);
+            AuthKit.ClientOwn(held);
             Hit(held, other);
             Host.Frames(2);
             if (denied) Cloud.ReceiveEvent(1, 151, new[] { 6, 1, 0 });
@@ -77,11 +77,11 @@ namespace NetworkSync.Tests
             Cloud.ClearSent();
             Hit(held, other);
             Host.Frames(2);
-            Assert.Null(BKit.Last(151));
+            Assert.Null(AuthKit.Last(151));
             Host.Seconds(open - quiet);
             Hit(held, other);
             Host.Frames(2);
-            Assert.Equal(new[] { 6, 3 }, BKit.Ints(151));
+            Assert.Equal(new[] { 6, 3 }, AuthKit.Ints(151));
         }
 
         [Fact]
@@ -92,7 +92,7 @@ namespace NetworkSync.Tests
             Host.Spawn(6, Vector3.zero, typeof(ValuableObject));
             Cloud.ReceiveEvent(2, 151, new[] { 6, 3 });
             Host.Frames(1);
-            Assert.Equal(new[] { 6, 2, 1 }, BKit.Ints(152));
+            Assert.Equal(new[] { 6, 2, 1 }, AuthKit.Ints(152));
         }
 
         // The host refuses contact claims on carts, on what it is pushing, on held objects and on other clients' objects.
@@ -106,19 +106,19 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.HostRoom(2, 3);
             PhysGrabObject target = Host.Spawn(6, Vector3.one, why == "cart" ? typeof(PhysGrabCart) : typeof(ValuableObject));
-            if (why == "otherClient") BKit.HostGrant(6, 3);
-            if (why == "held") target.playerGrabbing.Add(BKit.Grabber(3));
+            if (why == "otherClient") AuthKit.HostGrant(6, 3);
+            if (why == "held") target.playerGrabbing.Add(AuthKit.Grabber(3));
             if (why == "hostPushing")
             {
                 PhysGrabObject mine = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-                mine.GrabStarted(BKit.Grabber(1));
+                mine.GrabStarted(AuthKit.Grabber(1));
                 Host.Frames(1);
                 Hit(mine, target);
             }
             Cloud.ClearSent();
             Cloud.ReceiveEvent(2, 151, new[] { 6, 3 });
             Host.Frames(1);
-            Assert.Equal(new[] { 6, owner, epoch }, BKit.Ints(151));
+            Assert.Equal(new[] { 6, owner, epoch }, AuthKit.Ints(151));
         }
 
         // The host's held object or its own body pushing a client-owned object takes it back.
@@ -129,7 +129,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            PhysGrabObject target = BKit.HostGrant(6, 2);
+            PhysGrabObject target = AuthKit.HostGrant(6, 2);
             Host.Seconds(1.1f);
             Cloud.ReceiveEvent(2, 154, new object[] { PhotonNetwork.Time, new[] { 6, 1 }, new float[] { 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 }, new byte[] { 1 } });
             Cloud.ClearSent();
@@ -142,12 +142,12 @@ namespace NetworkSync.Tests
             else
             {
                 PhysGrabObject mine = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-                mine.GrabStarted(BKit.Grabber(1));
+                mine.GrabStarted(AuthKit.Grabber(1));
                 Host.Frames(1);
                 Hit(mine, target);
             }
             Host.Frames(2);
-            Assert.Equal(new[] { 6, 1, 2 }, BKit.Ints(152));
+            Assert.Equal(new[] { 6, 1, 2 }, AuthKit.Ints(152));
         }
 
         /// <summary>A door as the level holds it: its hinge joint is set before the object wakes.</summary>
@@ -173,13 +173,13 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabHinge h = Door(7);
-            BKit.ClientOwn(h.physGrabObject);
+            AuthKit.ClientOwn(h.physGrabObject);
             Cloud.ClearSent();
             h.transform.localRotation = Quaternion.Euler(0, 45, 0);
             Host.Frames(2);
             Assert.False(h.closed);
             Assert.DoesNotContain(Cloud.Rpcs, r => r.Method == "OpenImpulseRPC");
-            Assert.Equal(new[] { 7, 1, 1, 0 }, BKit.Ints(159));
+            Assert.Equal(new[] { 7, 1, 1, 0 }, AuthKit.Ints(159));
         }
 
         // Close and break are intercepted on the owner too, with their arguments packed.
@@ -191,14 +191,14 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabHinge h = Door(7);
-            BKit.ClientOwn(h.physGrabObject);
+            AuthKit.ClientOwn(h.physGrabObject);
             h.closed = false;
             Cloud.ClearSent();
             if (what == "close") h.CloseImpulse(true, false);
             else h.HingeBreakImpulse();
             Host.Frames(1);
             Assert.Empty(Cloud.Rpcs);
-            Assert.Equal(new[] { 7, 1, kind, arg }, BKit.Ints(159).Take(4));
+            Assert.Equal(new[] { 7, 1, kind, arg }, AuthKit.Ints(159).Take(4));
             Assert.Equal(what == "break", h.joint == null);
         }
 
@@ -208,7 +208,7 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabHinge h = Door(7);
-            BKit.ClientOwn(h.physGrabObject);
+            AuthKit.ClientOwn(h.physGrabObject);
             h.closed = false;
             Cloud.ReceiveRpc(1, 7, "CloseImpulseRPC", true, true);
             Assert.False(h.closed);
@@ -223,17 +223,17 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom(2);
             PhysGrabHinge h = Door(7);
-            h.physGrabObject.GrabStarted(BKit.Grabber(2));
+            h.physGrabObject.GrabStarted(AuthKit.Grabber(2));
             Host.Frames(1);
             h.closed = false;
             h.CloseImpulse(false, true);
             Host.Frames(1);
-            Assert.Null(BKit.Last(159));
+            Assert.Null(AuthKit.Last(159));
             if (granted) Cloud.ReceiveEvent(1, 152, new[] { 7, 2, 1 });
             else Cloud.ReceiveEvent(1, 151, new[] { 7, 1, 0 });
             Host.Frames(1);
-            if (granted) Assert.Equal(new[] { 7, 1, 2, 2 }, BKit.Ints(159).Take(4));
-            else Assert.Null(BKit.Last(159));
+            if (granted) Assert.Equal(new[] { 7, 1, 2, 2 }, AuthKit.Ints(159).Take(4));
+            else Assert.Null(AuthKit.Last(159));
         }
 
         // Clients keep the joint only with Instant Doors on; without it the door is never claimed.
@@ -244,13 +244,13 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom(2);
-            BKit.With(Cfg.InstantDoors, on, () =>
+            AuthKit.With(Cfg.InstantDoors, on, () =>
             {
                 PhysGrabHinge h = Door(7);
                 Assert.Equal(on, h.joint != null);
-                h.physGrabObject.GrabStarted(BKit.Grabber(2));
+                h.physGrabObject.GrabStarted(AuthKit.Grabber(2));
                 Host.Frames(1);
-                Assert.Equal(on, BKit.Ints(151)?.SequenceEqual(new[] { 7, 1 }) == true);
+                Assert.Equal(on, AuthKit.Ints(151)?.SequenceEqual(new[] { 7, 1 }) == true);
             });
         }
 
@@ -265,7 +265,7 @@ namespace NetworkSync.Tests
             me.AddComponent<PlayerController>();
             h.OnCollisionStay(new Collision(me, rb, null, Vector3.one));
             Host.Frames(1);
-            Assert.Equal(new[] { 7, 3 }, BKit.Ints(151));
+            Assert.Equal(new[] { 7, 3 }, AuthKit.Ints(151));
             Assert.True(AuthorityCore.Find(h.physGrabObject).PendingLocal);
         }
 
@@ -283,10 +283,10 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            BKit.Verbose(() =>
+            AuthKit.Verbose(() =>
             {
                 PhysGrabHinge h = Door(7);
-                BKit.HostGrant(7, 2);
+                AuthKit.HostGrant(7, 2);
                 int sender = how == "nonOwner" ? 3 : 2, epoch = how == "oldEpoch" ? 0 : 1;
                 if (how.StartsWith("prevOwner"))
                 {

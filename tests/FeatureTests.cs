@@ -18,11 +18,11 @@ namespace NetworkSync.Tests
         public void PlayersAdvertiseTheirCapabilities(bool host, bool handAuthority, int auth, int feat)
         {
             Host.Fresh();
-            using (CKit.Set(Cfg.HandAuthority, handAuthority))
+            using (ItemKit.Set(Cfg.HandAuthority, handAuthority))
             {
                 if (host) Host.HostRoom(2);
                 else Host.ClientRoom();
-                var me = CKit.Avatar(host ? 1 : 2);
+                var me = ItemKit.Avatar(host ? 1 : 2);
                 Host.Seconds(1.1f);
                 var props = PhotonNetwork.LocalPlayer.CustomProperties;
                 Assert.Equal(auth, props["ss.auth"]);
@@ -33,7 +33,7 @@ namespace NetworkSync.Tests
                 Cloud.ClearSent();
                 pgo.GrabStarted(me);
                 Host.Frames(1);
-                Assert.Equal(auth == 1, CKit.Ints(151).Any());
+                Assert.Equal(auth == 1, ItemKit.Ints(151).Any());
             }
         }
 
@@ -49,9 +49,9 @@ namespace NetworkSync.Tests
             Cloud.SetProperties(2, new Hashtable { { "ss.auth", auth }, { "ss.feat", feat } });
             var pgo = Host.Spawn(50, Vector3.zero, typeof(ItemToggle), typeof(ItemMine));
             Cloud.ClearSent();
-            CKit.Claim(2, 50);
-            Assert.Equal(granted, CKit.Ints(152).Any(a => a.SequenceEqual(new[] { 50, 2, 1 })));
-            Assert.Equal(!granted, CKit.Ints(151).Any(a => a.SequenceEqual(new[] { 50, 1, 0 })));
+            ItemKit.Claim(2, 50);
+            Assert.Equal(granted, ItemKit.Ints(152).Any(a => a.SequenceEqual(new[] { 50, 2, 1 })));
+            Assert.Equal(!granted, ItemKit.Ints(151).Any(a => a.SequenceEqual(new[] { 50, 1, 0 })));
         }
 
         [Fact]
@@ -60,11 +60,11 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.HostRoom(2);
             var pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-            CKit.Claim(2, 5);
-            Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 5, 2, 1 }));
+            ItemKit.Claim(2, 5);
+            Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 5, 2, 1 }));
             Cloud.SetProperties(2, new Hashtable { { "ss.auth", 0 } });
             Host.Frames(1);
-            Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 5, 1, 2 }));
+            Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 5, 1, 2 }));
         }
 
         // Drone and orb effects run on the client that simulates their target, and only there.
@@ -79,9 +79,9 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom();
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var target = Host.Spawn(5, new Vector3(0f, 10f, 0f), typeof(ValuableObject));
-            if (owned) CKit.Own(target, me);
+            if (owned) ItemKit.Own(target, me);
             var tool = Host.Spawn(41, new Vector3(0.5f, 10f, 0f), typeof(ItemToggle), item, effect);
             tool.rb.useGravity = false;
             Cloud.ReceiveRpc(Host.Master, 41, "ToggleItemRPC", true, 901);

@@ -23,11 +23,11 @@ namespace NetworkSync.Tests
         private static ItemEquippable HeldItem(out Inventory inv, out PhysGrabber me)
         {
             Host.ClientRoom();
-            me = CKit.Avatar(2);
+            me = ItemKit.Avatar(2);
             inv = Bag();
             var pgo = Host.Spawn(80, Vector3.zero, typeof(ItemEquippable));
             pgo.rb.useGravity = false;
-            CKit.Own(pgo, me);
+            ItemKit.Own(pgo, me);
             Cloud.ClearSent();
             return pgo.GetComponent<ItemEquippable>();
         }
@@ -43,7 +43,7 @@ namespace NetworkSync.Tests
             Assert.Equal(ItemEquippable.ItemState.Equipped, item.currentState);
             Assert.Same(item, inv.GetSpotByIndex(0).CurrentItem);
             Host.Frames(1);
-            var rel = (object[])CKit.Sent(153).Single();
+            var rel = (object[])ItemKit.Sent(153).Single();
             Assert.Equal(new[] { 80, 1 }, (int[])rel[0]);
             Assert.Equal(new[] { at.x, at.y, at.z, 0f, 0f, 0f, 1f, 0f, 0f, 0f, 0f, 0f, 0f }, (float[])rel[1]);
             Assert.Equal(new byte[] { 0 }, (byte[])rel[2]);
@@ -81,7 +81,7 @@ namespace NetworkSync.Tests
             Cloud.ClearSent();
             item.PerformUnequip(902);
             Host.Frames(1);
-            Assert.Contains(CKit.Ints(151), a => a.SequenceEqual(new[] { 80, 4 }));
+            Assert.Contains(ItemKit.Ints(151), a => a.SequenceEqual(new[] { 80, 4 }));
             var pgo = item.physGrabObject;
             Assert.False(pgo.rb.isKinematic);
             Assert.Equal(me.transform.position + me.transform.forward + Vector3.up, pgo.transform.position);
@@ -97,16 +97,16 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            CKit.Avatar(2);
-            CKit.Avatar(3);
+            ItemKit.Avatar(2);
+            ItemKit.Avatar(3);
             var pgo = Host.Spawn(80, Vector3.zero, typeof(ItemEquippable));
             Cloud.ReceiveRpc(2, 80, "RPC_RequestEquip", 0, 902);
             Host.Frames(1);
             if (unequippedBy != 0) Cloud.ReceiveRpc(unequippedBy, 80, "RPC_CompleteUnequip", false);
             Cloud.ClearSent();
-            CKit.Claim(2, 80, 4);
-            Assert.Equal(granted, CKit.Ints(152).Any(a => a.SequenceEqual(new[] { 80, 2, 1 })));
-            Assert.Equal(!granted, CKit.Ints(151).Any(a => a.SequenceEqual(new[] { 80, 1, 0 })));
+            ItemKit.Claim(2, 80, 4);
+            Assert.Equal(granted, ItemKit.Ints(152).Any(a => a.SequenceEqual(new[] { 80, 2, 1 })));
+            Assert.Equal(!granted, ItemKit.Ints(151).Any(a => a.SequenceEqual(new[] { 80, 1, 0 })));
         }
 
         // NajRoles Strongman: a stow shows at once; with no answer from the host it is undone.
@@ -118,18 +118,18 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Assert.Equal("hooked", NajRolesCargo.StateText);
             Host.ClientRoom();
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var relay = me.GetComponent<RoleGameplayRelay>();
             RoleUpgradeSettings.SetLevel(me.playerAvatar, RoleGameplayRelay.LoaderUpgrade, 1);
             var held = Host.Spawn(85, Vector3.zero, typeof(ValuableObject));
             held.rb.useGravity = false;
-            CKit.Own(held, me);
+            ItemKit.Own(held, me);
             Cloud.ClearSent();
             relay.RequestCargoSlot(0, held);
             Assert.Equal(85, relay.cargoSlots[0].ViewId);
             Assert.False(held.gameObject.activeSelf);
             Host.Frames(1);
-            Assert.Equal(new[] { 85, 1 }, (int[])((object[])CKit.Sent(153).Single())[0]);
+            Assert.Equal(new[] { 85, 1 }, (int[])((object[])ItemKit.Sent(153).Single())[0]);
             if (hostAgrees)
                 Cloud.ReceiveRpc(Host.Master, 902, "NajCargoStateRPC", 0, 85, true, 1f, 100, Quaternion.identity, Vector3.zero, true);
             Host.Seconds(2f);
@@ -143,7 +143,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom();
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var relay = me.GetComponent<RoleGameplayRelay>();
             var held = Host.Spawn(85, Vector3.zero, typeof(ValuableObject));
             held.rb.useGravity = false;
@@ -155,7 +155,7 @@ namespace NetworkSync.Tests
             Assert.True(held.gameObject.activeSelf && me.grabbed);
             Assert.Equal(new Vector3(0f, 0f, 0.6f), held.transform.position);
             Host.Frames(1);
-            Assert.Contains(CKit.Ints(151), a => a[0] == 85);
+            Assert.Contains(ItemKit.Ints(151), a => a[0] == 85);
             Cloud.ReceiveRpc(Host.Master, 902, "NajCargoStateRPC", 0, 85, false, 1f, 100, Quaternion.identity, new Vector3(9f, 9f, 9f), true);
             Host.Seconds(2f);
             Assert.Equal(new Vector3(0f, 0f, 0.6f), held.transform.position);
@@ -170,7 +170,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            var g2 = CKit.Avatar(2);
+            var g2 = ItemKit.Avatar(2);
             RoleUpgradeSettings.SetLevel(g2.playerAvatar, RoleGameplayRelay.LoaderUpgrade, 1);
             var pgo = Host.Spawn(85, Vector3.zero, typeof(ValuableObject));
             Host.Frames(1);
@@ -179,8 +179,8 @@ namespace NetworkSync.Tests
             if (dropped) g2.playerAvatar.deadSet = true;
             Host.Frames(1);
             Cloud.ClearSent();
-            CKit.Claim(2, 85, 4);
-            Assert.Equal(dropped, CKit.Ints(152).Any(a => a.SequenceEqual(new[] { 85, 2, 1 })));
+            ItemKit.Claim(2, 85, 4);
+            Assert.Equal(dropped, ItemKit.Ints(152).Any(a => a.SequenceEqual(new[] { 85, 2, 1 })));
         }
 
         // An object the game hides while a client simulates it goes back to the host frozen where it was hidden.
@@ -190,19 +190,19 @@ namespace NetworkSync.Tests
         public void HiddenObjectIsHandedBackFrozen(bool instantInventory)
         {
             Host.Fresh();
-            using (CKit.Set(Cfg.InstantInventory, instantInventory))
+            using (ItemKit.Set(Cfg.InstantInventory, instantInventory))
             {
                 Host.ClientRoom();
-                var me = CKit.Avatar(2);
+                var me = ItemKit.Avatar(2);
                 var pgo = Host.Spawn(5, new Vector3(4f, 5f, 6f), typeof(ValuableObject));
                 pgo.rb.useGravity = false;
-                CKit.Own(pgo, me);
+                ItemKit.Own(pgo, me);
                 Cloud.ClearSent();
                 pgo.rb.linearVelocity = new Vector3(0f, 2f, 0f);
                 var at = pgo.transform.position;
                 pgo.OverrideDeactivate();
                 Host.Frames(1);
-                var rel = CKit.Sent(153).Cast<object[]>().ToList();
+                var rel = ItemKit.Sent(153).Cast<object[]>().ToList();
                 Assert.Equal(instantInventory ? 1 : 0, rel.Count);
                 if (!instantInventory) return;
                 Assert.Equal(new[] { 5, 1 }, (int[])rel[0][0]);
@@ -216,16 +216,16 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            var g2 = CKit.Avatar(2);
+            var g2 = ItemKit.Avatar(2);
             var pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
             pgo.rb.useGravity = false;
-            CKit.Claim(2, 5);
+            ItemKit.Claim(2, 5);
             pgo.OverrideDeactivate();
             Host.Frames(1);
-            Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 5, 1, 2 }));
+            Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 5, 1, 2 }));
             pgo.OverrideDeactivateReset();
-            CKit.Claim(2, 5);
-            Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 5, 2, 3 }));
+            ItemKit.Claim(2, 5);
+            Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 5, 2, 3 }));
         }
     }
 }

@@ -11,7 +11,7 @@ using Xunit;
 namespace NetworkSync.Tests
 {
     /// <summary>Helpers shared by ItemTests, InventoryTests, TumbleTests, SmoothingTests and FeatureTests.</summary>
-    internal static class CKit
+    internal static class ItemKit
     {
         private sealed class Undo : IDisposable
         {
@@ -21,7 +21,7 @@ namespace NetworkSync.Tests
         }
 
         /// <summary>A player avatar with its grabber, owned by that actor (view 900+actor).</summary>
-        public static PhysGrabber Avatar(int actor) => BKit.Grabber(actor, 900 + actor);
+        public static PhysGrabber Avatar(int actor) => AuthKit.Grabber(actor, 900 + actor);
 
         /// <summary>Client: grab the object and let the master grant it (epoch 1).</summary>
         public static void Own(PhysGrabObject pgo, PhysGrabber me)
@@ -74,15 +74,15 @@ namespace NetworkSync.Tests
         public void ClientPredictsShotAndEatsTheHostEcho()
         {
             Host.Fresh();
-            using (CKit.Set(Cfg.InstantGuns, true))
+            using (ItemKit.Set(Cfg.InstantGuns, true))
             {
                 Host.ClientRoom();
-                var me = CKit.Avatar(2);
+                var me = ItemKit.Avatar(2);
                 var gun = Gun(20);
-                CKit.Own(gun.physGrabObject, me);
+                ItemKit.Own(gun.physGrabObject, me);
                 Cloud.ClearSent();
                 gun.itemToggle.ToggleItem(true, me.photonView.ViewID);
-                var shot = (object[])CKit.Sent(164).Single();
+                var shot = (object[])ItemKit.Sent(164).Single();
                 Assert.Equal(new[] { 20, 1, 1, 1, 0 }, (int[])shot[0]);
                 Assert.Equal(4, gun.itemBattery.batteryLifeInt);
                 Vector3 kicked = gun.physGrabObject.rb.linearVelocity;
@@ -104,10 +104,10 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            var g2 = CKit.Avatar(2);
+            var g2 = ItemKit.Avatar(2);
             var gun = Gun(20);
-            CKit.Hold(gun.physGrabObject, g2);
-            CKit.Claim(2, 20);
+            ItemKit.Hold(gun.physGrabObject, g2);
+            ItemKit.Claim(2, 20);
             Vector3 o = gun.gunMuzzle.position, f = gun.gunMuzzle.forward;
             Vector3 end = change == "range" ? o + f * 60f : change == "spread" ? o + (f + Vector3.right).normalized * 10f : o + f * 10f;
             if (change == "origin") o += Vector3.up * 5f;
@@ -116,7 +116,7 @@ namespace NetworkSync.Tests
             Cloud.ReceiveEvent(2, 164, new object[] { new[] { 20, change == "epoch" ? 0 : 1, 1, 3, 0 }, ff });
             Cloud.ReceiveRpc(2, 20, "ToggleItemRPC", true, g2.photonView.ViewID);
             Host.Frames(1);
-            var bullet = CKit.Rpcs("ShootBulletRPC").Single();
+            var bullet = ItemKit.Rpcs("ShootBulletRPC").Single();
             Vector3 hostOwn = gun.gunMuzzle.position + gun.gunMuzzle.forward * gun.gunRange;
             Assert.Equal(applied ? end : hostOwn, (Vector3)bullet[0]);
         }
@@ -130,11 +130,11 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            var g2 = CKit.Avatar(2);
+            var g2 = ItemKit.Avatar(2);
             var pgo = Host.Spawn(20, Vector3.zero, typeof(ItemBattery), typeof(ItemToggle), typeof(ItemGun), typeof(SemiLaser), typeof(ItemGunLaser));
             pgo.rb.useGravity = false;
-            CKit.Hold(pgo, g2);
-            CKit.Claim(2, 20);
+            ItemKit.Hold(pgo, g2);
+            ItemKit.Claim(2, 20);
             Vector3 o = pgo.transform.position, f = Vector3.up;
             Cloud.ReceiveEvent(aimedBy, 165, new object[] { new[] { 20, 1 }, new[] { o.x, o.y, o.z, f.x, f.y, f.z } });
             Host.Seconds(aimAge);
@@ -151,18 +151,18 @@ namespace NetworkSync.Tests
         public void OwnedMeleeSwingsLocallyInsteadOfRpc(bool instantMelee)
         {
             Host.Fresh();
-            using (CKit.Set(Cfg.InstantMelee, instantMelee))
+            using (ItemKit.Set(Cfg.InstantMelee, instantMelee))
             {
                 Host.ClientRoom();
-                var me = CKit.Avatar(2);
+                var me = ItemKit.Avatar(2);
                 var pgo = Host.Spawn(30, Vector3.zero, typeof(ItemMelee));
                 var m = pgo.GetComponent<ItemMelee>();
                 pgo.rb.useGravity = false;
-                CKit.Own(pgo, me);
+                ItemKit.Own(pgo, me);
                 Cloud.ClearSent();
                 pgo.rb.linearVelocity = Vector3.zero;
                 m.ScrollRotateLogic(1);
-                Assert.Equal(instantMelee ? 0 : 1, CKit.Rpcs("ScrollSwingRPC").Count);
+                Assert.Equal(instantMelee ? 0 : 1, ItemKit.Rpcs("ScrollSwingRPC").Count);
                 Assert.Equal(instantMelee, pgo.rb.linearVelocity.sqrMagnitude > 0.01f);
                 Cloud.ReceiveRpc(Host.Master, 30, "SwingHitRPC", true);
                 Assert.Equal(instantMelee ? 0.06f : 0.1f, m.hitFreezeDelay);
@@ -183,17 +183,17 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            PhysGrabber g2 = CKit.Avatar(2), g3 = CKit.Avatar(3);
+            PhysGrabber g2 = ItemKit.Avatar(2), g3 = ItemKit.Avatar(3);
             var orb = Orb(40);
-            CKit.Hold(orb, g2);
-            CKit.Hold(orb, g3);
+            ItemKit.Hold(orb, g2);
+            ItemKit.Hold(orb, g3);
             Cloud.ClearSent();
             Cloud.ReceiveEvent(2, 167, new object[] { new[] { 1, 40, Ts(0), 1, 902 }, new[] { 0f } });
             Cloud.ReceiveEvent(3, 167, new object[] { new[] { 1, 40, Ts(10), 1, 903 }, new[] { 0f } });
             Host.Frames(1);
-            Assert.Empty(CKit.Rpcs("ToggleItemRPC"));
+            Assert.Empty(ItemKit.Rpcs("ToggleItemRPC"));
             Host.Seconds(0.3f);
-            var press = CKit.Rpcs("ToggleItemRPC").Single();
+            var press = ItemKit.Rpcs("ToggleItemRPC").Single();
             Assert.Equal(new object[] { true, 903 }, press);
         }
 
@@ -206,13 +206,13 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom();
             Host.Keep(new GameObject("GameManager")).AddComponent<GameManager>().gameMode = 1;
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var orb = Orb(40);
-            if (holding) CKit.Own(orb, me);
+            if (holding) ItemKit.Own(orb, me);
             Cloud.ClearSent();
             orb.GetComponent<ItemToggle>().ToggleItem(true, 902);
-            Assert.Empty(CKit.Rpcs("ToggleItemRPC"));
-            var fwd = CKit.Sent(167).Cast<object[]>().Select(c => (int[])c[0]).ToList();
+            Assert.Empty(ItemKit.Rpcs("ToggleItemRPC"));
+            var fwd = ItemKit.Sent(167).Cast<object[]>().Select(c => (int[])c[0]).ToList();
             Assert.Equal(holding ? 1 : 0, fwd.Count);
             if (holding) Assert.Equal(new[] { 1, 40, 1, 902 }, new[] { fwd[0][0], fwd[0][1], fwd[0][3], fwd[0][4] });
         }
@@ -222,15 +222,15 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom();
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var pgo = Host.Spawn(45, Vector3.zero, typeof(ValuableObject), typeof(ValuableStarWand));
-            CKit.Own(pgo, me);
+            ItemKit.Own(pgo, me);
             Cloud.ClearSent();
             pgo.rb.angularVelocity = new Vector3(0f, 0f, 20f);
             Host.Frames(3);
             pgo.rb.angularVelocity = Vector3.zero;
             Host.Frames(3);
-            var fwd = (object[])CKit.Sent(167).Single();
+            var fwd = (object[])ItemKit.Sent(167).Single();
             Assert.Equal(new[] { 3, 45, 1, 0, 0 }, (int[])fwd[0]);
             Assert.Empty(UnityEngine.Object.FindObjectsByType<SlowProjectile>(FindObjectsSortMode.None));
         }
@@ -280,13 +280,13 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            var g2 = CKit.Avatar(2);
-            CKit.Avatar(3);
+            var g2 = ItemKit.Avatar(2);
+            ItemKit.Avatar(3);
             if (row.StartsWith("wand"))
             {
                 var pgo = Host.Spawn(45, Vector3.zero, typeof(ValuableObject), typeof(ValuableStarWand));
-                CKit.Hold(pgo, g2);
-                CKit.Claim(2, 45);
+                ItemKit.Hold(pgo, g2);
+                ItemKit.Claim(2, 45);
                 if (row != "wand-noswing") Cloud.ReceiveEvent(2, 154, State(45, 1, pgo.transform.position, new Vector3(0f, 0f, 20f)));
                 Host.Frames(2);
                 Cloud.ReceiveEvent(2, 167, new object[] { new[] { 3, 45, row == "wand-epoch" ? 0 : 1, 0, 0 }, new[] { 0f } });
@@ -298,10 +298,10 @@ namespace NetworkSync.Tests
             {
                 var orb = Orb(40);
                 if (row == "orb-far") orb.transform.position = new Vector3(10f, 0f, 0f);
-                else CKit.Hold(orb, g2);
+                else ItemKit.Hold(orb, g2);
                 Cloud.ClearSent();
                 Cloud.ReceiveEvent(2, 167, new object[] { new[] { row == "kind" ? 9 : 1, 40, Ts(0), 1, row == "orb-notheirs" ? 903 : 902 }, new[] { 0f } });
-                Assert.Equal(applied, CKit.Rpcs("ToggleItemRPC").Count);
+                Assert.Equal(applied, ItemKit.Rpcs("ToggleItemRPC").Count);
             }
             Assert.Equal(applied, ToolForward.Applied);
             Assert.Equal(1 - applied, ToolForward.Dropped);
@@ -315,11 +315,11 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.ClientRoom();
             Cloud.SetProperties(Host.Master, new ExitGames.Client.Photon.Hashtable { { "ss.feat", masterFeat } });
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var pgo = Host.Spawn(50, Vector3.zero, typeof(ItemToggle), typeof(ItemMine));
             pgo.GrabStarted(me);
             Host.Frames(1);
-            Assert.Equal(claims, CKit.Ints(151).Any(a => a.SequenceEqual(new[] { 50, 1 })));
+            Assert.Equal(claims, ItemKit.Ints(151).Any(a => a.SequenceEqual(new[] { 50, 1 })));
         }
 
         // Host takes a client-held item back once its own logic must run on the host.
@@ -330,17 +330,17 @@ namespace NetworkSync.Tests
         public void HostReclaimsSpecialItemInHostOnlyState(Type script, string why)
         {
             Host.Fresh();
-            using (CKit.Verbose())
+            using (ItemKit.Verbose())
             {
                 Host.HostRoom(2);
-                var g2 = CKit.Avatar(2);
+                var g2 = ItemKit.Avatar(2);
                 var pgo = Host.Spawn(50, Vector3.zero, typeof(ItemToggle), script);
-                CKit.Hold(pgo, g2);
-                CKit.Claim(2, 50);
-                Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 50, 2, 1 }));
+                ItemKit.Hold(pgo, g2);
+                ItemKit.Claim(2, 50);
+                Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 50, 2, 1 }));
                 Cloud.ReceiveRpc(2, 50, "ToggleItemRPC", true, 902);
                 Host.Frames(1);
-                Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 50, 1, 2 }));
+                Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 50, 1, 2 }));
                 Assert.True(Host.Logged("(50): " + why));
             }
         }
@@ -359,10 +359,10 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom();
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var pgo = Head(60);
-            CKit.Own(pgo, me);
-            Assert.Contains(CKit.Ints(151), a => a.SequenceEqual(new[] { 60, 1 }));
+            ItemKit.Own(pgo, me);
+            Assert.Contains(ItemKit.Ints(151), a => a.SequenceEqual(new[] { 60, 1 }));
             pgo.GrabEnded(me);
             Cloud.ReceiveRpc(Host.Master, 60, "SpectatedJumpSpinRPC", 99f);
             Host.Frames(3);
@@ -377,10 +377,10 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom();
-            var me = CKit.Avatar(2);
+            var me = ItemKit.Avatar(2);
             var pgo = Head(60);
             var head = pgo.GetComponent<PlayerDeathHead>();
-            CKit.Own(pgo, me);
+            ItemKit.Own(pgo, me);
             pgo.GrabEnded(me);
             Cloud.ReceiveRpc(Host.Master, 60, "SpectatedJumpSpinRPC", 5f);
             Host.Frames(2);
@@ -399,10 +399,10 @@ namespace NetworkSync.Tests
         public void HeadIsClaimedOnlyWhileFreeToMove(string row, bool claims)
         {
             Host.Fresh();
-            using (CKit.Set(Cfg.InstantHeads, row != "config"))
+            using (ItemKit.Set(Cfg.InstantHeads, row != "config"))
             {
                 Host.ClientRoom();
-                var me = CKit.Avatar(2);
+                var me = ItemKit.Avatar(2);
                 var pgo = Head(60);
                 var head = pgo.GetComponent<PlayerDeathHead>();
                 head.triggered = row != "untriggered";
@@ -411,7 +411,7 @@ namespace NetworkSync.Tests
                 if (row == "scripted") head.overridePositionRotationTimer = 5f;
                 pgo.GrabStarted(me);
                 Host.Frames(1);
-                Assert.Equal(claims, CKit.Ints(151).Any(a => a.SequenceEqual(new[] { 60, 1 })));
+                Assert.Equal(claims, ItemKit.Ints(151).Any(a => a.SequenceEqual(new[] { 60, 1 })));
             }
         }
 
@@ -422,14 +422,14 @@ namespace NetworkSync.Tests
         public void ClientClaimsTrapValuablesByItsOwnSetting(Type trap, bool activeTraps, bool claims)
         {
             Host.Fresh();
-            using (CKit.Set(Cfg.InstantActiveTraps, activeTraps))
+            using (ItemKit.Set(Cfg.InstantActiveTraps, activeTraps))
             {
                 Host.ClientRoom();
-                var me = CKit.Avatar(2);
+                var me = ItemKit.Avatar(2);
                 var pgo = Host.Spawn(70, Vector3.zero, typeof(ValuableObject), trap);
                 pgo.GrabStarted(me);
                 Host.Frames(1);
-                Assert.Equal(claims, CKit.Ints(151).Any(a => a.SequenceEqual(new[] { 70, 1 })));
+                Assert.Equal(claims, ItemKit.Ints(151).Any(a => a.SequenceEqual(new[] { 70, 1 })));
             }
         }
 
@@ -443,18 +443,18 @@ namespace NetworkSync.Tests
         public void HostReclaimsTrapThatActsOnItsOwn(Type trap, string trigger, string why)
         {
             Host.Fresh();
-            using (CKit.Verbose())
+            using (ItemKit.Verbose())
             {
                 Host.HostRoom(2);
-                var g2 = CKit.Avatar(2);
+                var g2 = ItemKit.Avatar(2);
                 var pgo = Host.Spawn(70, Vector3.zero, typeof(ValuableObject), trap);
-                CKit.Hold(pgo, g2);
-                CKit.Claim(2, 70);
-                Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 70, 2, 1 }));
+                ItemKit.Hold(pgo, g2);
+                ItemKit.Claim(2, 70);
+                Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 70, 2, 1 }));
                 if (trigger == "release") Cloud.ReceiveRpc(2, 70, "GrabEndedRPC", 902);
                 else trap.GetField(trigger).SetValue(pgo.GetComponent(trap), true);
                 Host.Frames(1);
-                Assert.Contains(CKit.Ints(152), a => a.SequenceEqual(new[] { 70, 1, 2 }));
+                Assert.Contains(ItemKit.Ints(152), a => a.SequenceEqual(new[] { 70, 1, 2 }));
                 Assert.True(Host.Logged("(70): " + why));
             }
         }

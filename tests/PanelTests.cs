@@ -42,7 +42,7 @@ namespace NetworkSync.Tests
             Cloud.PlayerEnters(actor);
         }
 
-        private static object[] OwnCfg => (object[])A.Prop("ss.cfg");
+        private static object[] OwnCfg => (object[])BootKit.Prop("ss.cfg");
 
         [Fact]
         public void F10ShowsPagesWithThePlayers()
@@ -141,7 +141,7 @@ namespace NetworkSync.Tests
                 : payload == "format0" ? new object[] { 0, hash, pairs }
                 : payload == "short" ? new object[] { 1, hash }
                 : new object[] { 1, payload == "same" ? hash : hash + 1, pairs, new string[0], 3 };
-            Peer(3, "P3", A.With(Host.Modded(), "ss.cfg", cfg));
+            Peer(3, "P3", BootKit.With(Host.Modded(), "ss.cfg", cfg));
             Assert.Matches(shown, Panel.Show("Settings"));
         }
 
@@ -156,7 +156,7 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.HostRoom(2);
             var pairs = Enumerable.Range(0, 40).Select(i => "9. Future\tThing " + i + "=1").ToArray();
-            Peer(3, "P3", A.With(Host.Modded(), "ss.cfg", new object[] { 1, (int)OwnCfg[1], pairs, new string[0], 0 }));
+            Peer(3, "P3", BootKit.With(Host.Modded(), "ss.cfg", new object[] { 1, OwnCfg[1], pairs, new string[0], 0 }));
             Panel.Show("Settings");
             Panel.Press(KeyCode.Home);
             string top = Panel.Drawn();
@@ -219,7 +219,7 @@ namespace NetworkSync.Tests
             lock (Host.Log) Host.Log.Clear();
             Panel.Press(KeyCode.Insert);
             Host.Frames(2);
-            return A.LogText;
+            return BootKit.LogText;
         }
 
         [Fact]
@@ -300,7 +300,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom();
-            Peer(2, "P2", A.With(Host.Modded(), "ss.auth", 0));
+            Peer(2, "P2", BootKit.With(Host.Modded(), "ss.auth", 0));
             Host.Spawn(5, new Vector3(0, 1, 0), typeof(ValuableObject));
             Cfg.Verbose.Value = verbose;
             try

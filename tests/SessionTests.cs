@@ -18,14 +18,14 @@ namespace NetworkSync.Tests
         // Boots with these plug-ins listed beside it ("guid=name;..."), then joins a modded host's room.
         public static string WithMods()
         {
-            A.Boot(null, () =>
+            BootKit.Boot(null, () =>
             {
                 foreach (string m in FreshCopy.Arg.Split(';'))
                     Chainloader.PluginInfos[m.Split('=')[0]] = new PluginInfo { Metadata = new BepInPlugin(m.Split('=')[0], m.Split('=')[1], "1.0") };
             });
             Host.ClientRoom();
             Host.Seconds(1.1f);
-            return A.LogText + "\n" + Panel.Show("Mods") + "\n" + Panel.Show("Network") + "\nv=" + A.Prop("ss.v") + " active=" + Session.Active + " by=" + Conflicts.BlockedBy + " | auth=" + A.Prop("ss.auth");
+            return BootKit.LogText + "\n" + Panel.Show("Mods") + "\n" + Panel.Show("Network") + "\nv=" + BootKit.Prop("ss.v") + " active=" + Session.Active + " by=" + Conflicts.BlockedBy + " | auth=" + BootKit.Prop("ss.auth");
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace NetworkSync.Tests
                 Assert.Equal(20, p.Ticks);
                 Assert.True(Safe.IsDisabled("test.breaker"));
                 Assert.Contains(new KeyValuePair<string, int>("test.breaker [OFF]", 20), Safe.ErrorCounts());
-                Assert.Contains("test.breaker", (string[])((object[])A.Prop("ss.cfg"))[3]);
+                Assert.Contains("test.breaker", (string[])((object[])BootKit.Prop("ss.cfg"))[3]);
                 Assert.Equal(5, Host.Log.Count(l => l.StartsWith("Warning: [test.breaker] InvalidOperationException: probe failed")));
                 string net = Panel.Show("Network");
                 Assert.Matches(@"errors\s+.*test\.breaker \[OFF\] 20", net);
@@ -102,7 +102,7 @@ namespace NetworkSync.Tests
         // The host's authority system dies: it advertises ss.auth=0 and takes back what a client simulates.
         public static string AuthSysOff()
         {
-            A.Boot(null);
+            BootKit.Boot(null);
             Host.HostRoom(2);
             Host.Spawn(5, new Vector3(0, 1, 0), typeof(ValuableObject));
             Cloud.ReceiveEvent(2, 151, new[] { 5, 1 });
@@ -114,7 +114,7 @@ namespace NetworkSync.Tests
             p.Throws = 20;
             Host.Frames(21);
             var back = Cloud.Events.LastOrDefault(e => e.Code == 152);
-            return granted + " | " + (back == null ? "-" : string.Join(",", (int[])back.Content)) + " | auth=" + A.Prop("ss.auth") + " broken=" + AuthorityCore.Broken;
+            return granted + " | " + (back == null ? "-" : string.Join(",", (int[])back.Content)) + " | auth=" + BootKit.Prop("ss.auth") + " broken=" + AuthorityCore.Broken;
         }
 
         [Fact]
@@ -136,9 +136,9 @@ namespace NetworkSync.Tests
                 Host.ClientRoom();
                 Assert.True(Session.Active);
                 Assert.True(Host.Logged("Host runs NetworkSync - authority features active"));
-                Assert.Equal(8, A.Prop("ss.v"));
-                Assert.Equal("0.4.3", A.Prop("ss.mv"));
-                Assert.Equal(5, ((object[])A.Prop("ss.cfg")).Length);
+                Assert.Equal(8, BootKit.Prop("ss.v"));
+                Assert.Equal("0.4.3", BootKit.Prop("ss.mv"));
+                Assert.Equal(5, ((object[])BootKit.Prop("ss.cfg")).Length);
                 Cloud.SetProperties(Host.Master, new Hashtable { { "ss.v", 7 } });
                 Assert.False(Session.Active);
                 Assert.True(Host.Logged("NetworkSync authority inactive (not in a room, or host doesn't run the same NetworkSync version) - vanilla behaviour."));
@@ -162,7 +162,7 @@ namespace NetworkSync.Tests
             Cloud.JoinRoom(2, Host.Master);
             Host.Frames(2);
             Assert.False(Session.Active);
-            Assert.Equal(8, A.Prop("ss.v"));
+            Assert.Equal(8, BootKit.Prop("ss.v"));
         }
 
         [Theory]
@@ -187,7 +187,7 @@ namespace NetworkSync.Tests
             try
             {
                 Host.HostRoom();
-                Assert.Equal(8, A.Prop("ss.v"));
+                Assert.Equal(8, BootKit.Prop("ss.v"));
                 Assert.False(Session.Active);
             }
             finally { Cloud.LeaveRoom(); PhotonNetwork.OfflineMode = false; }
@@ -204,9 +204,9 @@ namespace NetworkSync.Tests
                 Host.Seconds(0.3f);
                 Cfg.ReleaseSettleSeconds.Value = 4f;
                 Host.Seconds(0.3f);
-                Assert.DoesNotContain("5. Network (Advanced)\tRelease Settle Seconds=4", (string[])((object[])A.Prop("ss.cfg"))[2]);
+                Assert.DoesNotContain("5. Network (Advanced)\tRelease Settle Seconds=4", (string[])((object[])BootKit.Prop("ss.cfg"))[2]);
                 Host.Seconds(0.3f);
-                object[] cfg = (object[])A.Prop("ss.cfg");
+                object[] cfg = (object[])BootKit.Prop("ss.cfg");
                 Assert.Equal(1, cfg[0]);
                 Assert.Contains("5. Network (Advanced)\tRelease Settle Seconds=4", (string[])cfg[2]);
                 Assert.Contains("5. Network (Advanced)\tState Rate=45", (string[])cfg[2]);
@@ -227,10 +227,10 @@ namespace NetworkSync.Tests
             {
                 p.Throws = 1;
                 Host.Seconds(3.5f);
-                Assert.Equal(0, ((object[])A.Prop("ss.cfg"))[4]);
+                Assert.Equal(0, ((object[])BootKit.Prop("ss.cfg"))[4]);
                 Host.Seconds(4.7f);
-                Assert.Equal(1, ((object[])A.Prop("ss.cfg"))[4]);
-                Assert.Empty((string[])((object[])A.Prop("ss.cfg"))[3]);
+                Assert.Equal(1, ((object[])BootKit.Prop("ss.cfg"))[4]);
+                Assert.Empty((string[])((object[])BootKit.Prop("ss.cfg"))[3]);
             }
             finally { p.Throws = 0; p.Name = "test.probe"; Safe.ResetAll(); }
         }
@@ -259,13 +259,13 @@ namespace NetworkSync.Tests
                 LabApi.ForceVanilla = true;
                 var rel = Cloud.Events.Single(e => e.Code == 153);
                 Assert.Equal(new[] { 5, 1 }, (int[])((object[])rel.Content)[0]);
-                Assert.Equal(-1, A.Prop("ss.v"));
+                Assert.Equal(-1, BootKit.Prop("ss.v"));
                 Assert.False(Session.Active);
                 Assert.False(LabApi.SessionActive);
                 Assert.Equal(new[] { true }, seen);
                 Assert.True(Host.Logged("Lab: forced vanilla - NetworkSync object features handed back and paused on this PC."));
                 Host.Seconds(1.1f);
-                Assert.Equal(0, A.Prop("ss.auth"));
+                Assert.Equal(0, BootKit.Prop("ss.auth"));
             }
             finally { LabApi.ForceVanilla = false; LabApi.ForceVanillaChanged -= h; }
         }
@@ -283,7 +283,7 @@ namespace NetworkSync.Tests
                 LabApi.ForceVanilla = true;
                 LabApi.ForceVanilla = true;
                 LabApi.ForceVanilla = false;
-                Assert.Equal(8, A.Prop("ss.v"));
+                Assert.Equal(8, BootKit.Prop("ss.v"));
                 Assert.True(Session.Active);
                 Assert.True(Host.Logged("Lab: forced vanilla off - NetworkSync object features resume."));
                 LabApi.ForceVanilla = true;
@@ -319,12 +319,12 @@ namespace NetworkSync.Tests
         public static string ForcedBeforePhoton()
         {
             int events = 0;
-            A.Boot(null, photon: false);
+            BootKit.Boot(null, photon: false);
             LabApi.ForceVanillaChanged += _ => events++;
             LabApi.ForceVanilla = true;
             Cloud.Start();
             Host.ClientRoom();
-            return events + " v=" + A.Prop("ss.v") + " active=" + Session.Active + " forced=" + LabApi.ForceVanilla;
+            return events + " v=" + BootKit.Prop("ss.v") + " active=" + Session.Active + " forced=" + LabApi.ForceVanilla;
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             bool player = who == "player";
-            using (CKit.Set(player ? SmoothCfg.RemotePlayers : SmoothCfg.Enemies, row != "config off"))
+            using (ItemKit.Set(player ? SmoothCfg.RemotePlayers : SmoothCfg.Enemies, row != "config off"))
             {
                 Host.ClientRoom(2, 3);
                 Level();
@@ -67,9 +67,9 @@ namespace NetworkSync.Tests
             Host.Fresh();
             Host.HostRoom(2);
             Level();
-            var g2 = CKit.Avatar(2);
+            var g2 = ItemKit.Avatar(2);
             var pgo = Host.Spawn(5, Vector3.zero, typeof(ValuableObject));
-            CKit.Hold(pgo, g2);
+            ItemKit.Hold(pgo, g2);
             Assert.True(g2.grabbed);
             for (int i = 0; i < 20; i++) { Stream(Vector3.zero, Quaternion.identity, Vector3.zero, -1, Vector3.zero); Host.Frames(2); }
             Stream(Vector3.zero, Quaternion.identity, Vector3.zero, -1, new Vector3(1f, 0f, 0f));

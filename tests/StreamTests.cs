@@ -40,8 +40,8 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
-            BKit.With(Cfg.InterpBackTimeMin, 0.2f, () => BKit.With(Cfg.SmoothRemote, smooth, () =>
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
+            AuthKit.With(Cfg.InterpBackTimeMin, 0.2f, () => AuthKit.With(Cfg.SmoothRemote, smooth, () =>
             {
                 float newest = Feed(2.5f);
                 Assert.True(pgo.rb.isKinematic);
@@ -66,7 +66,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2, 3);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
             Feed(0.5f);
             Entry e = AuthorityCore.Find(pgo);
             int count = e.Buffer.Count;
@@ -99,7 +99,7 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            PhysGrabObject pgo = BKit.HostGrant(5, 2);
+            PhysGrabObject pgo = AuthKit.HostGrant(5, 2);
             float newest = Feed(0.5f);
             Cloud.ReceiveEvent(2, 154, State(PhotonNetwork.Time + shift, newest + 3f, 1, flag, 0f));
             Assert.Equal(1, AuthorityCore.Find(pgo).Buffer.Count);
@@ -113,8 +113,8 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.HostRoom(2);
-            BKit.HostGrant(10, 2);
-            PhysGrabObject rider = BKit.HostGrant(11, 2);
+            AuthKit.HostGrant(10, 2);
+            PhysGrabObject rider = AuthKit.HostGrant(11, 2);
             for (int i = 0; i < 30; i++)
             {
                 float x = i * 0.3f;

@@ -48,7 +48,7 @@ namespace NetworkSync.Tests
             Host.ClientRoom();
             var t = Tumbler(2, true);
             t.TumbleRequest(true, true);
-            var hint = (object[])CKit.Sent(158).Single();
+            var hint = (object[])ItemKit.Sent(158).Single();
             Assert.Equal(90, hint[0]);
             float[] h = (float[])hint[1];
             Assert.Equal(14, h.Length);
@@ -58,7 +58,7 @@ namespace NetworkSync.Tests
             Cloud.ReceiveEvent(Host.Master, 168, new object[] { 2, new[] { 90, (int)h[13], 1, 0 } });
             Cloud.ClearSent();
             Host.Seconds(1f);
-            var states = CKit.Sent(168).Where(c => Kind(c) == 1).ToList();
+            var states = ItemKit.Sent(168).Where(c => Kind(c) == 1).ToList();
             Assert.InRange(states.Count, 20, 31);
             Assert.All(states, c => Assert.Equal(new[] { 90, (int)h[13] }, Body(c)));
             Assert.True(t.isTumbling);
@@ -72,7 +72,7 @@ namespace NetworkSync.Tests
         public void ClientTumbleWithoutGrantStopsStreaming(string row, bool tumbling, bool streaming)
         {
             Host.Fresh();
-            using (CKit.Set(Cfg.InstantTumble, row != "off"))
+            using (ItemKit.Set(Cfg.InstantTumble, row != "off"))
             {
                 Host.ClientRoom();
                 var t = Tumbler(2, true);
@@ -80,7 +80,7 @@ namespace NetworkSync.Tests
                 Assert.Equal(row != "off", t.isTumbling);
                 if (row == "denied")
                 {
-                    int tid = (int)((float[])((object[])CKit.Sent(158).Single())[1])[13];
+                    int tid = (int)((float[])((object[])ItemKit.Sent(158).Single())[1])[13];
                     Cloud.ReceiveRpc(Host.Master, 90, "TumbleSetRPC", true, true, 1);
                     Cloud.ReceiveEvent(Host.Master, 168, new object[] { 2, new[] { 90, tid, 0, 0 } });
                 }
@@ -88,7 +88,7 @@ namespace NetworkSync.Tests
                 Cloud.ClearSent();
                 Host.Seconds(0.5f);
                 Assert.Equal(tumbling, t.isTumbling);
-                Assert.Equal(streaming, CKit.Sent(168).Any());
+                Assert.Equal(streaming, ItemKit.Sent(168).Any());
                 if (row == "unconfirmed") Assert.Equal("start rolled back (host did not confirm)", TumblePrediction.LastEvent);
             }
         }
