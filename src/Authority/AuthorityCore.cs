@@ -28,7 +28,6 @@ namespace NetworkSync.Authority
     //   kinematically until the carry window runs out.
     internal static class AuthorityCore
     {
-        public const string PropAuth = Proto.PropAuth;
         internal const string SysArea = "auth.sys";
         internal const string CarryArea = "cart.carry";
 
@@ -2247,7 +2246,7 @@ namespace NetworkSync.Authority
         private static int AuthProp(Player p)
         {
             if (p?.CustomProperties == null) return 0;
-            if (p.CustomProperties.TryGetValue(PropAuth, out var v) && v is int i) return i;
+            if (p.CustomProperties.TryGetValue(Proto.PropAuth, out var v) && v is int i) return i;
             return 0;
         }
 
@@ -2316,7 +2315,7 @@ namespace NetworkSync.Authority
             var now = Time.unscaledTime;
             if (now < nextPublish) return;
             nextPublish = now + 1f;
-            lp.SetCustomProperties(new Hashtable { { PropAuth, auth }, { Proto.PropCart, cart }, { Proto.PropFeatures, feat } });
+            lp.SetCustomProperties(new Hashtable { { Proto.PropAuth, auth }, { Proto.PropCart, cart }, { Proto.PropFeatures, feat } });
             publishedRoom = room;
             publishedActor = lp.ActorNumber;
             publishedValue = auth;

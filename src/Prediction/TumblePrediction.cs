@@ -44,8 +44,6 @@ namespace NetworkSync.Prediction
         private const float CastSkin = 0.05f;
 
         // ---- body ownership messages ---------------------------------------------------
-        private const int HintCode = Proto.EvTumbleHint;
-        private const int BodyCode = Proto.EvTumbleBody;
         private const int KState = 1;       // client->host {view, tid} + time + [float x13]
         private const int KOwner = 2;       // host->client {view, tid, on, lagMs}
         private const int KRelease = 3;     // client->host {view, tid} + optional [float x13] final state
@@ -242,8 +240,8 @@ namespace NetworkSync.Prediction
                 Plugin.Log.LogError("[tumble] instant tumble off: PhotonTransformView layout changed (" + e.Message + ").");
             }
             // Handlers and reset hooks are registered even when the fields fail.
-            Bus.On(HintCode, OnHintMsg);
-            Bus.On(BodyCode, OnBodyMsg);
+            Bus.On(Proto.EvTumbleHint, OnHintMsg);
+            Bus.On(Proto.EvTumbleBody, OnBodyMsg);
             Session.RoomLeft += () => Reset("left room");
             Session.MasterSwitched += () => Reset("master switched");
             Session.ActiveChanged += active =>
@@ -347,7 +345,7 @@ namespace NetworkSync.Prediction
             // id survives the float payload. The host accepts only 1..4194304.
             nextTid = nextTid >= 4194304 ? 1 : nextTid + 1;
             hintTid = nextTid;
-            Bus.ToMaster(HintCode, new object[]
+            Bus.ToMaster(Proto.EvTumbleHint, new object[]
             {
                 t.photonView.ViewID,
                 new float[] { pos.x, pos.y, pos.z, rot.x, rot.y, rot.z, rot.w, vel.x, vel.y, vel.z, fwd.x, fwd.y, fwd.z, hintTid }
@@ -1338,7 +1336,7 @@ namespace NetworkSync.Prediction
             Quaternion rot = rb.rotation;
             // States go out unreliable at 30 Hz. PhotonNetwork.Time is sent as a double for the
             // host's interpolation buffer.
-            Bus.ToMasterUnreliable(BodyCode, new object[]
+            Bus.ToMasterUnreliable(Proto.EvTumbleBody, new object[]
             {
                 KState,
                 new int[] { t.photonView.ViewID, curTid },
@@ -1356,7 +1354,7 @@ namespace NetworkSync.Prediction
             {
                 return;
             }
-            Bus.ToMaster(BodyCode, new object[] { KRelease, new int[] { view, tid } });
+            Bus.ToMaster(Proto.EvTumbleBody, new object[] { KRelease, new int[] { view, tid } });
         }
 
         private static void SendRelease(PlayerTumble t, int tid)
@@ -1376,7 +1374,7 @@ namespace NetworkSync.Prediction
             Vector3 vel = rb.linearVelocity;
             Vector3 ang = rb.angularVelocity;
             Quaternion rot = rb.rotation;
-            Bus.ToMaster(BodyCode, new object[]
+            Bus.ToMaster(Proto.EvTumbleBody, new object[]
             {
                 KRelease,
                 new int[] { t.photonView.ViewID, tid },
@@ -1389,7 +1387,7 @@ namespace NetworkSync.Prediction
         /// </summary>
         private static void SendOwner(int actor, int view, int tid, bool on, int lagMs = 0)
         {
-            Bus.ToActorReliable(actor, BodyCode, new object[] { KOwner, new int[] { view, tid, on ? 1 : 0, lagMs } });
+            Bus.ToActorReliable(actor, Proto.EvTumbleBody, new object[] { KOwner, new int[] { view, tid, on ? 1 : 0, lagMs } });
         }
 
         private static void OnBodyMsg(int sender, object data)
