@@ -77,6 +77,9 @@ namespace NetworkSync.Tests
         {
             Host.Fresh();
             Host.ClientRoom(2, 3);
+            // The carts column reads this client's own advert, which goes out at most once a second:
+            // an earlier test's advert may still stand right after joining.
+            Host.Seconds(1);
             Cloud.ReceiveEvent(Host.Master, 152, new[] { 801, 3, 1, 802, 2, 1, 801, 3, 1, 803, 1, 1 });
             Cloud.ReceiveEvent(3, 152, new[] { 804, 3, 1 });
             string players = Panel.Show("Players");
